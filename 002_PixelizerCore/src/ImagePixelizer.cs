@@ -43,7 +43,7 @@ public class ImagePixelizer
     /// </summary>
     public Image<Rgba32> Pixelize(Image<Rgba32> image, PixelizeOptions options, IReadOnlyList<Rgba32> palette)
     {
-        Size originalSize = image.Size;
+        Size originalSize = image.Size();
         // A zero or negative Pixelization is treated as 1. The Max(1) on each dimension keeps an
         // image smaller than one block at 1x1. For example, 1000x600 with a block of 8 becomes
         // 125x75.

@@ -6,5 +6,6 @@ namespace Pixelizer.Core;
 public enum PaletteExtractionAlgorithm
 {
 	MedianCut,
-	KMeans
+	KMeans,
+	Octree
 }

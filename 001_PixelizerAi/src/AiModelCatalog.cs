@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Pixelizer.Ai;
@@ -83,6 +84,15 @@ public sealed class AiModelAsset
     /// downloader can use a personal Hugging Face CLI login when one exists.
     /// </summary>
     public bool RequiresLicenseAcceptance { get; }
+
+    /// <summary>Human-readable size.</summary>
+    public string DisplaySize =>
+        ApproximateBytes switch
+        {
+            >= 1_000_000_000 => string.Create(CultureInfo.InvariantCulture, $"{ApproximateBytes / 1e9:0.0} GB"),
+            >= 1_000_000 => string.Create(CultureInfo.InvariantCulture, $"{ApproximateBytes / 1e6:0} MB"),
+            _ => string.Create(CultureInfo.InvariantCulture, $"{ApproximateBytes / 1e3:0} KB")
+        };
 }
 
 /// <summary>
@@ -142,12 +152,12 @@ public sealed class AiModelProfile
     public int DefaultResolution { get; }
 
     /// <summary>
-    /// Strength that landed on this preset's look in testing.
+    /// Classifier-free guidance (CFG) fed to the sampler with this preset.
     /// </summary>
     public float DefaultStrength { get; }
 
     /// <summary>
-    /// Denoise that keeps the source recognizable at that strength.
+    /// LoRA multiplier: how strongly the pixel-art LoRA is applied.
     /// </summary>
     public float DefaultFaithfulness { get; }
 

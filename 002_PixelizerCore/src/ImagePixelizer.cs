@@ -24,7 +24,7 @@ public class ImagePixelizer
     private const int ArtifactRangedRadius = 3;
 
     // 8x8 Bayer matrix (values 0..63) - the classic ordered-dither pattern.
-    private static readonly byte[,] Bayer8 =
+    public static readonly byte[,] Bayer8 =
     {
         { 0, 32, 8, 40, 2, 34, 10, 42 },
         { 48, 16, 56, 24, 50, 18, 58, 26 },

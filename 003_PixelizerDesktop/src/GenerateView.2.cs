@@ -199,7 +199,7 @@ public partial class GenerateView
         {
             TargetWidth = w,
             TargetHeight = h,
-            TransparentBackground = _mode == SpriteGenMode.Transparent,
+            TransparentBackground = _mode == SpriteGenMode.Object,
             UseKCentroid = true,
             Dither = _dither,
             AutoCrop = _autoCrop,
@@ -238,7 +238,7 @@ public partial class GenerateView
     private static IReadOnlyList<Rgba32>? ResolvePalette(
         (bool Auto, IReadOnlyList<Rgba32>? Colors) snap, Image<Rgba32> raw) =>
         snap.Auto
-            ? Palette.Extract(raw, 16, PaletteExtractionAlgorithm.Octree, 1)
+            ? Palette.Extract(raw, 16, PaletteExtractionAlgorithm.MedianCut, 1)
             : snap.Colors;
 
     // ---------------------------------------------------------------- ACTIONS
@@ -269,7 +269,7 @@ public partial class GenerateView
 
         var (w, h) = ReadSize();
         var (renderW, renderH) = GeneratedSpritePipeline.ComputeRenderSize(
-            w, h, _profile.RenderLongSide);
+            w, h, _profile.DefaultResolution);
         // Cloned on the UI thread because the background task must not share the live reference
         // image with LoadReference or ClearReference.
         var referenceClone = _referenceImage?.Clone();
@@ -279,10 +279,10 @@ public partial class GenerateView
             Mode = _mode,
             Steps = (int)StepsSlider.Value,
             Seed = seed,
-            Cfg = _profile.Cfg,
+            Cfg = _profile.DefaultStrength,
             StyleStrength = (float)StyleSlider.Value,
             ApplyLora = _profile.Lora != null,
-            StyleTrigger = _profile.Trigger,
+            StyleTrigger = _profile.LoraTriggerWords,
             RenderWidth = renderW,
             RenderHeight = renderH,
             ReferenceImage = referenceClone,
@@ -303,8 +303,16 @@ public partial class GenerateView
         {
             // Ignore reports from a superseded run.
             if (myRun != _runId) return;
-            BusyText.Text = Localizer.T(p.PhaseKey);
-            BusyBar.Value = p.Fraction * 100;
+            if (p.Phase == GenerationPhase.PreparingModel)
+            {
+                BusyText.Text = Localizer.T("GenPhaseModel");
+                BusyBar.Value = 0;
+                return;
+            }
+
+            BusyText.Text = Localizer.T("GenPhaseStep", p.Step, p.TotalSteps);
+            // The bar runs 0..1; guards against division by zero when the step total is unknown.
+            BusyBar.Value = p.TotalSteps > 0 ? (double)p.Step / p.TotalSteps : 0;
         });
 
         var started = DateTime.UtcNow;
@@ -322,34 +330,30 @@ public partial class GenerateView
             // Show which backend the generator runs on.
             BackendStat.Text = LocalSpriteGenerator.ActiveBackend;
             var refineWanted = _refine;
-            var (raw, pixelized, report) = await Task.Run(() =>
+            var (raw, pixelized, report) = await Task.Run(async () =>
             {
-                using var generated = generator.Generate(request, progress, token);
-                var generationSeconds = (DateTime.UtcNow - started).TotalSeconds;
-                IReadOnlyList<Rgba32>? paletteColors;
-                // The palette is extracted from a copy so ProcessCore receives the generated image
-                // untouched.
-                using (var paletteInput = generated.Clone())
+                var generated = await generator.GenerateAsync(request, progress, token);
+                if (refineWanted)
                 {
-                    paletteColors = ResolvePalette(paletteSnap, paletteInput);
+                    // Stops before the extra refine pass if cancellation arrived while generation
+                    // was finishing.
+                    token.ThrowIfCancellationRequested();
+                    var refined = await GridRefine.RunAsync(
+                        generator, request, generated, postOptions, progress, token);
+                    if (refined is not null)
+                    {
+                        // The refined image replaces the raw one. When refinement returns null,
+                        // the original raw and grid are kept.
+                        generated.Dispose();
+                        generated = refined.Raw;
+                        // Passes the grid on so Process uses it instead of detecting it again.
+                        postOptions.KnownGrid = refined.KnownGrid;
+                    }
                 }
-                var result = GeneratedSpritePipeline.ProcessCore(
-                    generated, postOptions, paletteColors, generationSeconds);
-                // Refine stages are reported through the same progress object, so the run-id check
-                // filters them too.
-                var refineProgress = refineWanted
-                    ? new Progress<EditProgress>(p =>
-                        progress.Report(new GenerationProgress
-                        {
-                            Phase = GenerationPhase.Refining,
-                            PhaseKey = GetRefineStageKey(p.Stage),
-                            Step = p.Processed,
-                            TotalSteps = p.Total,
-                            Total = p.Total
-                        }))
-                    : null;
-                return GeneratedSpritePipeline.FinishRefine(
-                    result, postOptions, paletteColors, refineProgress, token);
+
+                var paletteColors = ResolvePalette(paletteSnap, generated);
+                var post = GeneratedSpritePipeline.Process(generated, postOptions, paletteColors, out var postReport);
+                return (generated, post, postReport);
             }, token);
 
             // A newer run or a detach bumped the run id while this one worked; its images are

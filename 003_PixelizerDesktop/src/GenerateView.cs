@@ -17,7 +17,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Pixelizer.Ai;
 using Pixelizer.Core;
-using Pixelizer.Desktop.Canvas;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Theming;
 using SixLabors.ImageSharp;
@@ -124,12 +123,12 @@ public partial class GenerateView : UserControl, IFleckTabView
 
         // Size edits and pad drags are debounced by the 250 ms timer, so typing "128" re-cuts the
         // sprite once rather than once for each keystroke.
-        WidthBox.TextChanged += (_, _) => ScheduleRePixelize();
-        HeightBox.TextChanged += (_, _) => ScheduleRePixelize();
+        WidthBox.TextChanged += (_, _) => RestartSizeDebounce();
+        HeightBox.TextChanged += (_, _) => RestartSizeDebounce();
         CropPadSlider.ValueChanged += (_, _) =>
         {
             CropPadValue.Text = $"{(int)CropPadSlider.Value}%";
-            ScheduleRePixelize();
+            RestartSizeDebounce();
         };
         _sizeDebounce.Tick += (_, _) =>
         {
@@ -214,7 +213,7 @@ public partial class GenerateView : UserControl, IFleckTabView
         ModelBox.Items.Clear();
         foreach (var profile in AiModelCatalog.Profiles)
         {
-            ModelBox.Items.Add(profile.Name);
+            ModelBox.Items.Add(profile.DisplayName);
         }
         // FirstOrDefault on a value tuple yields (null, 0) when the saved profile id matches
         // nothing, so an unknown or missing setting falls back to the first catalog profile rather
@@ -229,13 +228,13 @@ public partial class GenerateView : UserControl, IFleckTabView
     private void ApplyProfile(AiModelProfile profile)
     {
         _profile = profile;
-        StyleSlider.Value = profile.StyleStrength;
+        StyleSlider.Value = profile.DefaultFaithfulness;
         StepsSlider.Value = profile.DefaultSteps;
-        // The note is hidden for SDXL, and architectures without a message get an empty text.
-        ModelNote.IsVisible = profile.Architecture != AiArchitecture.SdXl;
+        // The note is hidden for SD 1.5, and architectures without a message get an empty text.
+        ModelNote.IsVisible = profile.Architecture != AiArchitecture.Sd15;
         ModelNote.Text = profile.Architecture switch
         {
-            AiArchitecture.Flux => "⚠ " + Localizer.T("GenModelSlow"),
+            AiArchitecture.Sdxl => "⚠ " + Localizer.T("GenModelSlow"),
             AiArchitecture.ZImage => "⚡ " + Localizer.T("GenModelZImage"),
             _ => "",
         };

@@ -64,7 +64,7 @@ public partial class ModelInstallDialog : UserControl
     private static string RowLabel(AiModelAsset asset) =>
         Localizer.T(asset.Kind switch
         {
-            AiModelKind.Base => "GenRowBase",
+            AiModelKind.BaseModel => "GenRowBase",
             AiModelKind.Vae => "GenRowVae",
             AiModelKind.TextEncoder => "GenRowTe",
             _ => "GenRowLora",
@@ -76,12 +76,12 @@ public partial class ModelInstallDialog : UserControl
         _rows.Clear();
         long missingBytes = 0;
 
-        ProfileNameText.Text = _profile.Name;
+        ProfileNameText.Text = _profile.DisplayName;
         foreach (var asset in _profile.Assets)
         {
             bool installed = _store.IsInstalled(asset);
             if (!installed)
-                missingBytes += asset.ApproxSizeBytes;
+                missingBytes += asset.ApproximateBytes;
 
             var namePx = new TextBlock
             {
@@ -127,7 +127,7 @@ public partial class ModelInstallDialog : UserControl
 
         // A throwaway asset exists only to format the missing byte total the same way as each
         // row's size.
-        string size = new AiModelAsset("_", AiModelKind.Base, "", "", missingBytes, "").DisplaySize;
+        string size = new AiModelAsset("_", AiModelKind.BaseModel, "", "", missingBytes, "").DisplaySize;
         TotalSizeText.Text = missingBytes > 0 ? Localizer.T("GenInstallOnce", size) : Localizer.T("GenRowReady");
         DownloadBtn.Content = Localizer.T("GenDownload", size);
         DownloadBtn.IsEnabled = missingBytes > 0 && !_downloading;

@@ -1,4 +1,3 @@
-using Pixelizer.Core.Abstractions.Palette;
 using System.Collections.Generic;
 
 namespace Pixelizer.Desktop

@@ -114,7 +114,7 @@ public partial class PixelizeView
         PaletteSourceButton.Click += async (_, _) => await TogglePaletteSource();
 
         // extraction
-        ExtractAlgoMedianBtn.Click += (_, _) => SetExtractAlgo(PaletteExtractionAlgorithm.Median);
+        ExtractAlgoMedianBtn.Click += (_, _) => SetExtractAlgo(PaletteExtractionAlgorithm.MedianCut);
         ExtractAlgoKMeansBtn.Click += (_, _) => SetExtractAlgo(PaletteExtractionAlgorithm.KMeans);
 
         SeedSlider.ValueChanged += (_, e) =>
@@ -241,7 +241,7 @@ public partial class PixelizeView
         _libIndex = 0;
         _extractKey = null;
         _preserveDetail = true;
-        _extractAlgo = PaletteExtractionAlgorithm.Median;
+        _extractAlgo = PaletteExtractionAlgorithm.MedianCut;
         _extractSeed = 1;
         _minColorDeltaE = 4;
         _ditherStrength = 0.5f;

@@ -49,7 +49,7 @@ public partial class PixelizeView : UserControl
         try
         {
             var scale = await _exportScale.ShowAsync(
-                snapshot.Width, snapshot.Height, scale: 1);
+                snapshot.Width, snapshot.Height, initialScale: 1);
             if (scale is not { } chosenScale)
             {
                 return; // dialog dismissed

@@ -18,6 +18,12 @@ using Dispatcher = Avalonia.Threading.Dispatcher;
 
 namespace Pixelizer.Desktop;
 
+/// <summary>Dither used by the PIXELIZE screen: none, ordered (Bayer) or Floyd–Steinberg.</summary>
+public enum DitherAlgo { Nearest, Ordered, Fs }
+
+/// <summary>How the PIXELIZE screen gets its palette: posterize, the RISO-16 table, extracted from an image, or a library palette.</summary>
+public enum PalMode { Free, Riso, Extract, Lib }
+
 public partial class PixelizeView : UserControl
 {
     private readonly ImagePixelizer _pixelizer = new();

@@ -10,4 +10,4 @@ public sealed record SpritePropertiesResult(
     string Name,
     int Width,
     int Height,
-    FleckPalette Palette);
+    FleckPalette? Palette);

@@ -27,7 +27,7 @@ public static class AnimImport
             throw new InvalidDataException("'" + Path.GetFileName(path) + "' is " + image.Width + "×" + image.Height + " — too large to open as pixel art.");
         var durations = new List<int>(image.Frames.Count);
         var pixelFrames = new List<uint[]>(image.Frames.Count);
-        foreach (var frame in image.Frames)
+        foreach (ImageFrame<Rgba32> frame in image.Frames)
         {
             int centi = frame.Metadata.GetGifMetadata().FrameDelay;
             // A zero or missing delay is treated as 100 ms, and centiseconds are converted back to
@@ -192,7 +192,7 @@ public static class AnimImport
     // samples the first frame's composite and lets Pixelizer.Core's extractor
     // choose the dominant colours. An empty document gets the first built-in
     // palette.
-    private static uint[] PaletteFromFrames(PixelDocument doc)
+    internal static uint[] PaletteFromFrames(PixelDocument doc)
     {
         var exact = new List<uint>();
         var seen = new HashSet<uint>();

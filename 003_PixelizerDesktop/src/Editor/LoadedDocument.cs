@@ -11,4 +11,4 @@ public sealed record LoadedDocument(
     string Name,
     string? PaletteId = null,
     string PaletteSubtitle = "",
-    (int Columns, int Rows)? Tile = null);
+    (int Width, int Height)? Tile = null);

@@ -10,8 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Pixelizer.Ai;
-using Pixelizer.Ai.Analysis;
-using Pixelizer.Ai.Stylize;
 using Pixelizer.Core;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Projects;
@@ -670,7 +668,7 @@ public partial class SpriteEditorView
         // An open dither dialog is cancelled, not applied, whenever a different tool is chosen.
         if (DitherOverlay.IsVisible && tool != Tool.Dither)
         {
-            CloseDitherDialog(applied: false);
+            CloseDitherDialog(apply: false);
         }
 
         HideSelectionMenu();
@@ -796,7 +794,7 @@ public partial class SpriteEditorView
     {
         if (DitherOverlay.IsVisible)
         {
-            CloseDitherDialog(applied: false);
+            CloseDitherDialog(apply: false);
         }
 
         HideSelectionMenu();
@@ -865,7 +863,7 @@ public partial class SpriteEditorView
     {
         if (DitherOverlay.IsVisible)
         {
-            CloseDitherDialog(applied: false);
+            CloseDitherDialog(apply: false);
         }
 
         // Position 0 is the oldest kept state, so there is nothing further to undo.
@@ -882,7 +880,7 @@ public partial class SpriteEditorView
     {
         if (DitherOverlay.IsVisible)
         {
-            CloseDitherDialog(applied: false);
+            CloseDitherDialog(apply: false);
         }
 
         if (_historyPos >= _history.Count - 1)

@@ -8,11 +8,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Pixelizer.Desktop.Fleck;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Projects;
-using Pixelizer.Desktop.Sessions;
-using Pixelizer.Core.ParallaxLayers;
 
 namespace Pixelizer.Desktop.Editor;
 

@@ -203,7 +203,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
             case "NextFrame": Advance(1); break;
             case "PlayToggle": TogglePlayback(); break;
             case "FrameAdd": AddFrame(); break;
-            case "FrameDuplicate": AddFrame(duplicate: true); break;
+            case "FrameDuplicate": AddFrame(copy: true); break;
             case "OnionSkin": ToggleOnion(); break;
             case "SwapColors": SwapColors(); break;
             case "BrushBigger": SetBrushSize(_brushSize + 1); break;

@@ -13,7 +13,6 @@ using Pixelizer.Desktop.Theming;
 using Avalonia.Layout;
 using Avalonia;
 using System.Collections.Generic;
-using Pixelizer.Desktop.Controls;
 using System.Linq;
 
 
@@ -30,7 +29,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         _pingPongBack = false;
         _playedCycles = 0;
         if (tag != null)
-            SelectFrame(Math.Clamp(tag.From, 0, _doc.FrameCount - 1), jumpTag: true);
+            SelectFrame(Math.Clamp(tag.From, 0, _doc.FrameCount - 1));
         PreviewPane.PlayTag = tag;
         PreviewPane.Rewind();
         BuildTagBand();
@@ -153,7 +152,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
 
     /// <summary>Insert a new frame right after the active one — blank or a clone of the
     /// active frame ('+' = new, clone = duplicate).</summary>
-    private void AddFrame(bool copy)
+    private void AddFrame(bool copy = false)
     {
         CommitPendingEdits();
         _doc.InsertFrame(_doc.ActiveFrameIndex + 1, copy ? _doc.ActiveFrameIndex : null);

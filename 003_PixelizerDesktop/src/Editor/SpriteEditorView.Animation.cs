@@ -1,9 +1,6 @@
 using System;
 using Pixelizer.Desktop.I18n;
-using Pixelizer.Desktop.Render;
 using Pixelizer.Desktop.Theming;
-using Pixelizer.Desktop.Shell;
-using Pixelizer.Desktop.Workspace;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

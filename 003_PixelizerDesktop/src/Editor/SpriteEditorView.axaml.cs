@@ -8,12 +8,11 @@ using Avalonia.Platform.Storage;
 using Pixelizer.Ai;
 using Pixelizer.Core;
 using Pixelizer.Core.Tiles;
-using PixelFormat = Avalonia.Media.Imaging.PixelFormat;
 
 namespace Pixelizer.Desktop.Editor;
 
 /// <summary>Full pixel-art sprite editor (frames, tools, onion-skin playback, layers).</summary>
-public partial class SpriteEditorView : UserControl, IFleckTabView, Pixelizer.Desktop.UnsavedChangesGuard.IUnsavedChangesTab, Pixelizer.Desktop.Projects.IProjectDocument
+public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChangesTab, Pixelizer.Desktop.Projects.IProjectDocument
 {
     // ---- Document / palette ----
     private readonly PixelDocument _doc;
@@ -23,24 +22,20 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, Pixelizer.De
     // Visual identity for the editor UI.
     private string _palName;
     private string _palSubtitle;
-    private string _paletteId;
     private bool _palDirty;
     private int _palSelected;
-    private bool _replaceArmed;
     private bool _minimapOpen;
     // Layer drag-and-drop reorder (LayersPanel); _dragMarker is the shared insertion line.
     private bool _isDraggingLayer;
     private Point _dragStartPoint;
     private Border? _dragMarker;
     // ---- Pixel tools ----
-    private enum Tool { Pen, Eraser, Fill, Eyedropper, Line, Rect, Ellipse, FilledRect, FilledEllipse, Select, Move, Text, Dither }
-    private Tool _tool = Tool.Pen;
+    private Tool _tool = Tool.Pencil;
     private uint _color = 0x1B1619, _color2 = PaletteScreen.DefaultSecondary;   // top pen + alt pen
     /// <summary>
     /// Starts at 0, so the alt pen erases to transparent until an alpha is chosen for it.
     /// </summary>
     private byte _alpha2 = 0;  // alt-pen alpha; 0 makes the alt pen draw transparent
-    private bool _rightActive; // true while the alt pen is the focused one
     private bool _alphaSuppress;
     private BrushShape _brushShape = BrushShape.Round;
     private bool _pixelPerfect, _mirror, _showGrid;
@@ -132,12 +127,12 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, Pixelizer.De
     /// The unsaved-changes guard reads the document dirty flag directly, so every edit path has to
     /// set _dirty for a prompt to appear.
     /// </summary>
-    bool Pixelizer.Desktop.UnsavedChangesGuard.IUnsavedChangesTab.HasUnsavedChanges => _dirty;
+    bool IUnsavedChangesTab.HasUnsavedChanges => _dirty;
 
     /// <summary>
     /// Saves through the normal save path, passing false for its flag.
     /// </summary>
-    Task Pixelizer.Desktop.UnsavedChangesGuard.IUnsavedChangesTab.SaveAsync() => SaveDocument(false);
+    Task IUnsavedChangesTab.SaveAsync() => SaveDocument(false);
 
     /// <summary>True when tile dims are set (tileset mode).</summary>
     private bool IsTileset => _tileW > 0 && _tileH > 0;
@@ -199,7 +194,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, Pixelizer.De
 
     public string? ProjectId { get; set; }
 
-    string Pixelizer.Desktop.Projects.IProjectDocument.SavePath => _savePath;
+    string? Pixelizer.Desktop.Projects.IProjectDocument.SavePath => _savePath;
 
     /// <summary>
     /// Recolours the canvas with the project palette and marks the document dirty, because the

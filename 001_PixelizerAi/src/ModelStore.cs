@@ -15,6 +15,9 @@ public sealed class ModelStore
         Timeout = System.Threading.Timeout.InfiniteTimeSpan,
     };
 
+    /// <summary>The hub the catalogue's URLs point at.</summary>
+    private const string HubPrefix = "https://huggingface.co";
+
     public ModelStore(string? rootDir = null)
     {
         RootDir = rootDir ?? Path.Combine(
@@ -70,7 +73,7 @@ public sealed class ModelStore
         int attempt = 0;
         while (true)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, asset.Url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, DownloadUrl(asset.Url));
             if (existing > 0)
                 request.Headers.Range = new RangeHeaderValue(existing, null);
 
@@ -116,6 +119,18 @@ public sealed class ModelStore
         File.Move(partPath, finalPath, overwrite: true);
         var size = new FileInfo(finalPath).Length;
         progress?.Report(new DownloadProgress(size, size));
+    }
+
+    /// <summary>
+    /// The HF_ENDPOINT environment variable (the hub tools' own convention), when set, replaces
+    /// the hub prefix of a URL, e.g. to download from a mirror on this machine.
+    /// </summary>
+    private static string DownloadUrl(string url)
+    {
+        var endpoint = Environment.GetEnvironmentVariable("HF_ENDPOINT");
+        return string.IsNullOrEmpty(endpoint) || !url.StartsWith(HubPrefix, StringComparison.Ordinal)
+            ? url
+            : endpoint.TrimEnd('/') + url[HubPrefix.Length..];
     }
 
     public void Delete(AiModelAsset asset)

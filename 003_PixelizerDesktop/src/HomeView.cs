@@ -577,7 +577,7 @@ public partial class HomeView : UserControl, IFleckTabView
         if (spec is null) return;
         var doc = new PixelDocument(spec.Width, spec.Height);
         doc.AddLayer("Pixels");
-        var view = new SpriteEditorView(doc, (spec.Palette.Name, spec.Palette.Packed()), spec.Name, spec.Folder, null, null, "", spec.Tile);
+        var view = new SpriteEditorView(doc, (spec.Palette.Name, spec.Palette.Packed()), spec.Name, spec.Folder, null, spec.Palette.Id, spec.Palette.Subtitle, spec.Tile);
         Shell?.OpenSpriteEditor(view);
     }
 

@@ -13,6 +13,7 @@ public partial class LargeImageDialog : UserControl
     {
         InitializeComponent();
         IsVisible = false;
+        Focusable = true;   // so Focus() in ShowAsync takes Esc
         CloseBtn.Click += (_, _) => Complete(null);
         CancelBtn.Click += (_, _) => Complete(null);
         OpenAsIsBtn.Click += (_, _) => Complete(LargeImageChoice.OpenAsIs);
@@ -30,6 +31,7 @@ public partial class LargeImageDialog : UserControl
         _pending?.TrySetResult(null);
         BodyText.Text = Localizer.T("LiBody", width, height);
         IsVisible = true;
+        Focus();
         _pending = new TaskCompletionSource<LargeImageChoice?>();
         return _pending.Task;
     }

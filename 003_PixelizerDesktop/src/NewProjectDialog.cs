@@ -296,6 +296,8 @@ public partial class NewProjectDialog : UserControl
     static string DefaultParentFolder()
     {
         string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        // Without a Documents folder the path would be relative; the home folder stands in.
+        if (docs.Length == 0) docs = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         return Path.Combine(docs, "Fleck Projects");
     }
 

@@ -51,7 +51,10 @@ public static class RecentProjects
             Directory.CreateDirectory(ThumbDir);
             // Drops any older entry for the same file, comparing full paths case-insensitively, so
             // re-saving a project moves it to the front instead of duplicating it.
-            var list = Load().Where(e => !PathEquals(e.FilePath, filePath)).ToList();
+            var all = Load();
+            var list = all.Where(e => !PathEquals(e.FilePath, filePath)).ToList();
+            // The dropped entry's thumbnail goes with it.
+            foreach (var old in all.Except(list)) TryDelete(old.ThumbPath);
             // A fresh id per record gives each save its own thumbnail file name.
             var id = Guid.NewGuid().ToString("N");
             var thumbPath = Path.Combine(ThumbDir, id + ".png");

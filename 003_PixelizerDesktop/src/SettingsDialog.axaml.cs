@@ -36,6 +36,9 @@ public partial class SettingsDialog : UserControl {
     public SettingsDialog() {
         InitializeComponent();
         IsVisible = false;
+        // A UserControl is not focusable by default; Focus() below must land here for Esc and
+        // hotkey capture.
+        Focusable = true;
 
         CloseBtn.Click += (_, _) => Hide();
         LanguageCombo.SelectionChanged += (_, _) => {
@@ -126,6 +129,11 @@ public partial class SettingsDialog : UserControl {
     /// </summary>
     private void Hide() {
         _rebindingId = null;
+        // An unsaved colour edit was only a live preview: put the stored theme back.
+        if (_dirty) {
+            FleckTheme.Apply(ThemeStore.Active.Palette);
+            _dirty = false;
+        }
         IsVisible = false;
     }
 

@@ -121,7 +121,7 @@ public partial class ShellWindow : Window
         // This only matters while the prompt is up.
         if (_syncPrompt is null) return;
         var snap = ProjectGit.Snapshot;
-        if (snap is not { Behind: 0 }) return;       // someone synced (this session or TortoiseGit)
+        if (snap is { Behind: > 0 }) return;       // still behind; someone synced (this session or TortoiseGit) or the project switched otherwise
         _syncPrompt = null;
         SyncToast.IsVisible = false;
     }

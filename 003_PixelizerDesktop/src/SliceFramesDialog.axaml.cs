@@ -26,6 +26,7 @@ namespace Pixelizer.Desktop
         {
             InitializeComponent();
             IsVisible = false;
+            Focusable = true;   // so Focus() in ShowAsync takes Esc / Enter
 
             CloseBtn.Click += (_, _) => Close(null);
             CancelBtn.Click += (_, _) => Close(null);

@@ -14,6 +14,7 @@ public partial class UnsavedChangesDialog : UserControl
     {
         InitializeComponent();
         IsVisible = false;
+        Focusable = true;   // so Focus() in ShowAsync takes Esc
         CloseBtn.Click += (_, _) => Complete(null);
         CancelBtn.Click += (_, _) => Complete(null);
         DiscardBtn.Click += (_, _) => Complete(UnsavedChangesChoice.Discard);
@@ -31,6 +32,7 @@ public partial class UnsavedChangesDialog : UserControl
         _pending?.TrySetResult(null);
         BodyText.Text = Localizer.T("UcBody", title);
         IsVisible = true;
+        Focus();
         _pending = new TaskCompletionSource<UnsavedChangesChoice?>();
         return _pending.Task;
     }

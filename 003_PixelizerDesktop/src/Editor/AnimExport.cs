@@ -18,7 +18,7 @@ public static class AnimExport
     /// GIF delays are stored in hundredths of a second, so 125 ms becomes 13 and 4 ms rounds to 0,
     /// then is raised to 1. A zero delay is never written.
     /// </summary>
-    private static int Centiseconds(int ms) => Math.Max(1, (int)Math.Round(ms / 10.0));
+    private static int Centiseconds(int ms) => Math.Max(1, (int)Math.Round(ms / 10.0, MidpointRounding.AwayFromZero));
     public static void WriteGif(string path, PixelDocument doc, IReadOnlyList<int> frames,
         int scale, bool loop)
     {

@@ -64,6 +64,8 @@ public sealed class MinimapControl : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
+        // A transparent fill makes the whole control hit-testable, not only the painted parts.
+        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
         if (_bitmap is null || _canvas is null) return;
         var rect = ImageRect();
         context.FillRectangle(PixelBitmaps.Checker, rect);

@@ -1,4 +1,3 @@
-using Pixelizer.Desktop.Tabs;
 using Pixelizer.Desktop.I18n;
 using Avalonia;
 using Avalonia.Controls;
@@ -17,6 +16,68 @@ namespace Pixelizer.Desktop.Editor;
 /// room, paint tiles from its tilesets, flip/rotate, undo/redo, save back.</summary>
 public partial class RoomEditorView : UserControl, IFleckTabView
 {
+    // The named controls of the code-built layout (see BuildLayout).
+    private Panel RootPanel = null!;
+    private Border NoiseOverlay = null!, HeaderBar = null!, EmptyState = null!, WarnBox = null!;
+    private TextBlock DocNameText = null!, DocSizeBadge = null!, CornerStamp = null!, ToolNameText = null!,
+        CoordsText = null!, StatusText = null!, ZoomText = null!, LayerInfoText = null!, RoomNameText = null!,
+        RoomPathText = null!, WarnText = null!, TilesetNameText = null!, TilesetMetaText = null!,
+        BrushIndexText = null!, BrushFlagsText = null!;
+    private ComboBox RoomSelector = null!;
+    private Button OpenButton = null!, OpenBigButton = null!, NewRoomButton = null!, UndoButton = null!,
+        RedoButton = null!, ExportButton = null!, SaveButton = null!, FlipXBtn = null!, FlipYBtn = null!,
+        RotateBtn = null!, AutotileBtn = null!, GridToggleBtn = null!, AddLayerButton = null!;
+    private StackPanel ToolRailPanel = null!, LayersPanel = null!;
+    private TilemapCanvas MapCanvas = null!;
+    private TilePicker Picker = null!;
+    private Image BrushImage = null!;
+
+    /// <summary>Builds the layout in code and takes its named controls into the fields above.</summary>
+    private void InitializeComponent()
+    {
+        BuildLayout();
+        INameScope s = NameScope.GetNameScope(this)!;
+        RootPanel = s.Get<Panel>("RootPanel");
+        NoiseOverlay = s.Get<Border>("NoiseOverlay");
+        HeaderBar = s.Get<Border>("HeaderBar");
+        EmptyState = s.Get<Border>("EmptyState");
+        WarnBox = s.Get<Border>("WarnBox");
+        DocNameText = s.Get<TextBlock>("DocNameText");
+        DocSizeBadge = s.Get<TextBlock>("DocSizeBadge");
+        CornerStamp = s.Get<TextBlock>("CornerStamp");
+        ToolNameText = s.Get<TextBlock>("ToolNameText");
+        CoordsText = s.Get<TextBlock>("CoordsText");
+        StatusText = s.Get<TextBlock>("StatusText");
+        ZoomText = s.Get<TextBlock>("ZoomText");
+        LayerInfoText = s.Get<TextBlock>("LayerInfoText");
+        RoomNameText = s.Get<TextBlock>("RoomNameText");
+        RoomPathText = s.Get<TextBlock>("RoomPathText");
+        WarnText = s.Get<TextBlock>("WarnText");
+        TilesetNameText = s.Get<TextBlock>("TilesetNameText");
+        TilesetMetaText = s.Get<TextBlock>("TilesetMetaText");
+        BrushIndexText = s.Get<TextBlock>("BrushIndexText");
+        BrushFlagsText = s.Get<TextBlock>("BrushFlagsText");
+        RoomSelector = s.Get<ComboBox>("RoomSelector");
+        OpenButton = s.Get<Button>("OpenButton");
+        OpenBigButton = s.Get<Button>("OpenBigButton");
+        NewRoomButton = s.Get<Button>("NewRoomButton");
+        UndoButton = s.Get<Button>("UndoButton");
+        RedoButton = s.Get<Button>("RedoButton");
+        ExportButton = s.Get<Button>("ExportButton");
+        SaveButton = s.Get<Button>("SaveButton");
+        FlipXBtn = s.Get<Button>("FlipXBtn");
+        FlipYBtn = s.Get<Button>("FlipYBtn");
+        RotateBtn = s.Get<Button>("RotateBtn");
+        AutotileBtn = s.Get<Button>("AutotileBtn");
+        GridToggleBtn = s.Get<Button>("GridToggleBtn");
+        AddLayerButton = s.Get<Button>("AddLayerButton");
+        ToolRailPanel = s.Get<StackPanel>("ToolRailPanel");
+        LayersPanel = s.Get<StackPanel>("LayersPanel");
+        MapCanvas = s.Get<TilemapCanvas>("MapCanvas");
+        Picker = s.Get<TilePicker>("Picker");
+        BrushImage = s.Get<Image>("BrushImage");
+    }
+
     private void BuildLayout()
     {
         // Every named control is registered in this one scope. The scope is attached to the view
@@ -349,8 +410,8 @@ public partial class RoomEditorView : UserControl, IFleckTabView
 
         // These status texts are registered by name so their starting placeholders can be updated
         // later. StatusText starts empty and has no placeholder.
-        statusLeft.Children.Add(Named(scope, StatusText("x — · y —", "MutedBrush"), "CoordsText"));
-        statusLeft.Children.Add(Named(scope, StatusText("", "AccentDeepBrush"), "StatusText"));
+        statusLeft.Children.Add(Named(scope, StatusLabel("x — · y —", "MutedBrush"), "CoordsText"));
+        statusLeft.Children.Add(Named(scope, StatusLabel("", "AccentDeepBrush"), "StatusText"));
 
         var statusRight = new StackPanel
         {
@@ -361,9 +422,9 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         Grid.SetColumn(statusRight, 2);
         statusGrid.Children.Add(statusRight);
 
-        statusRight.Children.Add(Named(scope, StatusText("ZOOM 100%", "MutedBrush"), "ZoomText"));
-        statusRight.Children.Add(StatusText("·", "MutedBrush"));
-        statusRight.Children.Add(Named(scope, StatusText("—", "MutedBrush"), "LayerInfoText"));
+        statusRight.Children.Add(Named(scope, StatusLabel("ZOOM 100%", "MutedBrush"), "ZoomText"));
+        statusRight.Children.Add(StatusLabel("·", "MutedBrush"));
+        statusRight.Children.Add(Named(scope, StatusLabel("—", "MutedBrush"), "LayerInfoText"));
 
         return area;
     }
@@ -616,7 +677,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         return caption;
     }
 
-    private static TextBlock StatusText(string text, string brushKey)
+    private static TextBlock StatusLabel(string text, string brushKey)
     {
         var status = Text(text, "MonoFont", 11, brushKey);
         status.VerticalAlignment = VerticalAlignment.Center;

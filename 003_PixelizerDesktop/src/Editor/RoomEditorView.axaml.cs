@@ -249,7 +249,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         {
             // When an existing layer can lend its tileset, no file picker is shown; otherwise the
             // user picks a tileset .yy, and cancelling adds nothing.
-            if (_room.CanAddLayerWithExistingTileset) _room.AddTileLayer();
+            if (_room.CanAddLayerWithExistingTileset) _room.AddTileLayer("Tiles");
             else
             {
                 // no existing layer to borrow a tileset from → explicit pick
@@ -263,7 +263,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
                 });
                 var ts = pick.FirstOrDefault()?.TryGetLocalPath();
                 if (ts is null) return;
-                _room.AddTileLayer(tilesetPath: ts);
+                _room.AddTileLayer("Tiles", ts);
             }
             // A room that had no tile layers may have been shown with the status hint; adding one
             // makes the canvas editable.

@@ -508,7 +508,7 @@ public partial class SpriteEditorView
     /// </summary>
     private void RemapColor(uint from, uint to)
     {
-        foreach (var layer in _doc.Layers)
+        foreach (var layer in _doc.AllLayers)
         {
             for (var i = 0; i < layer.Pixels.Length; i++)
             {
@@ -618,7 +618,7 @@ public partial class SpriteEditorView
         // Built fresh on every call because the nearest colour depends on the palette being
         // applied.
         var map = new Dictionary<uint, uint>();
-        foreach (var layer in _doc.Layers)
+        foreach (var layer in _doc.AllLayers)
         {
             for (var i = 0; i < layer.Pixels.Length; i++)
             {
@@ -799,7 +799,7 @@ public partial class SpriteEditorView
 
         HideSelectionMenu();
         // Clears every frame — the undo button restores them all.
-        foreach (var layer in _doc.Layers)
+        foreach (var layer in _doc.AllLayers)
         {
             layer.Clear(_doc.Width, _doc.Height);
         }

@@ -159,7 +159,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         }
 
         // A text field, any dialog, or another open popup owns keys until dismissed.
-        if (e.Source is TextBox || _paletteDialog.IsVisible || _loadPaletteDialog.IsVisible
+        if (e.Source is TextBox || _paletteDialog.IsVisible || _loadPaletteDialog.IsVisible || _properties.IsVisible
             || _colorPicker.IsVisible || _tagEdit.IsVisible || _frameHold.IsVisible
             || _animExport.IsVisible || _sliceFrames.IsVisible)
             return;

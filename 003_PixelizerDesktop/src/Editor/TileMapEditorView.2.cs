@@ -17,13 +17,10 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Pixelizer.Ai;
 using Pixelizer.Core;
-using Pixelizer.Core.Animation;
 using Pixelizer.Core.Tiles;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Projects;
 using Pixelizer.Desktop.Theming;
-using Pixelizer.Desktop.Widgets.Aseprite;
-using Pixelizer.Desktop.Widgets.Palette;
 
 namespace Pixelizer.Desktop.Editor;
 
@@ -192,7 +189,7 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
     }
 
     /// <summary>Bakes an 8×8 glyph (rows of '.','F','O','T') into a tiny PNG texture.</summary>
-    private static SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32> RenderIcon(string[] rows)
+    internal static SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32> RenderIcon(string[] rows)
     {
         var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8);
         for (int y = 0; y < 8; y++)
@@ -542,6 +539,7 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
         // Draw and erase begin a stroke here; history is pushed only once the stroke ends on
         // release, not per cell.
         _stroking = true;
+        _strokeErase = erase;
         _lastCell = (x, y);
         PlotCell(x, y, erase);
         MapCanvas.Refresh();
@@ -553,11 +551,11 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
         {
             return;
         }
-        if (_tool is Tool.Draw or Tool.Erase)
+        if (_tool is Tool.Stamp or Tool.Erase)
         {
-            // Interpolating from the last cell keeps fast drags from leaving gaps; dragged cells
-            // always pass false for erase, whatever button started the stroke.
-            PlotLine(_lastCell.Item1, _lastCell.Item2, x, y, false);
+            // Interpolating from the last cell keeps fast drags from leaving gaps; a stroke started
+            // with the right button keeps erasing along the drag.
+            PlotLine(_lastCell.Item1, _lastCell.Item2, x, y, _strokeErase);
             _lastCell = (x, y);
             MapCanvas.Refresh();
         }

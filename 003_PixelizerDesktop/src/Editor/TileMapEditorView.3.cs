@@ -9,8 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Pixelizer.Core.Tiles;
-using Pixelizer.Desktop.Controls;
-using Pixelizer.Desktop.Editor.Sprite;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Projects;
 using Pixelizer.Desktop.Theming;
@@ -259,7 +257,7 @@ namespace Pixelizer.Desktop.Editor
         /// The pixels are row-major, width×height. Each uint is used as-is as Rgba32.PackedValue,
         /// so its byte order must match Rgba32's packing.
         /// </summary>
-        private static Image<Rgba32> ToImage(uint[] pixels, int width, int height)
+        internal static Image<Rgba32> ToImage(uint[] pixels, int width, int height)
         {
             var image = new Image<Rgba32>(width, height);
             for (int y = 0; y < height; y++)

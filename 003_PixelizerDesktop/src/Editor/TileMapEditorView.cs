@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Pixelizer.Ai;
 using Pixelizer.Core.Tiles;
-using Pixelizer.Desktop.Lighting;
 using Pixelizer.Desktop.Projects;
 
 namespace Pixelizer.Desktop.Editor;
@@ -50,7 +49,7 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
         if (_map == null || MapCanvas.CompositePixels is not { } px) return null;
         return ToImage(px, _map.PixelWidth, _map.PixelHeight);
     }
-    private Tool _tool = Tool.PaintTile;
+    private Tool _tool = Tool.Stamp;
     private int _brushCol, _brushRow;
     private bool _brushFlip, _brushMirror, _brushRotate;
     private bool _autotile, _randomMode;  // MC "Auto" + random variation

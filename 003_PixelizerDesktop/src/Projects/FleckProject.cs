@@ -269,7 +269,7 @@ public sealed class FleckProject
             Id = string.IsNullOrWhiteSpace(dto.Id) ? System.Guid.NewGuid().ToString("N") : dto.Id,
             Name = string.IsNullOrWhiteSpace(dto.Name) ? "untitled" : dto.Name,
             Dir = Path.GetDirectoryName(Path.GetFullPath(manifest)) ?? "",
-            Palette = ReadPalette(dto.Palette),
+            Palette = ReadPalette(dto.Palette ?? new PaletteDto()),
         };
         p.Rescan();
         return p;

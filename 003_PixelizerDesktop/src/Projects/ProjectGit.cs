@@ -527,6 +527,7 @@ public static class ProjectGit
             var fetch = await GitCli.RunAsync(dir, Network, trust: false, "fetch");
             if (!fetch.Ok)
                 return new GitSyncReport(GitSyncOutcome.Failed, committed, 0, 0, fetch.FirstError);
+            await LinkUpstreamAsync(dir);
 
             // Behind is read after the fetch, so it counts commits that landed in the tracking
             // ref, and the merge runs only when there are some.
@@ -572,6 +573,18 @@ public static class ProjectGit
 
         var outcome2 = committed > 0 || pulled > 0 || pushed > 0 ? GitSyncOutcome.Done : GitSyncOutcome.NothingToDo;
         return new GitSyncReport(outcome2, committed, pulled, pushed);
+    }
+
+    /// <summary>A remote set after the branch was made leaves it without an upstream, so nothing would ever be
+    /// pulled: a branch of the same name on origin becomes its upstream.</summary>
+    static async Task LinkUpstreamAsync(string dir)
+    {
+        if ((await GitCli.RunAsync(dir, Quick, trust: true, "rev-parse", "--verify", "-q", "@{u}")).Ok)
+            return;
+        var branch = (await GitCli.RunAsync(dir, Quick, trust: true, "symbolic-ref", "--short", "-q", "HEAD")).StdOut.Trim();
+        if (branch.Length > 0
+            && (await GitCli.RunAsync(dir, Quick, trust: true, "rev-parse", "--verify", "-q", "refs/remotes/origin/" + branch)).Ok)
+            await GitCli.RunAsync(dir, Quick, trust: false, "branch", "--set-upstream-to=origin/" + branch);
     }
 
     /// <returns>The stop to hand up, or null when the merge committed and the push may continue.</returns>

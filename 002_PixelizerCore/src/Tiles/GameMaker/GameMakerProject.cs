@@ -73,7 +73,7 @@ public static class GameMakerProject
     public static string? FindProjectFile(string projectDir) => Directory.EnumerateFiles(projectDir, "*.yyp", SearchOption.TopDirectoryOnly).FirstOrDefault();
 
     /// <summary>Создать комнату GameMaker с тайлкартой из тайлсета, зарегистрировать её в .yyp. Возвращает путь к .yy созданной комнаты.</summary>
-    public static string CreateRoom(string yypPath, string roomName, string tilesetYyPath, int width, int height)
+    public static string CreateRoom(string yypPath, string roomName, string tilesetYyPath, int width = 1024, int height = 768)
     {
         yypPath = Path.GetFullPath(yypPath);
         string projDir = Path.GetDirectoryName(yypPath)!;

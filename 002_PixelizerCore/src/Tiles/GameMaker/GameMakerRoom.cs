@@ -123,7 +123,7 @@ public sealed class GameMakerRoom
     {
         if (tilesNode["TileCompressedData"] is JsonArray compressed)
         {
-            return (TileDataCodec.Decompress(ReadLongs(compressed), count), true);
+            return (NormalizeEmpty(TileDataCodec.Decompress(ReadLongs(compressed), count)), true);
         }
 
         // TileSerialiseData takes precedence over Tiles when both are present.
@@ -139,10 +139,21 @@ public sealed class GameMakerRoom
                 cells[i] = (uint)(serialized[i]?.GetValue<long>() ?? 0);
             }
 
-            return (cells, false);
+            return (NormalizeEmpty(cells), false);
         }
 
         return (new uint[count], false);
+    }
+
+    /// <summary>
+    /// GameMaker writes an empty cell as -2147483648 (bit 31 only); it is read as the editor's empty
+    /// cell 0, so it stays empty for pick, fill and drawing and is saved back as 0.
+    /// </summary>
+    private static uint[] NormalizeEmpty(uint[] cells)
+    {
+        for (int i = 0; i < cells.Length; i++)
+            if (cells[i] == 0x8000_0000u) cells[i] = 0;
+        return cells;
     }
 
     private static List<long> ReadLongs(JsonArray array)

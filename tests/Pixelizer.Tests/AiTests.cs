@@ -7,6 +7,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace Pixelizer.Tests;
 
+[Collection("HF_ENDPOINT")] // HF_ENDPOINT is process-wide: GenerateTests sets it too
 public class AiTests : IDisposable
 {
     private static readonly Rgba32 White = new(255, 255, 255), Body = new(200, 40, 40), Shade = new(140, 28, 28), Outline = new(40, 20, 20);

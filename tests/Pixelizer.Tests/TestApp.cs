@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -24,26 +25,32 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigDir);
     }
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Pixelizer.Desktop.App>()
-        .UseSkia()
-        .WithInterFont()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var builder = AppBuilder.Configure<Pixelizer.Desktop.App>()
+            .UseSkia()
+            .WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // The headless session sets up each app the way AppBuilder.SetupWithLifetime does, from the
+        // builder's lifetime field: give it a desktop lifetime, which App.OnFrameworkInitializationCompleted
+        // and ShellWindow.Current look for (Avalonia allows no lifetime change after setup).
+        typeof(AppBuilder).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+            .Single(f => f.FieldType == typeof(IApplicationLifetime))
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown, Args = [] });
+        return builder;
+    }
 
-    private static ClassicDesktopStyleApplicationLifetime? _lifetime;
-
-    /// <summary>The desktop lifetime App.OnFrameworkInitializationCompleted and ShellWindow.Current
-    /// look for; created once, on the UI thread of the headless session.</summary>
+    /// <summary>The current app's desktop lifetime, with the launch switches to hand to App.</summary>
     public static ClassicDesktopStyleApplicationLifetime Lifetime(params string[] args)
     {
-        _lifetime ??= new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        _lifetime.Args = args;
-        Application.Current!.ApplicationLifetime = _lifetime;
-        return _lifetime;
+        var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        lifetime.Args = args;
+        return lifetime;
     }
 
     /// <summary>Closes every window a test left open.</summary>
     public static void CloseAll()
     {
-        foreach (var w in _lifetime?.Windows.ToList() ?? []) w.Close();
+        foreach (var w in Lifetime().Windows.ToList()) w.Close();
     }
 }

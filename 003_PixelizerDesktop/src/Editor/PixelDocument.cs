@@ -337,6 +337,8 @@ public sealed class PixelDocument
         {
             var layer = layers[i];
             if (!layer.Visible || layer.Opacity <= 0) continue;
+            // An opaque pixel of a plain full-opacity layer simply covers what is below.
+            bool plain = layer.Blend == LayerBlendMode.Normal && layer.Opacity >= 1f;
             int x0 = Math.Max(0, layer.OffsetX), y0 = Math.Max(0, layer.OffsetY);
             int x1 = Math.Min(Width, layer.OffsetX + layer.BufWidth);
             int y1 = Math.Min(Height, layer.OffsetY + layer.BufHeight);
@@ -348,7 +350,8 @@ public sealed class PixelDocument
                 {
                     uint p = layer.Pixels[src + x];
                     if (p >> 24 == 0) continue;
-                    dest[dst + x] = Blend(dest[dst + x], p, layer.Opacity, layer.Blend);
+                    dest[dst + x] = plain && (p >> 24 == 0xFF || dest[dst + x] == 0)
+                        ? p : Blend(dest[dst + x], p, layer.Opacity, layer.Blend);
                 }
             }
         }

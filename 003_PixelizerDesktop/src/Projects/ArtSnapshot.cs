@@ -11,7 +11,8 @@ internal static class ArtSnapshot
     /// </summary>
     const int Keep = 5;
 
-    static string Root => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Fleck", "undo");
+    // Create: without it a missing app-data folder gives "", and the snapshots would land in the working folder.
+    static string Root => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create), "Fleck", "undo");
 
     /// <summary>Snapshot the given project files under id <paramref name="stamp"/>. Null when nothing copied</summary>
     public static string? Take(FleckProject project, string stamp, System.Collections.Generic.IEnumerable<string> fullPaths)

@@ -219,7 +219,6 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
                 BorderThickness = new Thickness(i == _colorIndex ? 3 : 1),
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            ToolTip.SetTip(swatch, Hex(palette.Colors[i]));
             swatch.PointerPressed += (_, e) =>
             {
                 e.Handled = true;

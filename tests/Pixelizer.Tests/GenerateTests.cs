@@ -237,12 +237,14 @@ public class GenerateTests : IDisposable
         Click(v, "GenerateButton");
         var dialog = v.GetVisualDescendants().OfType<ModelInstallDialog>().Single();
         shell.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick(); // hit-testing the scrim needs a rendered frame
+        Dispatcher.UIThread.RunJobs();
         void Dismiss()
         {
             if (how != "Scrim") Click(dialog, how);
             else
             {
-                var at = dialog.TranslatePoint(new Point(4, 4), shell)!.Value;
+                var at = dialog.TranslatePoint(new Point(20, dialog.Bounds.Height / 2), shell)!.Value;
                 shell.MouseDown(at, MouseButton.Left);
                 shell.MouseUp(at, MouseButton.Left);
             }

@@ -15,7 +15,7 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace Pixelizer.Tests;
 
 /// <summary>PIXELIZE tab and the palette library, driven headless through their own buttons.</summary>
-public class PixelizeTests
+public class PixelizeTests : IDisposable
 {
     private static readonly Rgba32[] GameBoy = FleckPalettes.Builtins.First(p => p.Name == "Game Boy").Colors;
 
@@ -110,6 +110,22 @@ public class PixelizeTests
         Assert.Equal("⤓ " + Path.GetFileName(gpl), combo.SelectedItem);
         File.Delete(gpl);
     }
+
+    [AvaloniaTheory]
+    [InlineData("0")]
+    [InlineData("2.5")]
+    [InlineData("28")] // 8192 px / 300 px = 27 is the largest scale for a 300 px side
+    public void ExportScale_RefusesScalesOutsideOneToMax(string scale)
+    {
+        var dialog = Show(new ExportScaleDialog(), Files.With());
+        var chosen = dialog.ShowAsync(300, 40);
+        dialog.FindControl<TextBox>("ScaleBox")!.Text = scale;
+        Click(dialog, "ExportBtn");
+        Assert.False(chosen.IsCompleted);
+        Assert.Equal(Pixelizer.Desktop.I18n.Localizer.T("ExpErrScale", 27), dialog.FindControl<TextBlock>("ErrorText")!.Text);
+    }
+
+    public void Dispose() => TestApp.CloseAll();
 
     // ---------- helpers ----------
 

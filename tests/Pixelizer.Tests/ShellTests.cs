@@ -105,4 +105,154 @@ public class ShellTests
         Assert.True(AppSettings.ShowGrain);
         Assert.Equal(AppLang.En, Localizer.Instance.Language);
     }
+
+    // ---------- issue 5 ----------
+
+    [AvaloniaFact]
+    public void Singleton_tabs_are_reused_editor_tabs_open_anew_and_close()
+    {
+        var shell = NewShell();
+        shell.OpenPixelize();
+        shell.OpenSpriteEditor(new SpriteEditorView());
+        shell.OpenPixelize();
+        shell.OpenSpriteEditor(new SpriteEditorView());
+        Assert.Equal(["HOME", "PIXELIZE", "forest_hero", "forest_hero"], TabTitles(shell));
+
+        shell.OpenPixelize();                                  // reused and activated
+        Assert.IsType<PixelizeView>(ActiveView(shell));
+        CloseTab(shell, 1);                                    // ✕ closes; the left neighbour takes over
+        Assert.Equal(["HOME", "forest_hero", "forest_hero"], TabTitles(shell));
+        Assert.IsType<HomeView>(ActiveView(shell));
+        ShellWindow.SetTitle((Control)Find<Panel>(shell, "ContentHost").Children[2], "renamed");
+        Assert.Equal("renamed", TabTitles(shell)[2]);
+    }
+
+    [AvaloniaTheory]
+    [InlineData("SaveBtn")]
+    [InlineData("DiscardBtn")]
+    [InlineData("Escape")]
+    public void Closing_a_changed_tab_asks_and_does_what_was_chosen(string answer)
+    {
+        var shell = NewShell();
+        var path = Path.Combine(TestApp.ConfigDir, $"unsaved-{answer}.fleck");
+        File.Delete(path);
+        var doc = new PixelDocument(8, 8);
+        doc.AddLayer("Pixels");
+        var editor = new SpriteEditorView(doc, ("p", [0xFF000000u, 0xFFFFFFFFu]), "doc", null, path);
+        shell.OpenSpriteEditor(editor);
+        Dispatcher.UIThread.RunJobs();
+        ((Pixelizer.Desktop.Projects.IProjectDocument)editor).ApplyProjectPalette(FleckPalettes.All[0]);
+        Assert.Equal("doc ●", TabTitles(shell)[1]);
+
+        CloseTab(shell, 1);
+        var prompt = Descendant<UnsavedChangesDialog>(shell);
+        Assert.True(prompt.IsVisible);
+        if (answer == "Escape") shell.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        else Click(Find<Button>(prompt, answer));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(prompt.IsVisible);
+        Assert.Equal(answer == "Escape" ? 2 : 1, TabTitles(shell).Count);
+        Assert.Equal(answer == "SaveBtn", File.Exists(path));
+    }
+
+    [AvaloniaFact]
+    public void A_tab_detaches_into_its_own_window_and_comes_back()
+    {
+        var shell = NewShell();
+        shell.OpenPixelize();
+        Click(Find<Button>(shell, "DetachButton"));
+        var window = TestApp.Lifetime().Windows.OfType<DetachedWindow>().Single();
+        Assert.Equal(["HOME"], TabTitles(shell));
+        Assert.IsType<PixelizeView>(window.View);
+
+        shell.OpenPixelize();                                  // focuses the detached one, no new tab
+        Assert.Equal(["HOME"], TabTitles(shell));
+
+        Click(Find<Button>(window, "AttachButton"));
+        Assert.Equal(["HOME", "PIXELIZE"], TabTitles(shell));
+        Assert.Same(window.View, ActiveView(shell));
+        Assert.Empty(TestApp.Lifetime().Windows.OfType<DetachedWindow>());
+    }
+
+    [AvaloniaFact]
+    public void Theme_choice_recolours_resources_and_an_abandoned_preview_is_undone()
+    {
+        var shell = NewShell();
+        Color Paper() => ((ISolidColorBrush)Application.Current!.Resources["PaperBrush"]!).Color;
+        try
+        {
+            ThemeStore.SetActive("dark");
+            Assert.Equal(FleckThemes.Dark.Paper, Paper());
+
+            // A colour edited in the settings but not saved is a preview only.
+            Click(Find<Button>(shell, "SettingsButton"));
+            var settings = Descendant<SettingsDialog>(shell);
+            var picker = Descendant<ColorPickerDialog>(settings);
+            settings.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48 && b.Height == 30)
+                .RaiseEvent(new PointerPressedEventArgs(settings, new Pointer(1, PointerType.Mouse, true), settings,
+                    default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed),
+                    KeyModifiers.None) { RoutedEvent = InputElement.PointerPressedEvent });
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(picker.IsVisible);
+            Find<TextBox>(picker, "HexBox").Text = "#102030";
+            Dispatcher.UIThread.RunJobs();                     // TextChanged is posted
+            Click(Find<Button>(picker, "OkBtn"));
+            Assert.Equal(Color.Parse("#102030"), Paper());
+            Click(Find<Button>(settings, "CloseBtn"));
+            Assert.Equal(FleckThemes.Dark.Paper, Paper());
+        }
+        finally { ThemeStore.SetActive(FleckThemes.DefaultId); }
+        Assert.Equal(FleckThemes.Default.Paper, Paper());
+    }
+
+    [AvaloniaFact]
+    public void A_hotkey_rebound_in_settings_is_saved()
+    {
+        var shell = NewShell();
+        Click(Find<Button>(shell, "SettingsButton"));
+        var settings = Descendant<SettingsDialog>(shell);
+        try
+        {
+            var header = Find<Grid>(settings, "HotkeysHeader");
+            header.RaiseEvent(new PointerPressedEventArgs(header, new Pointer(1, PointerType.Mouse, true), header,
+                default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed),
+                KeyModifiers.None) { RoutedEvent = InputElement.PointerPressedEvent });
+            var pencil = Find<StackPanel>(settings, "HotkeysPanel").GetVisualDescendants().OfType<Button>().First();
+            Click(pencil);
+            // The key goes wherever keyboard focus is, as a person's would.
+            shell.KeyPress(Key.E, RawInputModifiers.None, PhysicalKey.E, "e");   // taken by the eraser
+            Assert.True(Find<TextBlock>(settings, "HotkeyConflictText").IsVisible);
+            shell.KeyPress(Key.K, RawInputModifiers.None, PhysicalKey.K, "k");
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("K", Hotkeys.Display("ToolPencil"));
+            Assert.Contains("\"ToolPencil\"", File.ReadAllText(Path.Combine(TestApp.ConfigDir, "Fleck", "hotkeys.json")));
+        }
+        finally { Hotkeys.ResetDefaults(); }
+    }
+
+    [AvaloniaTheory]
+    [InlineData("CompressBtn")]
+    [InlineData("OpenAsIsBtn")]
+    public void A_large_recent_image_asks_how_to_open_and_routes(string answer)
+    {
+        var path = Path.Combine(TestApp.ConfigDir, $"large-{answer}.png");
+        using (var img = new SixLabors.ImageSharp.Image<Rgba32>(300, 20, new Rgba32(200, 40, 40)))
+        {
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(img, path);
+            RecentProjects.Record(path, "sprite", img);
+        }
+        var shell = NewShell();
+        var home = (HomeView)ActiveView(shell);
+        Click(home.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("recentcard")));
+        var prompt = Descendant<LargeImageDialog>(home);
+        Assert.True(prompt.IsVisible);
+
+        Click(Find<Button>(prompt, answer));
+        if (answer == "CompressBtn")
+            Assert.IsType<PixelizeView>(ActiveView(shell));
+        else
+            Assert.Equal(["HOME", $"large-{answer}"], TabTitles(shell));
+    }
 }

@@ -122,8 +122,9 @@ public class TileEditorTests
     [AvaloniaFact]
     public void New_map_dialog_checks_its_sizes_and_starts_a_layer_with_the_linked_tileset()
     {
-        var view = new TileMapEditorView(NewTileset());
-        Host(view);
+        var linked = NewTileset();
+        var view = new TileMapEditorView(linked);
+        var w = Host(view);
         Assert.True(Find<Control>(view, "NewMapOverlay").IsVisible);
         Find<TextBox>(view, "NewMapCols").Text = "0";
         Click(Find<Button>(view, "NewMapOkButton"));
@@ -136,6 +137,14 @@ public class TileEditorTests
         var map = Find<TilemapCanvas>(view, "MapCanvas").Map!;
         Assert.Equal((80, 32), (map.PixelWidth, map.PixelHeight));
         Assert.Equal((5, 2, "t"), (map.Layers.Single().Width, map.Layers[0].Height, map.Layers[0].Tileset.Name));
+
+        // Edits of the linked atlas in the sprite editor reach the map through TilesetSync.
+        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
+        PickTile(w, Find<TilePicker>(view, "Picker"), 1);
+        Tap(w, CellPoint(w, canvas, map, 0, 0));
+        linked.Atlas[20, 8] = new Rgba32(1, 2, 3);
+        TilesetSync.Notify(linked);
+        Assert.Equal(new Rgba32(1, 2, 3).PackedValue, canvas.CompositePixels![8 * 80 + 4]);
     }
 
     [AvaloniaFact]
@@ -244,6 +253,22 @@ public class TileEditorTests
         Press(w, Avalonia.Input.Key.Z, RawInputModifiers.Control);
         Assert.Equal(2, map.Layers.Count);
         Assert.Equal(TileColors[2].PackedValue, PixelAt(canvas, map, 0, 0));
+    }
+
+    [AvaloniaFact]
+    public void Project_palette_recolours_every_tileset_and_the_thumbnail()
+    {
+        var cells = new uint[12];
+        cells[0] = 1;
+        var view = new TileMapEditorView();
+        Host(view);
+        view.OpenPath(SaveMap(TempDir(), cells));
+        Dispatcher.UIThread.RunJobs();
+        var doc = (Pixelizer.Desktop.Projects.IProjectDocument)view;
+        doc.ApplyProjectPalette(new Pixelizer.Desktop.FleckPalette("p", "", new[] { new Rgba32(0, 200, 0) }));
+        using var thumb = doc.RenderThumbnail()!;
+        Assert.Equal(new Rgba32(0, 200, 0), thumb[8, 8]);
+        Assert.True(((Pixelizer.Desktop.UnsavedChangesGuard.IUnsavedChangesTab)view).HasUnsavedChanges);
     }
 
     [AvaloniaFact]

@@ -130,7 +130,7 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
                 [!TextBlock.ForegroundProperty] = DynamicResource("MutedBrush"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            if (palette.IsCustom) header.Children.Add(Tag(Localizer.T("PalCustom")));
+            if (palette.IsCustom) header.Children.Add(Badge(Localizer.T("PalCustom")));
 
             var left = new StackPanel
             {
@@ -341,7 +341,7 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
 
     private static IBrush Brush(Rgba32 c) => new SolidColorBrush(Color.FromRgb(c.R, c.G, c.B));
 
-    private static Border Tag(string text) => new()
+    private static Border Badge(string text) => new()
     {
         [!Border.BackgroundProperty] = DynamicResource("InkBrush"),
         Padding = new Thickness(5, 1),
@@ -502,7 +502,7 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
             [!TextBlock.ForegroundProperty] = DynamicResource("MutedBrush"),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        CustomBadge = Tag("");
+        CustomBadge = Badge("");
         var paletteSection = new StackPanel
         {
             Spacing = 10,

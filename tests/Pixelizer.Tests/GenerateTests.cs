@@ -139,6 +139,24 @@ public class GenerateTests : IDisposable
 
     // ---------- jobs ----------
 
+    [AvaloniaTheory]
+    [InlineData(0, "sd15", 22, 0.6, "")]
+    [InlineData(1, "sdxl", 22, 1.0, "⚠")] // the tooltip: SDXL is the slow one
+    [InlineData(2, "zimage", 8, 1.0, "⚡")]
+    public void Model_preset_persists_and_sets_steps_style_and_note(int index, string id, int steps, double style, string note)
+    {
+        var (_, v) = Open();
+        Get<ComboBox>(v, "ModelBox").SelectedIndex = (index + 1) % 3;
+        Get<ComboBox>(v, "ModelBox").SelectedIndex = index;
+        Assert.Equal(id, AppSettings.AiModelProfileId);
+        Assert.Equal(index, Get<ComboBox>(new GenerateView(), "ModelBox").SelectedIndex);
+        Assert.Equal(steps, Get<Slider>(v, "StepsSlider").Value);
+        Assert.Equal(style, Get<Slider>(v, "StyleSlider").Value, 3);
+        var shown = Get<TextBlock>(v, "ModelNote");
+        Assert.Equal(note != "", shown.IsVisible);
+        Assert.StartsWith(note, shown.Text);
+    }
+
     [AvaloniaFact]
     public async Task Generate_shows_the_result_at_target_size_and_edits_recut_it_without_the_model()
     {
@@ -215,7 +233,7 @@ public class GenerateTests : IDisposable
         Click(dialog, "DownloadBtn"); // the hub has nothing yet
         await Until(() => Get<Button>(dialog, "DownloadBtn").IsEnabled);
         Assert.Contains("404", Get<TextBlock>(dialog, "StatusText").Text);
-        Assert.False(Directory.EnumerateFiles(_models).Any(f => !f.EndsWith(".part")));
+        Assert.DoesNotContain(Directory.EnumerateFiles(_models), f => !f.EndsWith(".part"));
 
         Install(hub);
         Click(dialog, "DownloadBtn");

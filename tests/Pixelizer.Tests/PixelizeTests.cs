@@ -38,11 +38,11 @@ public class PixelizeTests : IDisposable
         Click(view, "LibraryButton");
         var rows = Find<StackPanel>(view, "LibListPanel").Children;
         var gameBoyRow = (Control)rows[FleckPalettes.All.ToList().FindIndex(p => p.Name == "Game Boy")];
-        var nearest = await Run(view, () => PressAt(view, gameBoyRow));
+        result = await Run(view, () => PressAt(view, gameBoyRow));
         Assert.False(Find<Grid>(view, "LibModal").IsVisible);
-        Assert.Subset(GameBoy.ToHashSet(), Colors(nearest));
+        Assert.Subset(GameBoy.ToHashSet(), Colors(result));
 
-        nearest = await Run(view, () => Click(view, "AlgoNearestBtn"));
+        var nearest = await Run(view, () => Click(view, "AlgoNearestBtn"));
         var diffused = await Run(view, () => Click(view, "AlgoFsBtn"));
         Assert.Subset(GameBoy.ToHashSet(), Colors(diffused));
         Assert.NotEqual(Pixels(nearest), Pixels(diffused));

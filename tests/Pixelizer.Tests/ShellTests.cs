@@ -39,6 +39,14 @@ public class ShellTests
     private static List<string> TabTitles(ShellWindow shell) => Find<StackPanel>(shell, "TabStrip").Children
         .OfType<Button>().Select(b => ((TextBlock)((StackPanel)b.Content!).Children[0]).Text!).ToList();
 
+    private static void Press(Control target)
+    {
+        target.RaiseEvent(new PointerPressedEventArgs(target, new Pointer(1, PointerType.Mouse, true), target, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed),
+            KeyModifiers.None) { RoutedEvent = InputElement.PointerPressedEvent });
+        Dispatcher.UIThread.RunJobs();
+    }
+
     private static void Click(Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -79,8 +87,9 @@ public class ShellTests
         {
             AppSettings.SetLanguage(AppLang.Ru);
             Dispatcher.UIThread.RunJobs();
-            Assert.True(Shows("ПРОЕКТЫ"));
+            Assert.True(Shows("ПРОЕКТЫ"));                     // {i18n:T} in HomeView.axaml
             Assert.False(Shows("PROJECTS"));
+            Assert.True(Shows("НОВЫЙ ПРОЕКТ ▸"));              // built in code, rebuilt on Changed
         }
         finally { AppSettings.SetLanguage(AppLang.En); }
     }
@@ -107,6 +116,45 @@ public class ShellTests
     }
 
     // ---------- issue 5 ----------
+
+    [AvaloniaFact]
+    public void Home_lists_recent_projects_first_and_its_cards_open_their_tools()
+    {
+        foreach (var name in new[] { "projA", "projB" })
+            ProjectMru.Record(name, Directory.CreateDirectory(Path.Combine(TestApp.ConfigDir, name)).FullName, 3);
+        var shell = NewShell();
+        var home = (HomeView)ActiveView(shell);
+        var rows = home.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("projrow"))
+            .Select(r => r.GetVisualDescendants().OfType<TextBlock>().First().Text).ToList();
+        Assert.Equal(["projB", "projA"], rows.Take(2));
+
+        Press(home.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("plugincol")).Last());
+        Assert.True(Find<Border>(home, "Toast").IsVisible);         // 3D TEXTURE: "soon"
+        Click(home.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("homecard")).ElementAt(2));
+        Assert.Equal(["HOME", "TILEMAP"], TabTitles(shell));
+        Press(home.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("plugincol")).ElementAt(1));
+        Assert.IsType<PixelizeView>(ActiveView(shell));
+    }
+
+    [AvaloniaFact]
+    public void Window_chrome_maximises_restores_minimises_and_closes_both_window_kinds()
+    {
+        var shell = NewShell();
+        shell.OpenPixelize();
+        Click(Find<Button>(shell, "DetachButton"));
+        var detached = TestApp.Lifetime().Windows.OfType<DetachedWindow>().Single();
+        foreach (Window w in new Window[] { detached, shell })
+        {
+            Click(Find<Button>(w, "MaximizeButton"));
+            Assert.Equal(WindowState.Maximized, w.WindowState);
+            Click(Find<Button>(w, "MaximizeButton"));
+            Assert.Equal(WindowState.Normal, w.WindowState);
+            Click(Find<Button>(w, "MinimizeButton"));
+            Assert.Equal(WindowState.Minimized, w.WindowState);
+            Click(Find<Button>(w, "CloseButton"));
+            Assert.DoesNotContain(w, TestApp.Lifetime().Windows);
+        }
+    }
 
     [AvaloniaFact]
     public void Singleton_tabs_are_reused_editor_tabs_open_anew_and_close()
@@ -189,11 +237,7 @@ public class ShellTests
             Click(Find<Button>(shell, "SettingsButton"));
             var settings = Descendant<SettingsDialog>(shell);
             var picker = Descendant<ColorPickerDialog>(settings);
-            settings.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48 && b.Height == 30)
-                .RaiseEvent(new PointerPressedEventArgs(settings, new Pointer(1, PointerType.Mouse, true), settings,
-                    default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed),
-                    KeyModifiers.None) { RoutedEvent = InputElement.PointerPressedEvent });
-            Dispatcher.UIThread.RunJobs();
+            Press(settings.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48 && b.Height == 30));
             Assert.True(picker.IsVisible);
             Find<TextBox>(picker, "HexBox").Text = "#102030";
             Dispatcher.UIThread.RunJobs();                     // TextChanged is posted
@@ -214,10 +258,7 @@ public class ShellTests
         var settings = Descendant<SettingsDialog>(shell);
         try
         {
-            var header = Find<Grid>(settings, "HotkeysHeader");
-            header.RaiseEvent(new PointerPressedEventArgs(header, new Pointer(1, PointerType.Mouse, true), header,
-                default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed),
-                KeyModifiers.None) { RoutedEvent = InputElement.PointerPressedEvent });
+            Press(Find<Grid>(settings, "HotkeysHeader"));
             var pencil = Find<StackPanel>(settings, "HotkeysPanel").GetVisualDescendants().OfType<Button>().First();
             Click(pencil);
             // The key goes wherever keyboard focus is, as a person's would.

@@ -21,7 +21,7 @@ public sealed class ModelStore
     public ModelStore(string? rootDir = null)
     {
         RootDir = rootDir ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Fleck", "models");
     }
 

@@ -11,7 +11,7 @@ namespace Pixelizer.Desktop;
 public static class AppSettings
 {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fleck");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck");
     private static readonly string PathJson = Path.Combine(Dir, "settings.json");
 
     public static event Action? Changed;

@@ -238,7 +238,7 @@ public partial class GenerateView
     private static IReadOnlyList<Rgba32>? ResolvePalette(
         (bool Auto, IReadOnlyList<Rgba32>? Colors) snap, Image<Rgba32> raw) =>
         snap.Auto
-            ? Palette.Extract(raw, 16, PaletteExtractionAlgorithm.MedianCut, 1)
+            ? Palette.Extract(raw, 16, PaletteExtractionAlgorithm.Octree, 1)
             : snap.Colors;
 
     // ---------------------------------------------------------------- ACTIONS

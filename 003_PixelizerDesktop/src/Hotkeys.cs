@@ -64,7 +64,7 @@ namespace Pixelizer.Desktop
         };
 
         private static readonly string Dir = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create),
             "Fleck");
         private static readonly string PathJson = Path.Combine(Dir, "hotkeys.json");
         private static readonly Dictionary<string, KeyGesture> Bindings = new();

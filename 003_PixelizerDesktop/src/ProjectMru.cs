@@ -13,7 +13,7 @@ public sealed record ProjectMruEntry(string Name, string Dir, int FileCount);
 public static class ProjectMru
 {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fleck");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck");
     private static readonly string JsonPath = Path.Combine(Dir, "projects.json");
     private const int MaxEntries = 20;
 

@@ -32,7 +32,7 @@ public sealed class RecentProject
 public static class RecentProjects
 {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fleck");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck");
     private static readonly string ThumbDir = Path.Combine(Dir, "thumbs");
     private static readonly string JsonPath = Path.Combine(Dir, "recents.json");
     private const int MaxEntries = 12;

@@ -16,7 +16,7 @@ public static class UserPalettes
     }
 
     private static readonly string Dir =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fleck");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck");
     private static readonly string JsonPath = Path.Combine(Dir, "palettes.json");
 
     private static List<FleckPalette>? _cache;

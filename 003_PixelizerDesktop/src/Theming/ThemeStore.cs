@@ -9,7 +9,7 @@ namespace Pixelizer.Desktop.Theming {
   /// </summary>
   public static class ThemeStore {
     private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fleck");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck");
     private static readonly string PathJson = Path.Combine(Dir, "themes.json");
 
     private static readonly List<ThemeChoice> Customs = new();

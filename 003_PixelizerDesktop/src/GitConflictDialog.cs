@@ -34,6 +34,7 @@ public partial class GitConflictDialog : UserControl
     {
         InitializeComponent();
         IsVisible = false;
+        Focusable = true;   // so Focus() in ShowAsync takes Esc (a UserControl is not focusable by default)
         CloseBtn.Click += (_, _) => Close(null);
         CancelBtn.Click += (_, _) => Close(null);
         // The choices are copied so that clearing _choices in a later show does not change the

@@ -28,6 +28,7 @@ public partial class GitDiscardDialog : UserControl
     public GitDiscardDialog()
     {
         InitializeComponent();
+        Focusable = true;   // so Focus() in ShowAsync takes Esc (a UserControl is not focusable by default)
         // Stays hidden until ShowAsync.
         IsVisible = false;
 

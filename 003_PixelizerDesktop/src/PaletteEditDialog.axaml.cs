@@ -23,6 +23,7 @@ public partial class PaletteEditDialog : UserControl
     {
         InitializeComponent();
         IsVisible = false;
+        Focusable = true;   // so Focus() in ShowAsync takes Esc (a UserControl is not focusable by default)
 
         CloseBtn.Click += (_, _) => Close(false);
         CancelBtn.Click += (_, _) => Close(false);

@@ -62,18 +62,25 @@ public class ShellTests
 
     // ---------- issue 4: start ----------
 
-    [AvaloniaFact]
-    public void Start_path_opens_the_shell_on_home()
+    [AvaloniaTheory]
+    [InlineData(null, "HOME")]
+    [InlineData("--editor", "forest_hero")]
+    [InlineData("--room", "ROOM")]
+    [InlineData("--map", "TILEMAP")]
+    [InlineData("--palettes", "PALETTES")]
+    [InlineData("--pixelize", "PIXELIZE")]
+    public void Start_path_opens_the_shell_on_home_and_the_switch_tab(string? launchSwitch, string activeTab)
     {
         TestApp.CloseAll();
-        var life = TestApp.Lifetime();
+        var life = TestApp.Lifetime(launchSwitch is null ? [] : [launchSwitch]);
         Application.Current!.OnFrameworkInitializationCompleted();
         var shell = Assert.IsType<ShellWindow>(life.MainWindow);
         shell.Show();
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal(["HOME"], TabTitles(shell));
-        Assert.IsType<HomeView>(ActiveView(shell));
+        Assert.Equal("HOME", TabTitles(shell)[0]);
+        Assert.Equal(activeTab, TabTitles(shell).Last());
+        Assert.Same(Find<Panel>(shell, "ContentHost").Children.Last(), ActiveView(shell));
     }
 
     [AvaloniaFact]
@@ -224,30 +231,49 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public void Theme_choice_recolours_resources_and_an_abandoned_preview_is_undone()
+    public void Settings_themes_apply_at_once_previews_are_undone_customs_save_and_grain_toggles()
     {
         var shell = NewShell();
         Color Paper() => ((ISolidColorBrush)Application.Current!.Resources["PaperBrush"]!).Color;
+        Click(Find<Button>(shell, "SettingsButton"));
+        var settings = Descendant<SettingsDialog>(shell);
+        var picker = Descendant<ColorPickerDialog>(settings);
+        void EditPaper(string hex)
+        {
+            Press(settings.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48 && b.Height == 30));
+            Find<TextBox>(picker, "HexBox").Text = hex;
+            Dispatcher.UIThread.RunJobs();                 // TextChanged is posted
+            Click(Find<Button>(picker, "OkBtn"));
+        }
         try
         {
             ThemeStore.SetActive("dark");
             Assert.Equal(FleckThemes.Dark.Paper, Paper());
 
-            // A colour edited in the settings but not saved is a preview only.
-            Click(Find<Button>(shell, "SettingsButton"));
-            var settings = Descendant<SettingsDialog>(shell);
-            var picker = Descendant<ColorPickerDialog>(settings);
-            Press(settings.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48 && b.Height == 30));
-            Assert.True(picker.IsVisible);
-            Find<TextBox>(picker, "HexBox").Text = "#102030";
-            Dispatcher.UIThread.RunJobs();                     // TextChanged is posted
-            Click(Find<Button>(picker, "OkBtn"));
+            EditPaper("#102030");                          // live preview
             Assert.Equal(Color.Parse("#102030"), Paper());
-            Click(Find<Button>(settings, "CloseBtn"));
+            Click(Find<Button>(settings, "CloseBtn"));     // closed unsaved: the stored theme is back
             Assert.Equal(FleckThemes.Dark.Paper, Paper());
+
+            Click(Find<Button>(shell, "SettingsButton"));
+            EditPaper("#203040");
+            Find<TextBox>(settings, "ThemeNameBox").Text = "Mine";
+            Click(Find<Button>(settings, "ThemeSaveBtn"));
+            Assert.Equal("custom-mine", ThemeStore.ActiveId);
+            Assert.Equal(Color.Parse("#203040"), Paper());
+            Assert.Contains("custom-mine", File.ReadAllText(Path.Combine(TestApp.ConfigDir, "Fleck", "themes.json")));
+
+            Click(Find<Button>(settings, "ThemeDeleteBtn"));
+            Assert.Equal(FleckThemes.DefaultId, ThemeStore.ActiveId);
+            Assert.Equal(FleckThemes.Default.Paper, Paper());
+
+            var grain = Find<Border>((HomeView)ActiveView(shell), "NoiseOverlay");
+            Click(Find<Button>(settings, "GrainOffBtn"));
+            Assert.False(grain.IsVisible);
+            Click(Find<Button>(settings, "GrainOnBtn"));
+            Assert.True(grain.IsVisible);
         }
         finally { ThemeStore.SetActive(FleckThemes.DefaultId); }
-        Assert.Equal(FleckThemes.Default.Paper, Paper());
     }
 
     [AvaloniaFact]
@@ -295,5 +321,19 @@ public class ShellTests
             Assert.IsType<PixelizeView>(ActiveView(shell));
         else
             Assert.Equal(["HOME", $"large-{answer}"], TabTitles(shell));
+    }
+
+    [AvaloniaFact]   // on the UI thread, like the other tests that write recents.json
+    public void Recording_a_file_again_replaces_its_recent_entry_and_thumbnail()
+    {
+        var path = Path.Combine(TestApp.ConfigDir, "again.png");
+        using var img = new SixLabors.ImageSharp.Image<Rgba32>(4, 4);
+        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(img, path);
+        RecentProjects.Record(path, "sprite", img);
+        var firstThumb = RecentProjects.List().Single(e => e.FilePath == path).ThumbPath;
+
+        RecentProjects.Record(path, "sprite", img);
+        Assert.NotEqual(firstThumb, RecentProjects.List().Single(e => e.FilePath == path).ThumbPath);
+        Assert.False(File.Exists(firstThumb));
     }
 }

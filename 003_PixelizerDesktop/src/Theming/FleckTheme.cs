@@ -100,8 +100,9 @@ public static class FleckTheme
             Danger = s.Danger,
             Gold = s.Gold,
             Info = s.Info,
-            AccentText = s.Ink,
-            DangerText = s.Paper,
+            // Text on accent / danger blocks: ink or paper, whichever stands out more.
+            AccentText = Readable(s.Accent, s.Ink, s.Paper),
+            DangerText = Readable(s.Danger, s.Paper, s.Ink),
             PaperHover = Mix(s.Paper, s.Ink, -0.02),
             PaperPressed = Mix(s.Paper, s.Ink, 0.05),
             SurfaceSunken = Mix(s.Paper, s.Ink, 0.065),
@@ -146,6 +147,9 @@ public static class FleckTheme
     }
 
     private static Color WithAlpha(Color c, byte a) => Color.FromArgb(a, c.R, c.G, c.B);
+
+    private static Color Readable(Color ground, Color a, Color b)
+        => Math.Abs(Luma(a) - Luma(ground)) >= Math.Abs(Luma(b) - Luma(ground)) ? a : b;
 
     private static double Luma(Color c) => 0.299 * c.R + 0.587 * c.G + 0.114 * c.B;
 }

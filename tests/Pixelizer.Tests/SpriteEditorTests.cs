@@ -8,6 +8,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Pixelizer.Desktop;
 using Pixelizer.Desktop.Editor;
+using Pixelizer.Desktop.I18n;
 
 namespace Pixelizer.Tests;
 
@@ -159,7 +160,7 @@ public class SpriteEditorTests
     [InlineData(AnimDirection.PingPong, 0, new[] { 0, 1, 2, 1, 0 })]
     [InlineData(AnimDirection.Reverse, 0, new[] { 0, 2, 1, 0 })]
     [InlineData(AnimDirection.Forward, 1, new[] { 0, 1, 2 })]
-    public void A_pinned_tag_plays_its_direction_and_repeats(AnimDirection dir, int repeat, int[] expected)
+    public async Task A_pinned_tag_plays_its_direction_and_repeats(AnimDirection dir, int repeat, int[] expected)
     {
         var doc = new PixelDocument(8, 8);
         doc.AddLayer("Pixels");
@@ -187,7 +188,14 @@ public class SpriteEditorTests
                     Dispatcher.UIThread.Post(() => Press((Button)playback.Children[1]));
             };
         }
-        ed.Key(Key.Enter);   // play; returns once playback has stopped
+        Press((Button)playback.Children[1]);                          // play
+        bool stopped = false;
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (DateTime.UtcNow < until && !stopped)
+        {
+            await Task.Delay(10);   // lets the dispatcher run the playback timer
+            stopped = Equals(ToolTip.GetTip(playback.Children[1]), Localizer.T("EdFramePlayTip"));
+        }
 
         Assert.Equal(expected, repeat > 0 ? seen : seen.Take(expected.Length));
     }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Pixelizer.Core;
+using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Theming;
 
 namespace Pixelizer.Desktop.Editor;
@@ -57,10 +59,14 @@ public partial class SpriteEditorView
         if (focusCanvas) EdCanvas.Focus();
     }
 
-    /// <summary>Tool rail: tool, label, 8×8 glyph (. clear, O ink, F cream, T teal).</summary>
-    private static readonly (Tool tool, string label, string[] icon)[] ToolDefs =
+    /// <summary>Tool rail: tool, label (the tool's hotkey name, in the current language), 8×8 glyph.</summary>
+    private static (Tool tool, string label, string[] icon)[] ToolDefs =>
+        ToolIcons.Select(d => (d.tool, Localizer.T("HkTool" + d.tool), d.icon)).ToArray();
+
+    /// <summary>Tool glyphs: . clear, O ink, F cream, T teal.</summary>
+    private static readonly (Tool tool, string[] icon)[] ToolIcons =
     {
-        (Tool.Pencil, "Pencil", new[]
+        (Tool.Pencil, new[]
         {
             "......OO",
             ".....OTO",
@@ -71,7 +77,7 @@ public partial class SpriteEditorView
             "OOO.....",
             "OO......"
         }),
-        (Tool.Eraser, "Eraser", new[]
+        (Tool.Eraser, new[]
         {
             "........",
             "....OOO.",
@@ -82,7 +88,7 @@ public partial class SpriteEditorView
             "........",
             "........"
         }),
-        (Tool.Bucket, "Fill", new[]
+        (Tool.Bucket, new[]
         {
             ".O....O.",
             ".OFOOFO.",
@@ -93,7 +99,7 @@ public partial class SpriteEditorView
             "...OO...",
             "....TT.."
         }),
-        (Tool.Dropper, "Eyedropper", new[]
+        (Tool.Dropper, new[]
         {
             "......OO",
             ".....OFO",
@@ -104,7 +110,7 @@ public partial class SpriteEditorView
             "OFO.....",
             "OO......"
         }),
-        (Tool.Line, "Line", new[]
+        (Tool.Line, new[]
         {
             "......OO",
             ".....OO.",
@@ -115,7 +121,7 @@ public partial class SpriteEditorView
             "OO......",
             "........"
         }),
-        (Tool.Rect, "Rectangle", new[]
+        (Tool.Rect, new[]
         {
             "OOOOOOOO",
             "O......O",
@@ -126,7 +132,7 @@ public partial class SpriteEditorView
             "OOOOOOOO",
             "........"
         }),
-        (Tool.Ellipse, "Ellipse", new[]
+        (Tool.Ellipse, new[]
         {
             "..OOOO..",
             ".O....O.",
@@ -137,7 +143,7 @@ public partial class SpriteEditorView
             "..OOOO..",
             "........"
         }),
-        (Tool.Select, "Select", new[]
+        (Tool.Select, new[]
         {
             "OO.OO.OO",
             "O......O",
@@ -148,7 +154,7 @@ public partial class SpriteEditorView
             "O......O",
             "OO.OO.OO"
         }),
-        (Tool.Move, "Move", new[]
+        (Tool.Move, new[]
         {
             "...OO...",
             "..OOOO..",
@@ -159,7 +165,7 @@ public partial class SpriteEditorView
             "..OOOO..",
             "...OO..."
         }),
-        (Tool.Text, "Text", new[]
+        (Tool.Text, new[]
         {
             "OOOOOOOO",
             "OOOOOOOO",
@@ -170,7 +176,7 @@ public partial class SpriteEditorView
             "...OO...",
             "..OOOO.."
         }),
-        (Tool.Dither, "Dither", new[]
+        (Tool.Dither, new[]
         {
             "O.O.O.O.",
             ".O.O.O.O",
@@ -181,7 +187,7 @@ public partial class SpriteEditorView
             "O.O.....",
             ".O......"
         }),
-        (Tool.Blur, "Blur", new[]
+        (Tool.Blur, new[]
         {
             "...OO...",
             "..OFFO..",

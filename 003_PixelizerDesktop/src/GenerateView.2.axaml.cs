@@ -764,13 +764,13 @@ public partial class GenerateView : UserControl, IFleckTabView
 
     // ---- layout helpers ----
 
-    private static IBinding DynamicResource(string key) => new DynamicResourceExtension(key);
+    internal static IBinding DynamicResource(string key) => new DynamicResourceExtension(key);
 
     /// <summary>
     /// A font resource may be a FontFamily or a family name string, which is parsed. A missing
     /// resource, or no running application, falls back to the default family instead of throwing.
     /// </summary>
-    private static FontFamily ResourceFont(string key) => Application.Current?.FindResource(key) switch
+    internal static FontFamily ResourceFont(string key) => Application.Current?.FindResource(key) switch
     {
         FontFamily family => family,
         string name => FontFamily.Parse(name),
@@ -778,7 +778,7 @@ public partial class GenerateView : UserControl, IFleckTabView
     };
 
     /// <summary>Sets a localized value (text, content, tooltip, watermark) from the string table.</summary>
-    private static T Localized<T>(T target, AvaloniaProperty property, string key) where T : AvaloniaObject
+    internal static T Localized<T>(T target, AvaloniaProperty property, string key) where T : AvaloniaObject
     {
         // TExtension is evaluated outside XAML, so it gets a provider that returns null for every
         // service. The result is either a binding, which keeps the value following the string

@@ -6,14 +6,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
-using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Pixelizer.Desktop.Editor;
 using Pixelizer.Desktop.I18n;
 using SixLabors.ImageSharp.PixelFormats;
+using static Pixelizer.Desktop.GenerateView;
 
 namespace Pixelizer.Desktop;
 
@@ -41,7 +40,6 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
     private WrapPanel SwatchHost = null!;
     private Border ColorSwatch = null!;
     private TextBlock ColorHexText = null!;
-    private TextBlock ColorRgbText = null!;
     private Button DuplicateButton = null!;
     private Button EditButton = null!;
     private Button DeleteButton = null!;
@@ -231,7 +229,6 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
         var color = palette.Colors[Math.Clamp(_colorIndex, 0, palette.Colors.Length - 1)];
         ColorSwatch.Background = Brush(color);
         ColorHexText.Text = Hex(color);
-        ColorRgbText.Text = $"R {color.R} · G {color.G} · B {color.B}";
 
         // A built-in palette is read-only: it can only be duplicated; a custom one is edited or
         // deleted in place.
@@ -532,13 +529,6 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
             [!Border.BoxShadowProperty] = DynamicResource("FleckShadow3"),
         };
         ColorHexText = new TextBlock { Name = "ColorHexText", FontFamily = ResourceFont("MonoFont"), FontSize = 18, FontWeight = FontWeight.SemiBold };
-        ColorRgbText = new TextBlock
-        {
-            Name = "ColorRgbText",
-            FontFamily = ResourceFont("MonoFont"),
-            FontSize = 11,
-            [!TextBlock.ForegroundProperty] = DynamicResource("MutedBrush"),
-        };
         var colorSection = new StackPanel
         {
             Spacing = 10,
@@ -552,7 +542,7 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
                     Children =
                     {
                         ColorSwatch,
-                        new StackPanel { Spacing = 6, VerticalAlignment = VerticalAlignment.Center, Children = { ColorHexText, ColorRgbText } },
+                        new StackPanel { Spacing = 6, VerticalAlignment = VerticalAlignment.Center, Children = { ColorHexText } },
                     },
                 },
             },
@@ -673,28 +663,4 @@ public sealed class PaletteLibraryView : UserControl, IFleckTabView
         FontSize = 11,
         FontWeight = FontWeight.SemiBold,
     }, ContentControl.ContentProperty, key);
-
-    private static IBinding DynamicResource(string key) => new DynamicResourceExtension(key);
-
-    private static FontFamily ResourceFont(string key) => Application.Current?.FindResource(key) switch
-    {
-        FontFamily family => family,
-        string name => FontFamily.Parse(name),
-        _ => FontFamily.Default,
-    };
-
-    /// <summary>Sets a localized value from the string table; it follows a language switch.</summary>
-    private static T Localized<T>(T target, AvaloniaProperty property, string key) where T : AvaloniaObject
-    {
-        object? value = new TExtension(key).ProvideValue(NoServices.Instance);
-        if (value is IBinding binding) target.Bind(property, binding);
-        else target.SetValue(property, value);
-        return target;
-    }
-
-    private sealed class NoServices : IServiceProvider
-    {
-        public static readonly NoServices Instance = new();
-        public object? GetService(Type serviceType) => null;
-    }
 }

@@ -9,20 +9,9 @@ namespace HPPH;
 [StructLayout(LayoutKind.Sequential)]
 public readonly struct ColorRGB
 {
-    private readonly byte _r;
-    private readonly byte _g;
-    private readonly byte _b;
-
-    public ColorRGB(byte r, byte g, byte b)
-    {
-        _r = r;
-        _g = g;
-        _b = b;
-    }
-
-    public byte R => _r;
-    public byte G => _g;
-    public byte B => _b;
+    public byte R { get; }
+    public byte G { get; }
+    public byte B { get; }
 }
 
 /// <summary>A width x height buffer of pixels of type T.</summary>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ModelServer;
 using Pixelizer.Ai;
 using SixLabors.ImageSharp;
@@ -99,13 +97,7 @@ public class AiTests : IDisposable
         byte[] data = new byte[3_000_000];
         new Random(1).NextBytes(data);
         if (served) File.WriteAllBytes(Path.Combine(folder, "weights.gguf"), data);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var server = new FileServer(folder, port);
-        server.Start();
-        Environment.SetEnvironmentVariable("HF_ENDPOINT", $"http://127.0.0.1:{port}");
+        FileServer server = GenerateTests.Serve(folder);
         var asset = new AiModelAsset("t", AiModelKind.BaseModel, "weights.gguf",
             "https://huggingface.co/org/repo/resolve/main/weights.gguf", data.Length, "MIT");
         return (server, new ModelStore(Path.Combine(_dir, "models")), asset, data);

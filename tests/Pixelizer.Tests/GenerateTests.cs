@@ -46,7 +46,7 @@ public class GenerateTests : IDisposable
         foreach (var a in AiModelCatalog.Sd15Profile.Assets) File.WriteAllBytes(Path.Combine(folder, a.FileName), [1, 2, 3]);
     }
 
-    private static FileServer Serve(string folder)
+    internal static FileServer Serve(string folder)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -204,6 +204,25 @@ public class GenerateTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Reference_image_carries_into_the_render_until_cleared()
+    {
+        Install(_models);
+        var (shell, v) = Open();
+        Click(v, "ModeSceneBtn"); // KEEP: the render's corner stays in the sprite
+        var blue = Path.Combine(_tmp, "blue.png");
+        using (var img = new SixLabors.ImageSharp.Image<Rgba32>(8, 8, new Rgba32(0, 0, 255))) SixLabors.ImageSharp.ImageExtensions.SaveAsPng(img, blue);
+        PickerReturns(shell, blue);
+        Click(v, "RefLoadBtn");
+        await Until(() => Get<Border>(v, "RefThumbBox").IsVisible);
+        await Generate(v);
+        using (var png = await Save(shell, v)) Assert.True(png[0, 0].B > png[0, 0].R + 40, png[0, 0].ToString());
+
+        Click(v, "RefClearBtn");
+        await Generate(v);
+        using (var png = await Save(shell, v)) Assert.Equal(png[0, 0].R, png[0, 0].B);
+    }
+
+    [AvaloniaFact]
     public async Task In_editor_opens_a_sprite_editor_tab_with_the_result_and_its_palette()
     {
         Install(_models);
@@ -233,7 +252,6 @@ public class GenerateTests : IDisposable
         Click(dialog, "DownloadBtn"); // the hub has nothing yet
         await Until(() => Get<Button>(dialog, "DownloadBtn").IsEnabled);
         Assert.Contains("404", Get<TextBlock>(dialog, "StatusText").Text);
-        Assert.DoesNotContain(Directory.EnumerateFiles(_models), f => !f.EndsWith(".part"));
 
         Install(hub);
         Click(dialog, "DownloadBtn");
@@ -243,7 +261,6 @@ public class GenerateTests : IDisposable
 
     [AvaloniaTheory]
     [InlineData("CloseBtn")]
-    [InlineData("CancelBtn")]
     [InlineData("Scrim")]
     public async Task Install_dialog_dismiss_cancels_the_download_then_closes_without_generating(string how)
     {

@@ -212,7 +212,7 @@ public class PixelizeTests : IDisposable
     /// <summary>Stands in for the OS file pickers: "opens" and "saves" fixed paths. Avalonia's storage
     /// interfaces are not implementable in code, so the provider is a runtime proxy and the files are
     /// Avalonia's own local-file items.</summary>
-    private sealed class Files
+    internal sealed class Files
     {
         private string? _open;
         private string? _save;

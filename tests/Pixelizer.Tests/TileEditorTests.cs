@@ -117,6 +117,21 @@ public class TileEditorTests
         return path;
     }
 
+    /// <summary>Hosts the view, opens a file in it and returns its canvas and map.</summary>
+    private static (T View, Window W, TilemapCanvas Canvas, TileMap Map) Open<T>(T view, Action<T> open)
+        where T : Control, Pixelizer.Desktop.IFleckTabView
+    {
+        var w = Host(view);
+        open(view);
+        view.OnTabActivated();
+        Dispatcher.UIThread.RunJobs();
+        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
+        return (view, w, canvas, canvas.Map!);
+    }
+
+    private static (TileMapEditorView View, Window W, TilemapCanvas Canvas, TileMap Map) OpenMap(string path) =>
+        Open(new TileMapEditorView(), v => v.OpenPath(path));
+
     // ---------- tile-map editor (issue 9) ----------
 
     [AvaloniaFact]
@@ -151,13 +166,7 @@ public class TileEditorTests
     public void Stamp_and_fill_then_save_and_reopen_give_the_same_cells()
     {
         string path = SaveMap(TempDir());
-        var view = new TileMapEditorView();
-        var w = Host(view);
-        view.OpenPath(path);
-        view.OnTabActivated();
-        Dispatcher.UIThread.RunJobs();
-        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
-        var map = canvas.Map!;
+        var (view, w, canvas, map) = OpenMap(path);
 
         PickTile(w, Find<TilePicker>(view, "Picker"), 1);
         Tap(w, CellPoint(w, canvas, map, 0, 0));                       // stamp red
@@ -208,13 +217,7 @@ public class TileEditorTests
     public void Paths_autotile_paints_the_tile_of_each_neighbour_mask()
     {
         string path = SaveMap(TempDir());
-        var view = new TileMapEditorView();
-        var w = Host(view);
-        view.OpenPath(path);
-        view.OnTabActivated();
-        Dispatcher.UIThread.RunJobs();
-        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
-        var map = canvas.Map!;
+        var (view, w, canvas, map) = OpenMap(path);
         // isolated → tile 1, east neighbour → tile 2, west neighbour → tile 3
         var terrain = new int[16];
         terrain[0] = 1; terrain[Autotiler.East] = 2; terrain[Autotiler.West] = 3;
@@ -230,13 +233,7 @@ public class TileEditorTests
         var cells = new uint[12];
         cells[0] = 2;
         string path = SaveMap(TempDir(), cells);
-        var view = new TileMapEditorView();
-        var w = Host(view);
-        view.OpenPath(path);
-        view.OnTabActivated();
-        Dispatcher.UIThread.RunJobs();
-        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
-        var map = canvas.Map!;
+        var (view, w, canvas, map) = OpenMap(path);
         Click(Find<Button>(view, "AddLayerButton"));                   // new empty layer on top
         PickTile(w, Find<TilePicker>(view, "Picker"), 1);
         Tap(w, CellPoint(w, canvas, map, 0, 0));
@@ -260,15 +257,28 @@ public class TileEditorTests
     {
         var cells = new uint[12];
         cells[0] = 1;
-        var view = new TileMapEditorView();
-        Host(view);
-        view.OpenPath(SaveMap(TempDir(), cells));
-        Dispatcher.UIThread.RunJobs();
+        var (view, _, _, _) = OpenMap(SaveMap(TempDir(), cells));
         var doc = (Pixelizer.Desktop.Projects.IProjectDocument)view;
         doc.ApplyProjectPalette(new Pixelizer.Desktop.FleckPalette("p", "", new[] { new Rgba32(0, 200, 0) }));
         using var thumb = doc.RenderThumbnail()!;
         Assert.Equal(new Rgba32(0, 200, 0), thumb[8, 8]);
         Assert.True(((Pixelizer.Desktop.UnsavedChangesGuard.IUnsavedChangesTab)view).HasUnsavedChanges);
+    }
+
+    [AvaloniaFact]
+    public async Task Export_writes_the_composite_png()
+    {
+        var cells = new uint[12];
+        cells[0] = 1;
+        string dir = TempDir(), png = Path.Combine(dir, "out.png");
+        var (view, w, _, _) = OpenMap(SaveMap(dir, cells));
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(w, PixelizeTests.Files.With(save: png).Provider());
+        Click(Find<Button>(view, "ExportButton"));
+        for (int i = 0; i < 200 && !File.Exists(png); i++) await Task.Delay(25);
+        using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(png);
+        Assert.Equal((64, 48), (image.Width, image.Height));
+        Assert.Equal((TileColors[1], 0), (image[8, 8], image[24, 8].A));
     }
 
     [AvaloniaFact]
@@ -331,16 +341,8 @@ public class TileEditorTests
         return Path.Combine(root, "Demo.yyp");
     }
 
-    private static (RoomEditorView View, Window W, TilemapCanvas Canvas, TileMap Map) OpenRoom(string yyp)
-    {
-        var view = new RoomEditorView();
-        var w = Host(view);
-        view.OpenPath(yyp);
-        view.OnTabActivated();
-        Dispatcher.UIThread.RunJobs();
-        var canvas = Find<TilemapCanvas>(view, "MapCanvas");
-        return (view, w, canvas, canvas.Map!);
-    }
+    private static (RoomEditorView View, Window W, TilemapCanvas Canvas, TileMap Map) OpenRoom(string yyp) =>
+        Open(new RoomEditorView(), v => v.OpenPath(yyp));
 
     private static uint[] SavedCells(string roomYy)
     {

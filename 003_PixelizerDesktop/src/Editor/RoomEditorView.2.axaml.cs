@@ -281,7 +281,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
             // The ghost shows the block's interior tile (all four neighbours).
             var single = new uint[ts.TileWidth * ts.TileHeight];
             ts.ComposeTile(Autotiler.TileForMask(ts, _brushCol, _brushRow, 15), single, ts.TileWidth, ts.TileHeight, 0, 0);
-            BrushImage.Source = TilemapCanvas.ToBitmap(single, ts.TileWidth, ts.TileHeight);
+            BrushImage.Source = PixelBitmaps.Write(null, single, ts.TileWidth, ts.TileHeight);
             MapCanvas.SetPreview(single, ts.TileWidth, ts.TileHeight, 1, 1);
             return;
         }
@@ -289,7 +289,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         var composed = new uint[width * height];
         foreach ((int ax, int ay, TileId tile) in BrushPlacements(ts))
             ts.ComposeTile(tile, composed, width, height, ax * ts.TileWidth, ay * ts.TileHeight);
-        BrushImage.Source = TilemapCanvas.ToBitmap(composed, width, height);
+        BrushImage.Source = PixelBitmaps.Write(null, composed, width, height);
         MapCanvas.SetPreview(composed, width, height, _brushW, _brushH);
     }
 

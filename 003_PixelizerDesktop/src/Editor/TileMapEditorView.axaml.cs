@@ -552,7 +552,7 @@ namespace Pixelizer.Desktop.Editor
             {
                 var px = new uint[ts.TileWidth * ts.TileHeight];
                 ts.ComposeTile(id, px, ts.TileWidth, ts.TileHeight, 0, 0);
-                image.Source = TilemapCanvas.ToBitmap(px, ts.TileWidth, ts.TileHeight);
+                image.Source = PixelBitmaps.Write(null, px, ts.TileWidth, ts.TileHeight);
             }
             return image;
         }

@@ -115,7 +115,7 @@ public sealed class TilePicker : Control
         var dest = new Rect(0, 0, ts.Atlas.Width * s, ts.Atlas.Height * s);
         using (context.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = BitmapInterpolationMode.None }))
         {
-            context.FillRectangle(TilemapCanvas.CreateChecker(), dest);
+            context.FillRectangle(PixelBitmaps.Checker, dest);
             context.DrawImage(_bitmap, new Rect(_bitmap.Size), dest);
         }
 

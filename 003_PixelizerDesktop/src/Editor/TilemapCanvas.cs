@@ -1,11 +1,9 @@
 using System;
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Pixelizer.Core.Tiles;
 using Pixelizer.Desktop.Theming;
 
@@ -21,7 +19,7 @@ public sealed class TilemapCanvas : Control
     private static readonly double[] ZoomSteps = { 0.25, 0.5, 1, 2, 3, 4, 5, 6, 8, 10, 12, 16, 20, 24, 32, 48, 64 };
 
     private TileMap? _map;
-    private Bitmap? _bitmap;
+    private WriteableBitmap? _bitmap;
     private double _zoom = 1;
     private Vector _offset;          // screen position of the map's top-left pixel
     private bool _fitPending;
@@ -29,9 +27,8 @@ public sealed class TilemapCanvas : Control
     private bool _painting;
     private (int X, int Y) _lastCell;
     private (int X, int Y)? _hover;
-    private Bitmap? _preview;
+    private WriteableBitmap? _preview;
     private int _previewW, _previewH;
-    private IBrush? _checker;
 
     public event Action<int, int, PointerPressedEventArgs>? CellPressed;
     public event Action<int, int>? CellDragged;
@@ -78,14 +75,14 @@ public sealed class TilemapCanvas : Control
         int w = _map.PixelWidth, h = _map.PixelHeight;
         if (CompositePixels is null || CompositePixels.Length != w * h) CompositePixels = new uint[w * h];
         _map.Composite(CompositePixels);
-        _bitmap = ToBitmap(CompositePixels, w, h);
+        _bitmap = PixelBitmaps.Write(_bitmap, CompositePixels, w, h);
         InvalidateVisual();
     }
 
     /// <summary>Brush ghost drawn at the hovered cell; <paramref name="pixels"/> null clears it.</summary>
     public void SetPreview(uint[]? pixels, int width, int height, int cols, int rows)
     {
-        _preview = pixels is null || width <= 0 || height <= 0 ? null : ToBitmap(pixels, width, height);
+        _preview = pixels is null || width <= 0 || height <= 0 ? null : PixelBitmaps.Write(_preview, pixels, width, height);
         _previewW = width;
         _previewH = height;
         InvalidateVisual();
@@ -243,7 +240,7 @@ public sealed class TilemapCanvas : Control
         var mapRect = new Rect(_offset.X, _offset.Y, _map.PixelWidth * _zoom, _map.PixelHeight * _zoom);
         using (context.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = BitmapInterpolationMode.None }))
         {
-            context.FillRectangle(_checker ??= CreateChecker(), mapRect);
+            context.FillRectangle(PixelBitmaps.Checker, mapRect);
             if (_bitmap is not null)
                 context.DrawImage(_bitmap, new Rect(_bitmap.Size), mapRect);
 
@@ -279,30 +276,5 @@ public sealed class TilemapCanvas : Control
             context.DrawRectangle(null, new Pen(Brushes.Black, 1), cellRect.Inflate(1));
         }
         context.DrawRectangle(null, new Pen(FleckTheme.InkBrush, 1), mapRect.Inflate(0.5));
-    }
-
-    /// <summary>An Rgba32-packed buffer as an RGBA bitmap.</summary>
-    internal static Bitmap ToBitmap(uint[] pixels, int width, int height)
-    {
-        var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-        try
-        {
-            return new Bitmap(PixelFormat.Rgba8888, AlphaFormat.Unpremul, handle.AddrOfPinnedObject(),
-                new PixelSize(width, height), new Vector(96, 96), width * 4);
-        }
-        finally { handle.Free(); }
-    }
-
-    internal static IBrush CreateChecker()
-    {
-        // 2×2 light checker, 8 screen px per square.
-        uint light = 0xFFEEEEEE, dark = 0xFFD6D6D6;
-        var bmp = ToBitmap(new[] { light, dark, dark, light }, 2, 2);
-        return new ImageBrush(bmp)
-        {
-            TileMode = TileMode.Tile,
-            Stretch = Stretch.Fill,
-            DestinationRect = new RelativeRect(0, 0, 16, 16, RelativeUnit.Absolute),
-        };
     }
 }

@@ -181,10 +181,13 @@ public class CoreTests : IDisposable
     }
 }
 
-/// <summary>The smallest GameMaker project the room code reads: one room, one tileset, one sprite.</summary>
+/// <summary>
+/// The smallest GameMaker project the room code reads: one room of GameMaker-empty cells, one
+/// tileset of 16 px tiles, one sprite whose frame PNG is the atlas.
+/// </summary>
 public static class GameMakerFixture
 {
-    public static string Write(string root)
+    public static string Write(string root, Image<Rgba32>? atlas = null)
     {
         void Put(string rel, string text)
         {
@@ -192,26 +195,28 @@ public static class GameMakerFixture
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, text);
         }
+        using var ownAtlas = new Image<Rgba32>(64, 32);
+        for (int i = 1; i < 8; i++)
+            ownAtlas[i % 4 * 16 + 8, i / 4 * 16 + 8] = new Rgba32((byte)(i * 30), 100, 50);
+        atlas ??= ownAtlas;
+        int count = atlas.Width / 16 * (atlas.Height / 16);
         Put("Demo.yyp", """
             {"resources":[{"id":{"name":"room1","path":"rooms/room1/room1.yy"}},
               {"id":{"name":"ts_main","path":"tilesets/ts_main/ts_main.yy"}}],
              "RoomOrderNodes":[{"roomId":{"name":"room1","path":"rooms/room1/room1.yy"}}]}
             """);
         Put("sprites/spr_tiles/spr_tiles.yy", """{"resourceType":"GMSprite","name":"spr_tiles","frames":[{"name":"f0"}]}""");
-        Put("tilesets/ts_main/ts_main.yy", """
+        Put("tilesets/ts_main/ts_main.yy", $$"""
             {"resourceType":"GMTileSet","name":"ts_main",
              "spriteId":{"name":"spr_tiles","path":"sprites/spr_tiles/spr_tiles.yy"},
-             "tileWidth":16,"tileHeight":16,"tile_count":8}
+             "tileWidth":16,"tileHeight":16,"tile_count":{{count}}}
             """);
         Put("rooms/room1/room1.yy", """
             {"resourceType":"GMRoom","name":"room1","roomSettings":{"Width":64,"Height":48},
              "layers":[{"resourceType":"GMRTileLayer","name":"Tiles_1","depth":100,
                "tilesetId":{"name":"ts_main","path":"tilesets/ts_main/ts_main.yy"},
-               "tiles":{"SerialiseWidth":4,"SerialiseHeight":3,"TileDataFormat":1,"TileCompressedData":[-12,0]}}]}
+               "tiles":{"SerialiseWidth":4,"SerialiseHeight":3,"TileDataFormat":1,"TileCompressedData":[-12,-2147483648]}}]}
             """);
-        using var atlas = new Image<Rgba32>(64, 32);
-        for (int i = 1; i < 8; i++)
-            atlas[i % 4 * 16 + 8, i / 4 * 16 + 8] = new Rgba32((byte)(i * 30), 100, 50);
         atlas.SaveAsPng(Path.Combine(root, "sprites/spr_tiles/f0.png"));
         return Path.Combine(root, "Demo.yyp");
     }

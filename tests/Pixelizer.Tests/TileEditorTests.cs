@@ -316,29 +316,10 @@ public class TileEditorTests
 
     // ---------- GameMaker room editor (issue 10) ----------
 
-    /// <summary>The smallest project the room editor reads; the room's cells are all GameMaker-empty.</summary>
     private static string GameMakerProject(string root)
     {
-        Directory.CreateDirectory(Path.Combine(root, "sprites/spr_tiles"));
-        Directory.CreateDirectory(Path.Combine(root, "tilesets/ts_main"));
-        Directory.CreateDirectory(Path.Combine(root, "rooms/room1"));
-        File.WriteAllText(Path.Combine(root, "Demo.yyp"), """
-            {"resources":[{"id":{"name":"room1","path":"rooms/room1/room1.yy"}},
-                          {"id":{"name":"ts_main","path":"tilesets/ts_main/ts_main.yy"}}],
-             "RoomOrderNodes":[{"roomId":{"name":"room1","path":"rooms/room1/room1.yy"}}]}
-            """);
-        File.WriteAllText(Path.Combine(root, "sprites/spr_tiles/spr_tiles.yy"),
-            """{"resourceType":"GMSprite","name":"spr_tiles","frames":[{"name":"f0"}]}""");
-        using (var atlas = Atlas()) atlas.SaveAsPng(Path.Combine(root, "sprites/spr_tiles/f0.png"));
-        File.WriteAllText(Path.Combine(root, "tilesets/ts_main/ts_main.yy"),
-            """{"resourceType":"GMTileSet","name":"ts_main","spriteId":{"name":"spr_tiles","path":"sprites/spr_tiles/spr_tiles.yy"},"tileWidth":16,"tileHeight":16,"tile_count":4}""");
-        File.WriteAllText(Path.Combine(root, "rooms/room1/room1.yy"), """
-            {"resourceType":"GMRoom","name":"room1","roomSettings":{"Width":64,"Height":48},
-             "layers":[{"resourceType":"GMRTileLayer","name":"Tiles_1","depth":100,
-               "tilesetId":{"name":"ts_main","path":"tilesets/ts_main/ts_main.yy"},
-               "tiles":{"SerialiseWidth":4,"SerialiseHeight":3,"TileDataFormat":1,"TileCompressedData":[-12,-2147483648]}}]}
-            """);
-        return Path.Combine(root, "Demo.yyp");
+        using var atlas = Atlas();
+        return GameMakerFixture.Write(root, atlas);
     }
 
     private static (RoomEditorView View, Window W, TilemapCanvas Canvas, TileMap Map) OpenRoom(string yyp) =>

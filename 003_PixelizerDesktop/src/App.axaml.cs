@@ -38,8 +38,6 @@ public class App : Application
             ThemeStore.Load();
 
             var shell = new ShellWindow();
-            // Set before the switches open their views, so ShellWindow.Current can retitle them.
-            desktop.MainWindow = shell;
 
             // Switches are tested in this order and only the first one present takes effect, so
             // --editor wins over --room, --map and --palettes. A null Args makes every test false.
@@ -97,6 +95,9 @@ public class App : Application
                     shell.OpenPixelize();
                 }
             }
+
+            // Set on every path, including when no switch or file matched.
+            desktop.MainWindow = shell;
         }
 
         base.OnFrameworkInitializationCompleted();

@@ -664,7 +664,7 @@ public partial class HomeView : UserControl, IFleckTabView
         }
     }
 
-    internal static void OpenProjectInEditor(string path, ShellWindow? shell = null)
+    internal static void OpenProjectInEditor(string path, ShellWindow? shell = null, string? projectId = null)
     {
         var target = shell ?? Shell;
         try
@@ -672,7 +672,7 @@ public partial class HomeView : UserControl, IFleckTabView
             // If the file cannot be loaded, an empty editor opens instead. No error is reported.
             var loaded = FleckIO.Load(path);
             target?.OpenSpriteEditor(new SpriteEditorView(loaded.Document, loaded.Palette, loaded.Name, null, path, loaded.PaletteId, loaded.PaletteSubtitle,
-                loaded.Tile));
+                loaded.Tile), projectId);
         }
         catch
         {

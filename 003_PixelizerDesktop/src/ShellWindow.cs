@@ -121,7 +121,7 @@ public partial class ShellWindow : Window
         // This only matters while the prompt is up.
         if (_syncPrompt is null) return;
         var snap = ProjectGit.Snapshot;
-        if (snap is { Behind: > 0 }) return;       // still behind; someone synced (this session or TortoiseGit) or the project switched otherwise
+        if (snap is { Behind: > 0 }) return;       // otherwise someone synced (this session or TortoiseGit) or the project switched
         _syncPrompt = null;
         SyncToast.IsVisible = false;
     }
@@ -172,7 +172,7 @@ public partial class ShellWindow : Window
         // A view docked in the shell resolves to the ShellWindow itself and falls through to the
         // tab strip.
         if (TopLevel.GetTopLevel(view) is DetachedWindow dw) dw.SetTabTitle(title);
-        else Current?.UpdateTabTitle(view, title);
+        else (TopLevel.GetTopLevel(view) as ShellWindow ?? Current)?.UpdateTabTitle(view, title);
     }
 
     private void UpdateTabTitle(Control view, string title)

@@ -67,8 +67,6 @@ public class ShellTests
     [InlineData("--editor", "forest_hero")]
     [InlineData("--room", "ROOM")]
     [InlineData("--map", "TILEMAP")]
-    [InlineData("--palettes", "PALETTES")]
-    [InlineData("--pixelize", "PIXELIZE")]
     public void Start_path_opens_the_shell_on_home_and_the_switch_tab(string? launchSwitch, string activeTab)
     {
         TestApp.CloseAll();

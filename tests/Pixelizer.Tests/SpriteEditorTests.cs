@@ -160,41 +160,27 @@ public class SpriteEditorTests
     [InlineData(AnimDirection.PingPong, 0, new[] { 0, 1, 2, 1, 0 })]
     [InlineData(AnimDirection.Reverse, 0, new[] { 0, 2, 1, 0 })]
     [InlineData(AnimDirection.Forward, 1, new[] { 0, 1, 2 })]
-    public async Task A_pinned_tag_plays_its_direction_and_repeats(AnimDirection dir, int repeat, int[] expected)
+    public void A_pinned_tag_plays_its_direction_and_repeats(AnimDirection dir, int repeat, int[] expected)
     {
         var doc = new PixelDocument(8, 8);
         doc.AddLayer("Pixels");
         doc.InsertFrame(1);
         doc.InsertFrame(2);
-        foreach (var f in doc.Frames) f.DurationMs = 40;
         doc.ActiveFrameIndex = 0;
         doc.Tags.Add(new AnimTag { Name = "t", From = 0, To = 2, Direction = dir, Repeat = repeat });
         using var ed = Open(doc);
 
         ed.Click((Control)ed.Find<Canvas>("TagBand").Children[0]);   // pin the tag
-        var seen = new List<int> { doc.ActiveFrameIndex };
-        var strip = ed.Find<StackPanel>("FrameStrip");
         var playback = ed.Find<StackPanel>("PlaybackPanel");
-        // Every frame change re-highlights the strip (the active cell gets a 2-px border). A looping
-        // tag is paused once the expected frames are seen; a repeat count must stop by itself.
-        for (int i = 0; i < strip.Children.Count; i++)
-        {
-            int index = i;
-            strip.Children[i].PropertyChanged += (_, e) =>
-            {
-                if (e.Property != Border.BorderThicknessProperty || ((Border)strip.Children[index]).BorderThickness.Left != 2) return;
-                seen.Add(index);
-                if (seen.Count == (repeat > 0 ? expected.Length + 4 : expected.Length))
-                    Dispatcher.UIThread.Post(() => Press((Button)playback.Children[1]));
-            };
-        }
+        bool Playing() => Equals(ToolTip.GetTip(playback.Children[1]), Localizer.T("EdFramePauseTip"));
         Press((Button)playback.Children[1]);                          // play
-        bool stopped = false;
-        var until = DateTime.UtcNow.AddSeconds(10);
-        while (DateTime.UtcNow < until && !stopped)
+        // While playing, "next" takes the playback timer's own step (Advance(1)). Pressed here with
+        // no dispatcher run in between, so the timer never ticks and the order is exact.
+        var seen = new List<int> { doc.ActiveFrameIndex };
+        for (int i = 0; i < 8 && Playing(); i++)
         {
-            await Task.Delay(10);   // lets the dispatcher run the playback timer
-            stopped = Equals(ToolTip.GetTip(playback.Children[1]), Localizer.T("EdFramePlayTip"));
+            Press((Button)playback.Children[2]);
+            if (Playing()) seen.Add(doc.ActiveFrameIndex);
         }
 
         Assert.Equal(expected, repeat > 0 ? seen : seen.Take(expected.Length));

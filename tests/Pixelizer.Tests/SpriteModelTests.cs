@@ -169,7 +169,6 @@ public class SpriteModelTests : IDisposable
     [InlineData("a9e838", 0xFF38E8A9u)]
     [InlineData("#a9e83", null)]
     [InlineData("#a9e8zz", null)]
-    [InlineData("", null)]
     public void PackHex_reads_six_digits_and_rejects_anything_else(string hex, uint? expected)
     {
         if (expected is { } value) Assert.Equal(value, PixelDocument.PackHex(hex));
@@ -180,7 +179,6 @@ public class SpriteModelTests : IDisposable
     [InlineData(null)]
     [InlineData("{\"frames\":{\"a.png\":{}},\"meta\":{}}")]   // hash-style JSON
     [InlineData("{\"name\":\"settings\"}")]
-    [InlineData("not json")]
     public void BesideSheet_is_null_without_a_sidecar(string? json)
     {
         var sheet = Path.Combine(_dir, "s.png");

@@ -39,19 +39,19 @@ public static class FleckTheme
     public static void Apply(FleckPalette p)
     {
         Current = p;
-        InkBrush = Solid(p.Ink);
-        PaperBrush = Solid(p.Paper);
-        MutedBrush = Solid(p.Muted);
-        MutedFaintBrush = Solid(p.MutedFaint);
-        SurfaceSunkenBrush = Solid(p.SurfaceSunken);
-        InkMutedBrush = Solid(p.InkMuted);
-        AccentBrush = Solid(p.Accent);
-        AccentDeepBrush = Solid(p.AccentDeep);
-        AccentTextBrush = Solid(p.AccentText);
-        DividerBrush = Solid(p.Divider);
-        DangerBrush = Solid(p.Danger);
-        GoldBrush = Solid(p.Gold);
-        PaperHoverBrush = Solid(p.PaperHover);
+        InkBrush = Recolor(InkBrush, p.Ink);
+        PaperBrush = Recolor(PaperBrush, p.Paper);
+        MutedBrush = Recolor(MutedBrush, p.Muted);
+        MutedFaintBrush = Recolor(MutedFaintBrush, p.MutedFaint);
+        SurfaceSunkenBrush = Recolor(SurfaceSunkenBrush, p.SurfaceSunken);
+        InkMutedBrush = Recolor(InkMutedBrush, p.InkMuted);
+        AccentBrush = Recolor(AccentBrush, p.Accent);
+        AccentDeepBrush = Recolor(AccentDeepBrush, p.AccentDeep);
+        AccentTextBrush = Recolor(AccentTextBrush, p.AccentText);
+        DividerBrush = Recolor(DividerBrush, p.Divider);
+        DangerBrush = Recolor(DangerBrush, p.Danger);
+        GoldBrush = Recolor(GoldBrush, p.Gold);
+        PaperHoverBrush = Recolor(PaperHoverBrush, p.PaperHover);
 
         if (Application.Current is { } app)
         {
@@ -120,6 +120,15 @@ public static class FleckTheme
     }
 
     private static SolidColorBrush Solid(Color c) => new(c);
+
+    /// <summary>The brush the code already holds, in the new colour: views and dialogs that keep
+    /// it in a field follow a theme switch.</summary>
+    private static IBrush Recolor(IBrush brush, Color c)
+    {
+        if (brush is not SolidColorBrush solid) return Solid(c);
+        solid.Color = c;
+        return solid;
+    }
 
     private static BoxShadows Hard(int offset, Color c)
         => new(new BoxShadow { OffsetX = offset, OffsetY = offset, Color = c });

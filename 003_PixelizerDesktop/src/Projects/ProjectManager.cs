@@ -21,9 +21,6 @@ public static class ProjectManager
     public static FleckProject? Current { get; private set; }
     public static event Action? Changed;
 
-    /// <summary>Editors currently showing a document.</summary>
-    public static IReadOnlyList<IProjectDocument> OpenDocuments => _open;
-
     /// <summary>Class-load hook, like ProjectGit.Start.</summary>
     public static void Start() { }
 

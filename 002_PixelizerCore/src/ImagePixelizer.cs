@@ -287,11 +287,11 @@ public class ImagePixelizer
 
                 image[x, y] = new Rgba32(match.R, match.G, match.B, src.A);
 
-                // Error is measured from the unclamped sum, so overflow that the byte clamp cut
-                // off is still carried to the neighbours.
-                float errR = r - match.R;
-                float errG = g - match.G;
-                float errB = b - match.B;
+                // Error is measured from the clamped colour, so a colour the palette can't reach
+                // doesn't pile up error without bound.
+                float errR = sampled.R - match.R;
+                float errG = sampled.G - match.G;
+                float errB = sampled.B - match.B;
 
                 if (x + 1 < width)
                 {

@@ -121,6 +121,22 @@ public class CoreTests : IDisposable
         Assert.All(Palette.FromImage(result), c => Assert.Contains(c, palette));
     }
 
+    [Fact]
+    public void FloydSteinberg_OnASmallPalette_KeepsABrightShapeOnADarkGradient()
+    {
+        var gameBoy = new[] { new Rgba32(15, 56, 15), new Rgba32(48, 98, 48), new Rgba32(139, 172, 15), new Rgba32(155, 188, 15) };
+        using var img = new Image<Rgba32>(64, 48);
+        for (int y = 0; y < 48; y++)
+            for (int x = 0; x < 64; x++)
+                img[x, y] = x is >= 24 and < 40 && y is >= 16 and < 32 ? new Rgba32(255, 230, 40) : new Rgba32((byte)(x * 2), 0, (byte)(60 + y));
+        var options = new PixelizeOptions { Pixelization = 1, EnableGradient = true, UseErrorDiffusion = true, ScaleToOriginalSize = false };
+        using var result = new ImagePixelizer().Pixelize(img, options, gameBoy);
+        // The square stands out from the dark background above and beside it.
+        for (int y = 0; y < 32; y++)
+            for (int x = 0; x < 64; x++)
+                Assert.Equal(x is >= 24 and < 40 && y is >= 16 and < 32, result[x, y] != gameBoy[0]);
+    }
+
     private static Tileset Atlas(int columns = 4, int rows = 4)
     {
         var atlas = new Image<Rgba32>(columns * 2, rows * 2);

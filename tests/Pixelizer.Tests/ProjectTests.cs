@@ -102,6 +102,13 @@ public class ProjectTests : IDisposable
         Assert.Contains("Demo", texts);
         Assert.Contains("hero", texts);
         Assert.Contains(p.Dir, texts);
+
+        // The next project's remote box starts empty.
+        var remote = (TextBox)typeof(ProjectView).GetField("RemoteBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        remote.Text = "file:///demo.git";
+        ProjectManager.Create(_dir, "Other", Pal);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("", remote.Text);
         shell.Close();
     }
 
@@ -124,6 +131,31 @@ public class ProjectTests : IDisposable
         Assert.Equal(Red.PackedValue, FleckIO.Load(mine).Document.Layers[0].Pixels[0]);
         Assert.Equal(Pal.Colors, ProjectManager.Current!.Palette.Colors);
         Assert.Equal(0, ProjectManager.UndoRecolor());
+    }
+
+    [AvaloniaFact]
+    public void PaletteChange_AndUndo_KeepAnOpenEditorEqualToItsFile()
+    {
+        var p = NewProject();
+        string mine = SaveSprite(p, "mine", Red, Pal);
+        TestApp.CloseAll();
+        TestApp.Lifetime();
+        var shell = new ShellWindow();
+        shell.Show();
+        var loaded = FleckIO.Load(mine);
+        var view = new SpriteEditorView(loaded.Document, loaded.Palette, loaded.Name, null, mine, loaded.PaletteId, loaded.PaletteSubtitle);
+        shell.OpenSpriteEditor(view, p.Id);
+        Dispatcher.UIThread.RunJobs();
+        var editor = (IProjectDocument)view;
+        Rgba32 Shown() { using var t = editor.RenderThumbnail()!; return t[0, 0]; }
+        Rgba32 OnDisk() { using var t = PaletteRecolor.Thumbnail(FleckIO.Load(mine).Document); return t[0, 0]; }
+
+        // Swapped slots: the repaint turns red into blue, where a nearest-colour snap would keep red.
+        ProjectManager.ApplyPalette(ProjectManager.PlanPalette(Pal with { Colors = new[] { Blue, Red } }));
+        Assert.Equal((Blue, Blue), (OnDisk(), Shown()));
+        ProjectManager.UndoRecolor();
+        Assert.Equal((Red, Red), (OnDisk(), Shown()));
+        shell.Close();
     }
 
     [AvaloniaFact]

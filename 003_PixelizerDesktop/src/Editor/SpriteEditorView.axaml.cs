@@ -200,10 +200,25 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
     /// Recolours the canvas with the project palette and marks the document dirty, because the
     /// pixels have changed even though the user made no edit.
     /// </summary>
-    void Pixelizer.Desktop.Projects.IProjectDocument.ApplyProjectPalette(FleckPalette palette)
+    void Pixelizer.Desktop.Projects.IProjectDocument.ApplyProjectPalette(FleckPalette palette, FleckPalette? from)
     {
+        // The repaint's slot mapping goes first, so the canvas matches the repainted file; the
+        // nearest-colour snap then leaves every pixel as it is.
+        new Pixelizer.Desktop.Projects.PaletteRecolor.Mapper(palette, from).Apply(_doc);
         ApplyPaletteToCanvas(palette);
         SetDirty(true);
+    }
+
+    void Pixelizer.Desktop.Projects.IProjectDocument.ReloadFromDisk()
+    {
+        if (_savePath is null) return;
+        var loaded = FleckIO.Load(_savePath);
+        ApplyPaletteToCanvas(new FleckPalette(loaded.Palette.Name, loaded.PaletteSubtitle,
+            loaded.Palette.Colors.Select(c => new SixLabors.ImageSharp.PixelFormats.Rgba32 { PackedValue = c | 0xFF000000 }).ToArray(), loaded.PaletteId));
+        // The file's pixels replace the snapped ones, in the history step the palette load pushed.
+        RestoreSnapshot(loaded.Document.Snapshot());
+        _history[_historyPos] = _doc.Snapshot();
+        SetDirty(false);
     }
 
     SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32> Pixelizer.Desktop.Projects.IProjectDocument.RenderThumbnail()

@@ -24,12 +24,12 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
     public string? ProjectId { get; set; }
     string? IProjectDocument.SavePath => _savePath;
 
-    void IProjectDocument.ApplyProjectPalette(FleckPalette palette)
+    void IProjectDocument.ApplyProjectPalette(FleckPalette palette, FleckPalette? from)
     {
         // With no map or no tilesets there is nothing to recolour, and the tab is not marked
         // dirty.
         if (_map == null || _tilesets.Count == 0) return;
-        var mapper = new Pixelizer.Desktop.Projects.PaletteRecolor.Mapper(palette);
+        var mapper = new Pixelizer.Desktop.Projects.PaletteRecolor.Mapper(palette, from);
         foreach (var ts in _tilesets)
         {
             // Recolours the atlas of every loaded tileset, not only the one on the active layer,
@@ -40,6 +40,23 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
             OnLinkedTilesetChanged(ts);
         }
         SetDirty(true);
+    }
+
+    void IProjectDocument.ReloadFromDisk()
+    {
+        if (_savePath is { } path) OpenPath(path);
+    }
+
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        ProjectManager.Track(this);
+    }
+
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        ProjectManager.Untrack(this);
     }
 
     SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>? IProjectDocument.RenderThumbnail()

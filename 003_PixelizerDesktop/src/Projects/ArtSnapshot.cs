@@ -48,8 +48,8 @@ internal static class ArtSnapshot
         catch { return null; }
     }
 
-    /// <summary>Re-copy snapshot <paramref name="id"/> over the project files (undo). Returns files restored</summary>
-    public static int Restore(FleckProject project, string id)
+    /// <summary>Re-copy snapshot <paramref name="id"/> over the project files (undo), adding them to <paramref name="restoredPaths"/>. Returns files restored</summary>
+    public static int Restore(FleckProject project, string id, System.Collections.Generic.List<string>? restoredPaths = null)
     {
         string? dir = Folder(project.Id, id);
         if (dir is null || !Directory.Exists(dir)) return 0;
@@ -68,6 +68,7 @@ internal static class ArtSnapshot
                 // The copy keeps the snapshot's older mtime; stamping it now makes thumbnails
                 // newer than it look stale and be rebuilt.
                 File.SetLastWriteTimeUtc(target, System.DateTime.UtcNow);
+                restoredPaths?.Add(target);
                 restored++;
             }
             catch { /* best-effort */ }

@@ -11,6 +11,10 @@ public interface IProjectDocument
     /// <summary>Where the document was saved; null until its first save.</summary>
     string? SavePath { get; }
 
-    void ApplyProjectPalette(FleckPalette palette);
+    /// <summary>Moves the art onto <paramref name="palette"/>; given the palette it replaces, slot by slot as a repaint does.</summary>
+    void ApplyProjectPalette(FleckPalette palette, FleckPalette? from = null);
+
+    /// <summary>Reads the document again from <see cref="SavePath"/> (its file was restored).</summary>
+    void ReloadFromDisk();
     Image<Rgba32>? RenderThumbnail();
 }

@@ -178,7 +178,7 @@ public static class ProjectManager
         // Editors open on the repainted art follow the palette too.
         foreach (var doc in _open.ToList())
             if (doc.ProjectId == project.Id || (doc.SavePath is { } p && paths.Any(a => PathEquals(a, p))))
-                doc.ApplyProjectPalette(plan.To);
+                doc.ApplyProjectPalette(plan.To, plan.From);
         project.Rescan();
         Changed?.Invoke();
         return done;
@@ -188,8 +188,13 @@ public static class ProjectManager
     public static int UndoRecolor()
     {
         if (Current is not { } project || ArtSnapshot.Latest(project) is not { } id) return 0;
-        int restored = ArtSnapshot.Restore(project, id);
+        var paths = new List<string>();
+        int restored = ArtSnapshot.Restore(project, id, paths);
         ArtSnapshot.Forget(project, id);
+        // Editors open on the restored art show it again.
+        foreach (var doc in _open.ToList())
+            if (doc.SavePath is { } p && paths.Any(a => PathEquals(a, p)))
+                doc.ReloadFromDisk();
         ReloadFromDisk();
         return Math.Max(0, restored - 1);   // the manifest rides along in every snapshot
     }

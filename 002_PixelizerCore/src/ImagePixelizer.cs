@@ -335,12 +335,12 @@ public class ImagePixelizer
     private static void SharpenEdges(Image<Rgba32> image, IReadOnlyList<Rgba32> palette)
     {
         // The grid steps by the radius while windows span twice the radius, so neighbouring
-        // windows overlap.
+        // windows overlap. Each window is centred on its grid point, so it stays inside the image.
         for (int x = DrawingBlockRadius; x < image.Width - DrawingBlockRadius; x += DrawingBlockRadius)
         {
             for (int y = DrawingBlockRadius; y < image.Height - DrawingBlockRadius; y += DrawingBlockRadius)
             {
-                var chunk = NeighborPixels(image, x + DrawingBlockRadius, y + DrawingBlockRadius, DrawingBlockRadius).ToList();
+                var chunk = NeighborPixels(image, x, y, DrawingBlockRadius).ToList();
                 if (chunk.Count == 0)
                 {
                     continue;

@@ -81,6 +81,8 @@ public partial class HomeView : UserControl, IFleckTabView
     private readonly NewCanvasDialog _newCanvas = new();
     private readonly NewProjectDialog _newProject = new();
     private readonly LargeImageDialog _largeImage = new();
+    // The recent cards' thumbnails, disposed when the cards are rebuilt.
+    private readonly List<Bitmap> _thumbs = new();
 
     public HomeView()
     {
@@ -238,6 +240,8 @@ public partial class HomeView : UserControl, IFleckTabView
     private void BuildRecent()
     {
         RecentHost.Children.Clear();
+        foreach (var thumb in _thumbs) thumb.Dispose();
+        _thumbs.Clear();
         // Definitions are reset first so the empty state sits in a single cell, not in a leftover
         // grid.
         RecentHost.ColumnDefinitions = new ColumnDefinitions();
@@ -364,7 +368,7 @@ public partial class HomeView : UserControl, IFleckTabView
         // No interpolation, so scaled pixel art keeps hard edges.
         RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.None);
         // If the thumbnail cannot be loaded, the card is still shown with an empty preview.
-        try { image.Source = new Bitmap(r.ThumbPath); } catch { }
+        try { var bitmap = new Bitmap(r.ThumbPath); _thumbs.Add(bitmap); image.Source = bitmap; } catch { }
         var kindChip = new Border
         {
             Background = Ink,
@@ -669,14 +673,16 @@ public partial class HomeView : UserControl, IFleckTabView
         var target = shell ?? Shell;
         try
         {
-            // If the file cannot be loaded, an empty editor opens instead. No error is reported.
+            // If the file cannot be loaded, an empty editor opens instead, showing the error.
             var loaded = FleckIO.Load(path);
             target?.OpenSpriteEditor(new SpriteEditorView(loaded.Document, loaded.Palette, loaded.Name, null, path, loaded.PaletteId, loaded.PaletteSubtitle,
                 loaded.Tile), projectId);
         }
-        catch
+        catch (Exception ex)
         {
-            target?.OpenSpriteEditor(new SpriteEditorView());
+            var empty = new SpriteEditorView();
+            target?.OpenSpriteEditor(empty);
+            empty.FlashHint(Localizer.T("EdOpenFailed", ex.Message));
         }
     }
 

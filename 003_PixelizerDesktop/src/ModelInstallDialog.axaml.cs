@@ -39,9 +39,10 @@ public partial class ModelInstallDialog : UserControl
         // press dismisses the dialog.
         Panel.PointerPressed += (_, e) => e.Handled = true;
 
+        // A running download enumerates the rows, so they are rebuilt only while idle.
         Localizer.Instance.Changed += () =>
         {
-            if (IsVisible)
+            if (IsVisible && !_downloading)
                 Rebuild();
         };
     }
@@ -139,6 +140,7 @@ public partial class ModelInstallDialog : UserControl
         if (_downloading)
             return;
         _downloading = true;
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         DownloadBtn.IsEnabled = false;
         try

@@ -342,7 +342,8 @@ public partial class PixelizeView
     // ---------- compare panel: zoom & pan ----------
     private void OnCompareWheel(object? sender, PointerWheelEventArgs e)
     {
-        if (_sourceImage is null)
+        // A sideways scroll has no vertical delta and does not zoom.
+        if (_sourceImage is null || e.Delta.Y == 0)
         {
             return;
         }

@@ -137,6 +137,16 @@ public class CoreTests : IDisposable
                 Assert.Equal(x is >= 24 and < 40 && y is >= 16 and < 32, result[x, y] != gameBoy[0]);
     }
 
+    [Fact]
+    public void Drawing_RecoloursAStrayPixelInTheTopLeftBand()
+    {
+        using var img = new Image<Rgba32>(40, 40, new Rgba32(0, 0, 0));
+        img[3, 3] = new Rgba32(255, 255, 255);
+        var options = new PixelizeOptions { Pixelization = 1, Drawing = true, EnablePalette = false, ScaleToOriginalSize = false };
+        using var result = new ImagePixelizer().Pixelize(img, options, Array.Empty<Rgba32>());
+        Assert.Equal(new Rgba32(0, 0, 0), result[3, 3]);
+    }
+
     private static Tileset Atlas(int columns = 4, int rows = 4)
     {
         var atlas = new Image<Rgba32>(columns * 2, rows * 2);

@@ -156,6 +156,25 @@ public class SpriteEditorTests
         Assert.All(doc.AllLayers, l => Assert.Equal(Secondary, l.Get(1, 1)));
     }
 
+    [AvaloniaFact]
+    public void Load_palette_snaps_each_colour_and_keeps_its_alpha()
+    {
+        var doc = new PixelDocument(4, 4);
+        doc.AddLayer("Pixels").Set(1, 1, PixelDocument.Pack(250, 10, 10, 128));
+        using var ed = Open(doc);
+
+        Press(ed.Find<Button>("PalLoadBtn"));
+        ed.Win.UpdateLayout();
+        var dialog = ed.View.GetLogicalDescendants().OfType<LoadPaletteDialog>().Single();
+        ed.Click((Control)dialog.FindControl<Panel>("PaletteList")!.Children[0]);
+        Press(dialog.FindControl<Button>("ApplyBtn")!);
+        Dispatcher.UIThread.RunJobs();
+
+        var p = doc.Layers[0].Get(1, 1);
+        Assert.Equal(128u, p >> 24);
+        Assert.Contains(p | 0xFF000000, FleckPalettes.All[0].Packed());
+    }
+
     [AvaloniaTheory]
     [InlineData(AnimDirection.PingPong, 0, new[] { 0, 1, 2, 1, 0 })]
     [InlineData(AnimDirection.Reverse, 0, new[] { 0, 2, 1, 0 })]

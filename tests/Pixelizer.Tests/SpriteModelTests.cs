@@ -100,6 +100,35 @@ public class SpriteModelTests : IDisposable
     }
 
     [Fact]
+    public void Xfleck_moved_with_absolute_paths_saves_its_files_in_its_own_folder()
+    {
+        var made = Path.Combine(_dir, "made", "hero.xfleck");
+        var moved = Path.Combine(_dir, "moved", "hero.xfleck");
+        Directory.CreateDirectory(Path.GetDirectoryName(made)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+        var palette = ("Two", new[] { Red, Blue });
+        FleckIO.Save(made, Sample(), palette, "hero");
+        // The manifest names its files by absolute paths into the folder it was made in.
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(made))!;
+        foreach (var frame in json["Frames"]!.AsArray())
+        {
+            frame!["Render"] = Path.Combine(Path.GetDirectoryName(made)!, (string)frame["Render"]!);
+            foreach (var layer in frame["Layers"]!.AsArray())
+                layer!["File"] = Path.Combine(Path.GetDirectoryName(made)!, (string)layer["File"]!);
+        }
+        File.WriteAllText(moved, json.ToJsonString());
+        var before = Directory.GetFiles(Path.GetDirectoryName(made)!, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);
+
+        var doc = FleckIO.Load(moved).Document;
+        doc.SetPixel(doc.ActiveLayer, 2, 2, Red);
+        FleckIO.Save(moved, doc, palette, "hero");
+
+        Assert.All(before, f => Assert.Equal(f.Value, File.ReadAllBytes(f.Key)));
+        Assert.DoesNotContain(XFleckDocument.ClaimedFiles(moved), Path.IsPathRooted);
+        Assert.Equal(Composite(doc, 0), Composite(FleckIO.Load(moved).Document, 0));
+    }
+
+    [Fact]
     public void Sheet_with_sidecar_imports_back_as_frames_durations_and_tags()
     {
         var doc = Sample();

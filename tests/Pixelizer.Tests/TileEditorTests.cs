@@ -169,7 +169,8 @@ public class TileEditorTests
         var (view, w, canvas, map) = OpenMap(path);
 
         PickTile(w, Find<TilePicker>(view, "Picker"), 1);
-        Tap(w, CellPoint(w, canvas, map, 0, 0));                       // stamp red
+        Drag(w, CellPoint(w, canvas, map, 0, 0), CellPoint(w, canvas, map, 3, 0), MouseButton.Left);  // stamp red
+        Drag(w, CellPoint(w, canvas, map, 3, 0), CellPoint(w, canvas, map, 1, 0), MouseButton.Right); // erase 1-3
         Press(w, Avalonia.Input.Key.G);                                 // fill tool
         PickTile(w, Find<TilePicker>(view, "Picker"), 2);
         Tap(w, CellPoint(w, canvas, map, 3, 2));                       // fill the empty rest blue

@@ -639,9 +639,9 @@ public partial class SpriteEditorView
                     map[key] = snapped;
                 }
 
-                // The snapped value always carries alpha 255 from Pack, so the pixel's original
-                // alpha is written back over it.
-                layer.Pixels[i] = (p & 0xFF000000) | snapped;
+                // The snapped value always carries alpha 255 from Pack, so its alpha byte is
+                // replaced by the pixel's original alpha.
+                layer.Pixels[i] = (p & 0xFF000000) | (snapped & 0x00FFFFFF);
             }
         }
 
@@ -810,7 +810,7 @@ public partial class SpriteEditorView
     }
 
     /// <summary>Shows a command-bar message, restarting its fade timer.</summary>
-    private void FlashHint(string message)
+    internal void FlashHint(string message)
     {
         StatusHintText.Text = message;
         // Stopping first makes a repeated hint restart the full fade period.

@@ -101,7 +101,8 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
             || cell.Child is not StackPanel col
             || col.Children.FirstOrDefault() is not Image thumb)
             return;
-        thumb.Source = FleckAssets.ToBitmap(FrameThumb(index));
+        using var image = FrameThumb(index);
+        thumb.Source = FleckAssets.ToBitmap(image);
     }
 
     /// <summary>Highlights the active frame's cell in the filmstrip — toggles a thickness

@@ -354,9 +354,10 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
 
     private Border BuildFrameCell(int index)
     {
+        using var image = FrameThumb(index);
         var thumb = new Image
         {
-            Source = FleckAssets.ToBitmap(FrameThumb(index)),
+            Source = FleckAssets.ToBitmap(image),
             Stretch = Stretch.Uniform,
         };
         RenderOptions.SetBitmapInterpolationMode(thumb, BitmapInterpolationMode.None);

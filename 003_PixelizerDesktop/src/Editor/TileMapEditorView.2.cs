@@ -232,14 +232,14 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
 
     private void ClampBrush(Tileset ts)
     {
-        // Math.Max keeps the upper bound at zero or above for an empty tileset, since Math.Clamp
-        // throws when max is below min.
+        // Math.Max keeps each upper bound at or above its lower bound for an empty tileset, since
+        // Math.Clamp throws when max is below min.
         _brushCol = Math.Clamp(_brushCol, 0, Math.Max(0, ts.Columns - 1));
         _brushRow = Math.Clamp(_brushRow, 0, Math.Max(0, ts.Rows - 1));
         // Width and height are clamped after column and row, so the region never runs past the
         // tileset edge; e.g. with 8 columns and _brushCol 6, a width of 5 becomes 2.
-        _brushW = Math.Clamp(_brushW, 1, ts.Columns - _brushCol);
-        _brushH = Math.Clamp(_brushH, 1, ts.Rows - _brushRow);
+        _brushW = Math.Clamp(_brushW, 1, Math.Max(1, ts.Columns - _brushCol));
+        _brushH = Math.Clamp(_brushH, 1, Math.Max(1, ts.Rows - _brushRow));
     }
 
     private void SetActiveLayer(int index)

@@ -90,7 +90,8 @@ public static class XFleckDocument
         var stem = Path.GetFileNameWithoutExtension(path);
 
         // Layer ids carry over positionally from the first saved frame; new layers get new ids.
-        // Frame ids, render names and layer files carry over from the previous save as well.
+        // Frame ids, render names and layer files carry over from the previous save as well, when
+        // they lie inside the manifest's folder.
         var previousFrames = FramesOf(ReadDto(path));
 
         var dto = new DocDto
@@ -115,7 +116,7 @@ public static class XFleckDocument
             {
                 Id = existing?.Id is { Length: > 0 } id ? id : Guid.NewGuid().ToString("D"),
                 DurationMs = doc.Frames[f].DurationMs,
-                Render = existing?.Render is { Length: > 0 } render ? render : f == 0 ? stem + ".png" : $"{stem}_{f + 1:D3}.png",
+                Render = existing?.Render is { Length: > 0 } render && InFolder(dir, render) ? render : f == 0 ? stem + ".png" : $"{stem}_{f + 1:D3}.png",
             };
             for (int i = 0; i < doc.Frames[f].Layers.Count; i++)
             {
@@ -123,7 +124,7 @@ public static class XFleckDocument
                 layer.Trim(doc.Width, doc.Height);
                 var lid = i < layerIds.Count ? layerIds[i] : Guid.NewGuid().ToString("D");
                 var prev = existing?.Layers.ElementAtOrDefault(i);
-                var rel = prev is { File.Length: > 0 } pf ? pf.File : Path.Combine("layers", stem, frameDto.Id, lid + ".png");
+                var rel = prev is { File.Length: > 0 } pf && InFolder(dir, pf.File) ? pf.File : Path.Combine("layers", stem, frameDto.Id, lid + ".png");
                 var crop = CanvasCrop(layer, doc.Width, doc.Height);
                 WritePng(Path.Combine(dir, rel), crop, doc.Width, doc.Height);
                 frameDto.Layers.Add(new LayerDto
@@ -317,6 +318,13 @@ public static class XFleckDocument
         for (int y = 0; y < img.Height; y++)
             for (int x = 0; x < img.Width; x++)
                 if (img[x, y].PackedValue != 0) layer.Set(originX + x, originY + y, img[x, y].PackedValue);
+    }
+
+    /// <summary>True when a file named by a manifest lies inside the manifest's folder.</summary>
+    static bool InFolder(string dir, string file)
+    {
+        var back = Path.GetRelativePath(dir, Path.GetFullPath(Path.Combine(dir, file)));
+        return !Path.IsPathRooted(back) && back != ".." && !back.StartsWith(".." + Path.DirectorySeparatorChar);
     }
 
     static void WritePng(string path, uint[] pixels, int width, int height)

@@ -361,6 +361,7 @@ internal static class LocStrings
             ["AxDone"] = ("Exported {0}", "Экспортировано: {0}"),
             ["AxDoneSequence"] = ("Exported {0} frames to {1}", "Экспортировано {0} кадр. в {1}"),
             ["AxFailed"] = ("Export failed — {0}", "Экспорт не удался — {0}"),
+            ["EdOpenFailed"] = ("Failed to open: {0}", "Не удалось открыть: {0}"),
 
             // попап длительности кадра
             ["HoldTitle"] = ("Frame {0} timing", "Тайминг кадра {0}"),

@@ -302,16 +302,26 @@ public sealed class GameMakerRoom
 
     private string EnsureUniqueLayerName(string baseName)
     {
-        // Names are compared case-insensitively and only among top-level layers. If "Tiles" and
-        // "Tiles_2" exist, the result is "Tiles_3".
+        // Names are compared case-insensitively among all layers, nested folders included. If
+        // "Tiles" and "Tiles_2" exist, the result is "Tiles_3".
         HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
         if (_root["layers"] is JsonArray layers)
         {
-            foreach (JsonNode? node in layers)
+            Collect(layers);
+        }
+
+        void Collect(JsonArray level)
+        {
+            foreach (JsonNode? node in level)
             {
                 if (node is JsonObject layer && GameMakerYy.Name(layer) is string n)
                 {
                     names.Add(n);
+                }
+
+                if (node is JsonObject folder && folder["layers"] is JsonArray nested)
+                {
+                    Collect(nested);
                 }
             }
         }

@@ -75,7 +75,8 @@ internal static class GameMakerTileset
     /// </summary>
     private static string? ResolveSpriteImage(JsonObject? spriteRef, string? projectRoot)
     {
-        var sprite = GameMakerYy.ResolveRef(spriteRef, projectRoot);
+        // Without a project root the sprite reference cannot be resolved.
+        var sprite = projectRoot is null ? null : GameMakerYy.ResolveRef(spriteRef, projectRoot);
         if (sprite is null || !File.Exists(sprite))
             return null;
         var dir = Path.GetDirectoryName(sprite)!;

@@ -56,7 +56,7 @@ public static class GridRefine
             return null;
         }
 
-        SixLabors.ImageSharp.Image<Rgba32> upscaled = SpritePostProcessor.IntegerUpscale(init, 8);
+        SixLabors.ImageSharp.Image<Rgba32> upscaled = SpritePostProcessor.IntegerUpscale(init, CellSize);
         try
         {
             SpriteGenRequest redraw = new()
@@ -79,7 +79,7 @@ public static class GridRefine
 
             // The returned grid is PixelGrid(8, 0, 0, 99), which matches the 8x upscale so that
             // the post-process can snap to it.
-            return new Result(await generator.GenerateAsync(redraw, progress, cancellationToken), new PixelGrid(8, 0, 0, 99));
+            return new Result(await generator.GenerateAsync(redraw, progress, cancellationToken), new PixelGrid(CellSize, 0, 0, 99));
         }
         finally
         {

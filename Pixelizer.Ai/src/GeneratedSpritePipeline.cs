@@ -39,8 +39,8 @@ public static class GeneratedSpritePipeline
     /// detected), the sprite is fitted with whole-factor scaling; otherwise the legacy fit is
     /// used. Palette quantization, dithering and the cleanup passes follow.
     /// </remarks>
-    public static SixLabors.ImageSharp.Image<Rgba32> Process(
-        SixLabors.ImageSharp.Image<Rgba32> raw,
+    public static Image<Rgba32> Process(
+        Image<Rgba32> raw,
         GeneratedPixelizeOptions options,
         IReadOnlyList<Rgba32>? palette) => Process(raw, options, palette, out _);
 
@@ -49,8 +49,8 @@ public static class GeneratedSpritePipeline
     /// backdrop keyed out. Returns the working image, the grid used (if any) and the size of
     /// the image right after the snap.
     /// </summary>
-    internal static (SixLabors.ImageSharp.Image<Rgba32> Work, PixelGrid? KnownGrid, int RawWidth, int RawHeight) SnapAndKey(
-        SixLabors.ImageSharp.Image<Rgba32> raw,
+    internal static (Image<Rgba32> Work, PixelGrid? KnownGrid, int RawWidth, int RawHeight) SnapAndKey(
+        Image<Rgba32> raw,
         GeneratedPixelizeOptions options)
     {
         PixelGrid? grid = options.KnownGrid;
@@ -129,16 +129,16 @@ public static class GeneratedSpritePipeline
         return (work, grid, rawWidth, rawHeight);
     }
 
-    public static SixLabors.ImageSharp.Image<Rgba32> Process(
-        SixLabors.ImageSharp.Image<Rgba32> raw,
+    public static Image<Rgba32> Process(
+        Image<Rgba32> raw,
         GeneratedPixelizeOptions options,
         IReadOnlyList<Rgba32>? palette,
         out PipelineReport report)
     {
-        (SixLabors.ImageSharp.Image<Rgba32> work, PixelGrid? known, int rawW, int rawH) = SnapAndKey(raw, options);
+        (Image<Rgba32> work, PixelGrid? known, int rawW, int rawH) = SnapAndKey(raw, options);
         // This stays null until a fit has produced an image. The catch block disposes whichever of
         // work and fitted still holds one.
-        SixLabors.ImageSharp.Image<Rgba32>? fitted = null;
+        Image<Rgba32>? fitted = null;
         report = new PipelineReport(known, rawW, rawH);
         try
         {
@@ -226,17 +226,17 @@ public static class GeneratedSpritePipeline
     /// possible, so the hard edges survive the resize. Ownership of the working image
     /// transfers in: it is disposed (or returned) and the reference is cleared.
     /// </summary>
-    private static SixLabors.ImageSharp.Image<Rgba32> FitNative(
-        ref SixLabors.ImageSharp.Image<Rgba32> work,
+    private static Image<Rgba32> FitNative(
+        ref Image<Rgba32> work,
         GeneratedPixelizeOptions options,
         bool cropped)
     {
         int tw = options.TargetWidth, th = options.TargetHeight;
 
-        SixLabors.ImageSharp.Image<Rgba32> canvas;
+        Image<Rgba32> canvas;
         if (cropped)
         {
-            SixLabors.ImageSharp.Image<Rgba32> spriteSized;
+            Image<Rgba32> spriteSized;
             if (work.Width <= tw && work.Height <= th)
             {
                 // The sprite fits under the target size: one uniform nearest pass up.
@@ -312,12 +312,12 @@ public static class GeneratedSpritePipeline
     }
 
     /// <summary>The fit used when no pixel grid is known.</summary>
-    private static SixLabors.ImageSharp.Image<Rgba32> FitLegacy(
-        ref SixLabors.ImageSharp.Image<Rgba32> work,
+    private static Image<Rgba32> FitLegacy(
+        ref Image<Rgba32> work,
         GeneratedPixelizeOptions options,
         bool cropped)
     {
-        SixLabors.ImageSharp.Image<Rgba32> fitted;
+        Image<Rgba32> fitted;
         if (cropped)
         {
             fitted = SpritePostProcessor.ResizeToFit(work, options.TargetWidth, options.TargetHeight, options.UseKCentroid);

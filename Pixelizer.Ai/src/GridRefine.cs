@@ -38,7 +38,7 @@ public static class GridRefine
     public static async Task<Result?> RunAsync(
         ISpriteGenerator generator,
         SpriteGenRequest request,
-        SixLabors.ImageSharp.Image<Rgba32> raw,
+        Image<Rgba32> raw,
         GeneratedPixelizeOptions options,
         IProgress<GenerationProgress>? progress = null,
         CancellationToken cancellationToken = default)
@@ -50,13 +50,13 @@ public static class GridRefine
         // multiple is 4, which gives cellsW 128 and cellsH 64.
         int cellsW = Math.Clamp((Math.Max(options.TargetWidth * multiple, 64) + 7) / 8 * 8, 64, 128);
         int cellsH = Math.Clamp((Math.Max(options.TargetHeight * multiple, 64) + 7) / 8 * 8, 64, 128);
-        SixLabors.ImageSharp.Image<Rgba32>? init = BuildInitCanvas(raw, options, cellsW, cellsH, multiple);
+        Image<Rgba32>? init = BuildInitCanvas(raw, options, cellsW, cellsH, multiple);
         if (init is null)
         {
             return null;
         }
 
-        SixLabors.ImageSharp.Image<Rgba32> upscaled = SpritePostProcessor.IntegerUpscale(init, CellSize);
+        Image<Rgba32> upscaled = SpritePostProcessor.IntegerUpscale(init, CellSize);
         try
         {
             SpriteGenRequest redraw = new()
@@ -94,13 +94,13 @@ public static class GridRefine
     /// The init canvas for the redraw: the raw sprite, snapped and keyed off its background,
     /// placed in the middle of a cellsW x cellsH canvas on pure white.
     /// </summary>
-    private static SixLabors.ImageSharp.Image<Rgba32>? BuildInitCanvas(
-        SixLabors.ImageSharp.Image<Rgba32> raw, GeneratedPixelizeOptions options, int cellsW, int cellsH, int multiple)
+    private static Image<Rgba32>? BuildInitCanvas(
+        Image<Rgba32> raw, GeneratedPixelizeOptions options, int cellsW, int cellsH, int multiple)
     {
         // AutoCrop follows TransparentBackground, so the sprite is cropped exactly when it is
         // keyed. Padding and the other fit options are left at their defaults.
         GeneratedPixelizeOptions keyOptions = new() { TransparentBackground = options.TransparentBackground, BackgroundTolerance = options.BackgroundTolerance, AutoCrop = options.TransparentBackground, SnapToGrid = options.SnapToGrid, KnownGrid = options.KnownGrid };
-        (SixLabors.ImageSharp.Image<Rgba32> keyed, PixelGrid? detected, _, _) = GeneratedSpritePipeline.SnapAndKey(raw, keyOptions);
+        (Image<Rgba32> keyed, PixelGrid? detected, _, _) = GeneratedSpritePipeline.SnapAndKey(raw, keyOptions);
         if (detected is null)
         {
             // No grid detected: fall back to a fixed 8px grid.

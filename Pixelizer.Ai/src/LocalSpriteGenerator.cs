@@ -135,7 +135,7 @@ public sealed class LocalSpriteGenerator : ISpriteGenerator, IDisposable
         get
         {
             EnsureBackend();
-            var best = StableDiffusion.NET.Backends.ActiveBackends
+            var best = Backends.ActiveBackends
                 .Where(b => b.IsAvailable)
                 .OrderByDescending(b => b.Priority)
                 .FirstOrDefault();

@@ -6,6 +6,6 @@ namespace Pixelizer.Ai;
 /// trade is never hidden (README non-goals).</summary>
 /// <param name="Grid">Unit cells of the render (may be fractional); null when
 /// the detector declined to recover a grid.</param>
-/// <param name="NativeWidth">Width of the generated image before snapping.</param>
-/// <param name="NativeHeight">Height of the generated image before snapping.</param>
+/// <param name="NativeWidth">Width of the generated image right after snapping.</param>
+/// <param name="NativeHeight">Height of the generated image right after snapping.</param>
 public readonly record struct PipelineReport(PixelGrid? Grid, int NativeWidth, int NativeHeight);

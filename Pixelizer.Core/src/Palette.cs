@@ -1,244 +1,275 @@
-using System.Globalization;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing.Processors.Quantization;
 
 namespace Pixelizer.Core;
 
 /// <summary>
-/// Reading and writing color palettes. Import accepts the common formats:
-///
-///   .gpl   GIMP / Inkscape palettes
-///   .hex   a list of hex colors, one per line
-///   .txt   Paint.NET ARGB palette
-///   .pal   JASC (Paint Shop Pro) palette
-///   .png / .gif / .bmp ...  ANY image file works too — its colors ARE
-///          the palette (if it has at most maxImageColors colors);
-///          otherwise a palette is extracted from it.
+/// Colour palettes taken from images: the exact colours of a swatch image, or a palette
+/// extracted from any picture.
 /// </summary>
-public static class PaletteFile
+public static class Palette
 {
-    /// <summary>File extensions the palette importer understands (for OpenFileDialog).</summary>
-    public static readonly string[] Extensions =
-        { "png", "gif", "bmp", "jpg", "jpeg", "gpl", "hex", "pal", "txt" };
-
-    /// <summary>Loads the colors from any supported palette file, in file order.</summary>
-    public static IReadOnlyList<Rgba32> Load(string path, int maxImageColors = 64, int extractCount = 16)
-    {
-        // Only the extension picks the parser, compared case-insensitively; any unlisted
-        // extension, including none, is handed to the image loader.
-        string ext = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-        switch (ext)
-        {
-            case "gpl": return ParseGimp(File.ReadAllLines(path));
-            case "hex": return ParseHexLines(File.ReadAllLines(path));
-            case "txt": return ParsePaintNet(File.ReadAllLines(path));
-            case "pal": return ParseJasc(File.ReadAllLines(path));
-            default:    return LoadFromImage(path, maxImageColors, extractCount);
-        }
-    }
-
     /// <summary>
-    /// An image is its own palette when it has at most
-    /// <paramref name="maxImageColors"/> colors — these are swatch images,
-    /// one color per cell, in row-major order. Images with MORE colors are
-    /// EXTRACTED: <paramref name="extractCount"/> (default 16) colors are
-    /// selected by median cut, so ANY picture becomes a usable palette.
+    /// The distinct visible colours of a swatch image in row-major, first-seen order, made opaque.
+    /// Transparent pixels are skipped, so an image with nothing visible gives an empty list.
     /// </summary>
-    private static IReadOnlyList<Rgba32> LoadFromImage(string path, int maxImageColors, int extractCount)
-    {
-        using var img = Image.Load<Rgba32>(path);
-        var colors = Palette.FromImage(img);
-        // An image with no colours or more than maxImageColors is sent to extraction, so a swatch
-        // image must stay at or under the limit to keep its exact colours and order.
-        return colors.Count > 0 && colors.Count <= maxImageColors
-            ? colors
-            : Palette.Extract(img, extractCount, PaletteExtractionAlgorithm.MedianCut, 1, 4d);
-    }
-
-    /// <summary>
-    /// GIMP palette: a "GIMP Palette" header, optional "Name:"/"Columns:"
-    /// fields, then one "R G B  [name]" line per color.
-    /// </summary>
-    public static IReadOnlyList<Rgba32> ParseGimp(IEnumerable<string> lines)
-    {
-        var colors = new List<Rgba32>();
-        foreach (string raw in lines)
-        {
-            string line = raw.Trim();
-            // Any line holding a colon is skipped as a header field, so a colour line whose name
-            // contains ':' is dropped too.
-            if (line.Length == 0 || line.StartsWith('#') ||
-                line.StartsWith("GIMP", StringComparison.OrdinalIgnoreCase) ||
-                line.Contains(':'))   // Name:/Columns: fields
-                continue;
-
-            // A null separator splits on any whitespace, so tabs and runs of spaces between R, G
-            // and B are fine; anything after the third value is the colour name and is ignored.
-            string[] parts = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length >= 3 &&
-                byte.TryParse(parts[0], out byte r) &&
-                byte.TryParse(parts[1], out byte g) &&
-                byte.TryParse(parts[2], out byte b))
-                colors.Add(new Rgba32(r, g, b));
-        }
-        // Duplicates are removed with the first occurrence kept, so file order survives.
-        return Distinct(colors);
-    }
-
-    /// <summary>Hex list: one color per line, with or without '#' or 0x.</summary>
-    public static IReadOnlyList<Rgba32> ParseHexLines(IEnumerable<string> lines)
-    {
-        var colors = new List<Rgba32>();
-        foreach (string raw in lines)
-        {
-            // '#' is stripped before the 0x check, so "#0x..." is accepted as well.
-            string line = raw.Trim().TrimStart('#');
-            if (line.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) line = line[2..];
-            // Only exactly six hex digits count; three-digit shorthand or eight-digit values are
-            // skipped without error.
-            if (line.Length == 6 &&
-                uint.TryParse(line, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
-                colors.Add(new Rgba32((byte)(v >> 16), (byte)(v >> 8), (byte)v));
-        }
-        return Distinct(colors);
-    }
-
-    /// <summary>Paint.NET palette: hex ARGB colors, one per line; ';' is a comment.</summary>
-    public static IReadOnlyList<Rgba32> ParsePaintNet(IEnumerable<string> lines)
-    {
-        var colors = new List<Rgba32>();
-        foreach (string raw in lines)
-        {
-            string line = raw.Trim();
-            if (line.Length == 0 || line.StartsWith(';')) continue;
-            // For eight digits the top byte is alpha and is dropped; for example FF336699 becomes
-            // R=0x33, G=0x66, B=0x99 with alpha 255.
-            if (line.Length == 8 &&
-                uint.TryParse(line, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
-                colors.Add(new Rgba32((byte)(v >> 16), (byte)(v >> 8), (byte)v));
-            else if (line.Length == 6 &&
-                     uint.TryParse(line, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint rgb))
-                colors.Add(new Rgba32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
-        }
-        return Distinct(colors);
-    }
-
-    /// <summary>
-    /// JASC-PAL: "JASC-PAL", a version line, the color count, then
-    /// "R G B" lines — all values are BYTES 0..255 (no 8-bit scaling).
-    /// </summary>
-    public static IReadOnlyList<Rgba32> ParseJasc(IReadOnlyList<string> lines)
-    {
-        var colors = new List<Rgba32>();
-        // With the JASC-PAL header, the header, version and count lines are skipped; without it
-        // every line is tried, and any line that is not three bytes is ignored.
-        int start = lines.Count > 0 && lines[0].Trim().Equals("JASC-PAL", StringComparison.OrdinalIgnoreCase) ? 3 : 0;
-        for (int i = start; i < lines.Count; i++)
-        {
-            string[] parts = lines[i].Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length >= 3 &&
-                byte.TryParse(parts[0], out byte r) &&
-                byte.TryParse(parts[1], out byte g) &&
-                byte.TryParse(parts[2], out byte b))
-                colors.Add(new Rgba32(r, g, b));
-        }
-        return Distinct(colors);
-    }
-
-    /// <summary>
-    /// Keeps the first occurrence of each colour in its original position; alpha is part of the
-    /// key.
-    /// </summary>
-    private static IReadOnlyList<Rgba32> Distinct(List<Rgba32> colors)
+    public static IReadOnlyList<Rgba32> FromImage(Image<Rgba32> image)
     {
         var seen = new HashSet<Rgba32>();
-        var result = new List<Rgba32>(colors.Count);
-        foreach (var c in colors)
-            if (seen.Add(c)) result.Add(c);
-        return result;
-    }
-}
-
-/// <summary>
-/// Nearest-color lookup that exploits the structure of CIELAB: colors are
-/// held sorted by lightness, so a query starts near its own lightness and
-/// walks outward, stopping as soon as "lightness distance squared" exceeds
-/// the best full distance found — a sound bound, since squared Euclidean
-/// distance is always at least the squared lightness difference.
-/// </summary>
-public sealed class PerceptualPaletteIndex
-{
-    private readonly Rgba32[] _colors;
-    private readonly LabColor[] _labs;
-
-    public PerceptualPaletteIndex(IReadOnlyList<Rgba32> palette)
-    {
-        // Sorting by L is what lets FindNearest stop its outward walk early; both arrays share
-        // this order.
-        var pairs = palette
-            .Select(c => (c, lab: ColorSpace.ToLab(c)))
-            .OrderBy(p => p.lab.L)
-            .ToArray();
-        _colors = pairs.Select(p => p.c).ToArray();
-        _labs = pairs.Select(p => p.lab).ToArray();
-    }
-
-    public Rgba32 FindNearest(Rgba32 color)
-    {
-        // An empty palette returns the query unchanged.
-        if (_colors.Length == 0) return color;
-        var target = ColorSpace.ToLab(color);
-
-        // The search starts at the first colour whose L is at least the target's, with up and down
-        // walking away from it on each side.
-        int up = FirstIndexAtOrAboveL(target.L);
-        int down = up - 1;
-        int bestIdx = 0;
-        double bestDist = double.MaxValue;
-        bool moved;
-        do
+        var colors = new List<Rgba32>();
+        for (int y = 0; y < image.Height; y++)
         {
-            moved = false;
-            if (up < _labs.Length)
+            for (int x = 0; x < image.Width; x++)
             {
-                double dl = _labs[up].L - target.L;
-                // Once this side's lightness gap squared reaches the best full distance, every
-                // colour further along is at least as far, so the side is closed.
-                if (dl * dl < bestDist)
-                {
-                    double d = target.SquaredDistanceTo(_labs[up]);
-                    if (d < bestDist) { bestDist = d; bestIdx = up; }
-                    up++; moved = true;
-                }
-                else up = _labs.Length;
-            }
-            if (down >= 0)
-            {
-                double dl = target.L - _labs[down].L;
-                if (dl * dl < bestDist)
-                {
-                    double d = target.SquaredDistanceTo(_labs[down]);
-                    if (d < bestDist) { bestDist = d; bestIdx = down; }
-                    down--; moved = true;
-                }
-                else down = -1;
+                Rgba32 p = image[x, y];
+                if (p.A == 0)
+                    continue;
+                p.A = 255;
+                if (seen.Add(p))
+                    colors.Add(p);
             }
         }
-        while (moved);
-
-        return _colors[bestIdx];
+        return colors;
     }
 
-    /// <summary>First index whose lightness is at or above <paramref name="l"/>.</summary>
-    private int FirstIndexAtOrAboveL(double l)
+    public static IEnumerable<Rgba32> DistinctColors(Image<Rgba32> image) => FromImage(image);
+
+    /// <summary>
+    /// At most <paramref name="count"/> opaque colours that stand for the image: its exact colours
+    /// when it has no more than that, else a palette extracted by <paramref name="algorithm"/>.
+    /// <paramref name="seed"/> drives k-means only. Colours closer than <paramref name="minDeltaE"/>
+    /// in CIELAB are merged. The same inputs always give the same palette.
+    /// </summary>
+    public static IReadOnlyList<Rgba32> Extract(Image<Rgba32> image, int count,
+        PaletteExtractionAlgorithm algorithm = PaletteExtractionAlgorithm.MedianCut, int seed = 1, double minDeltaE = 0)
     {
-        int lo = 0, hi = _labs.Length;
-        while (lo < hi)
+        count = Math.Max(1, count);
+        // Colours are binned to 5 bits a channel first, so a large photo costs one pass over its
+        // pixels and the algorithms work on at most 32768 weighted bins.
+        var exact = new Dictionary<Rgba32, int>();
+        var bins = new Dictionary<int, Bin>();
+        bool fewColors = true;
+        image.ProcessPixelRows(rows =>
         {
-            // lo + hi cannot overflow for any palette that fits in an array.
-            int mid = (lo + hi) / 2;
-            if (_labs[mid].L < l) lo = mid + 1; else hi = mid;
+            for (int y = 0; y < rows.Height; y++)
+            {
+                foreach (Rgba32 pixel in rows.GetRowSpan(y))
+                {
+                    if (pixel.A == 0)
+                        continue;
+                    Rgba32 p = pixel;
+                    p.A = 255;
+                    if (fewColors)
+                    {
+                        exact[p] = exact.TryGetValue(p, out int n) ? n + 1 : 1;
+                        fewColors = exact.Count <= count;
+                    }
+                    int key = (p.R >> 3) << 10 | (p.G >> 3) << 5 | p.B >> 3;
+                    if (!bins.TryGetValue(key, out Bin? bin))
+                        bins[key] = bin = new Bin();
+                    bin.Add(p);
+                }
+            }
+        });
+
+        List<Bin> weighted;
+        if (fewColors)
+        {
+            weighted = exact.Select(kv => { var b = new Bin(); b.Add(kv.Key, kv.Value); return b; }).ToList();
         }
-        return lo;
+        else
+        {
+            var binList = bins.OrderBy(kv => kv.Key).Select(kv => kv.Value).ToList();
+            weighted = algorithm switch
+            {
+                PaletteExtractionAlgorithm.KMeans => KMeans(binList, count, seed),
+                PaletteExtractionAlgorithm.Octree => Octree(binList, count),
+                _ => MedianCut(binList, count),
+            };
+        }
+        return MergeSimilar(weighted, minDeltaE);
+    }
+
+    private sealed class Bin
+    {
+        public long R, G, B, N;
+
+        /// <summary>The sum of the squared channels of every pixel, for the colour error.</summary>
+        public double Q;
+
+        public void Add(Rgba32 c, long n = 1)
+        {
+            R += c.R * n;
+            G += c.G * n;
+            B += c.B * n;
+            N += n;
+            Q += ((double)c.R * c.R + (double)c.G * c.G + (double)c.B * c.B) * n;
+        }
+
+        public void Add(Bin other, int sign = 1)
+        {
+            R += sign * other.R;
+            G += sign * other.G;
+            B += sign * other.B;
+            N += sign * other.N;
+            Q += sign * other.Q;
+        }
+
+        /// <summary>The summed squared distance of the pixels from their mean colour.</summary>
+        public double Error => N == 0 ? 0 : Q - ((double)R * R + (double)G * G + (double)B * B) / N;
+
+        public double Channel(int axis) => (axis == 0 ? R : axis == 1 ? G : B) / (double)N;
+
+        public Rgba32 Color => new((byte)((R + N / 2) / N), (byte)((G + N / 2) / N), (byte)((B + N / 2) / N), 255);
+    }
+
+    private static List<Bin> MedianCut(List<Bin> bins, int count)
+    {
+        var boxes = new List<List<Bin>> { bins };
+        while (boxes.Count < count)
+        {
+            // The box with the largest colour error is cut in two, along the channel and at the
+            // place that leave the least error on both sides (a variance-weighted median).
+            int best = -1;
+            double bestError = 0;
+            for (int i = 0; i < boxes.Count; i++)
+            {
+                double error = boxes[i].Count < 2 ? 0 : Sum(boxes[i]).Error;
+                if (error > bestError)
+                {
+                    bestError = error;
+                    best = i;
+                }
+            }
+            if (best < 0)
+                break;
+            List<Bin>? sortedBest = null;
+            int bestCut = 0;
+            double leastError = double.MaxValue;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                var sorted = boxes[best].OrderBy(b => b.Channel(axis)).ToList();
+                var before = new Bin();
+                var after = Sum(sorted);
+                for (int cut = 1; cut < sorted.Count; cut++)
+                {
+                    before.Add(sorted[cut - 1]);
+                    after.Add(sorted[cut - 1], -1);
+                    double error = before.Error + after.Error;
+                    if (error < leastError)
+                    {
+                        leastError = error;
+                        sortedBest = sorted;
+                        bestCut = cut;
+                    }
+                }
+            }
+            boxes[best] = sortedBest!.GetRange(0, bestCut);
+            boxes.Add(sortedBest.GetRange(bestCut, sortedBest.Count - bestCut));
+        }
+        return boxes.Select(Sum).ToList();
+    }
+
+    private static Bin Sum(List<Bin> box)
+    {
+        var sum = new Bin();
+        foreach (Bin b in box)
+            sum.Add(b);
+        return sum;
+    }
+
+    private static List<Bin> KMeans(List<Bin> bins, int count, int seed)
+    {
+        var random = new Random(seed);
+        int k = Math.Min(count, bins.Count);
+        var means = bins.Select(Mean).ToArray();
+        // k-means++ seeding: each next centre is drawn with weight N · distance².
+        var centres = new List<(double R, double G, double B)> { means[random.Next(bins.Count)] };
+        var dist = Enumerable.Repeat(double.MaxValue, bins.Count).ToArray();
+        while (centres.Count < k)
+        {
+            double total = 0;
+            for (int i = 0; i < bins.Count; i++)
+            {
+                dist[i] = Math.Min(dist[i], bins[i].N * Distance(means[i], centres[^1]));
+                total += dist[i];
+            }
+            double pick = random.NextDouble() * total;
+            int chosen = 0;
+            for (; chosen < bins.Count - 1 && pick > dist[chosen]; chosen++)
+                pick -= dist[chosen];
+            centres.Add(means[chosen]);
+        }
+
+        var assignment = new int[bins.Count];
+        List<Bin> clusters = new();
+        for (int iteration = 0; iteration < 16; iteration++)
+        {
+            bool moved = false;
+            for (int i = 0; i < bins.Count; i++)
+            {
+                var m = means[i];
+                int nearest = 0;
+                for (int c = 1; c < centres.Count; c++)
+                    if (Distance(m, centres[c]) < Distance(m, centres[nearest]))
+                        nearest = c;
+                moved |= iteration == 0 || assignment[i] != nearest;
+                assignment[i] = nearest;
+            }
+            clusters = centres.Select(_ => new Bin()).ToList();
+            for (int i = 0; i < bins.Count; i++)
+                clusters[assignment[i]].Add(bins[i]);
+            for (int c = 0; c < centres.Count; c++)
+                if (clusters[c].N > 0)
+                    centres[c] = Mean(clusters[c]);
+            if (!moved)
+                break;
+        }
+        return clusters.Where(c => c.N > 0).ToList();
+    }
+
+    private static List<Bin> Octree(List<Bin> bins, int count)
+    {
+        // ImageSharp's octree quantizer reads an image: the bin colours are laid out as one
+        // row, each bin once, and every pixel mapped to its palette entry weighs the result.
+        using var strip = new Image<Rgba32>(bins.Count, 1);
+        for (int i = 0; i < bins.Count; i++)
+            strip[i, 0] = bins[i].Color;
+        var quantizer = new OctreeQuantizer(new QuantizerOptions { MaxColors = Math.Min(count, 256), Dither = null });
+        using var frameQuantizer = quantizer.CreatePixelSpecificQuantizer<Rgba32>(Configuration.Default);
+        using var result = frameQuantizer.BuildPaletteAndQuantizeFrame(strip.Frames.RootFrame, strip.Bounds());
+        var palette = result.Palette.Span;
+        var clusters = new Bin[palette.Length];
+        for (int i = 0; i < bins.Count; i++)
+        {
+            int index = result.DangerousGetRowSpan(0)[i];
+            (clusters[index] ??= new Bin()).Add(bins[i]);
+        }
+        return clusters.Where(c => c != null).ToList();
+    }
+
+    private static (double R, double G, double B) Mean(Bin b) => (b.Channel(0), b.Channel(1), b.Channel(2));
+
+    private static double Distance((double R, double G, double B) a, (double R, double G, double B) b)
+        => (a.R - b.R) * (a.R - b.R) + (a.G - b.G) * (a.G - b.G) + (a.B - b.B) * (a.B - b.B);
+
+    private static IReadOnlyList<Rgba32> MergeSimilar(List<Bin> clusters, double minDeltaE)
+    {
+        if (minDeltaE <= 0)
+            return clusters.Select(c => c.Color).Distinct().ToList();
+        // Heavier colours are kept first; a lighter one within ΔE of a kept colour is merged into it.
+        var kept = new List<Bin>();
+        double limit = minDeltaE * minDeltaE;
+        foreach (Bin c in clusters.OrderByDescending(c => c.N))
+        {
+            LabColor lab = ColorSpace.ToLab(c.Color);
+            Bin? near = kept.FirstOrDefault(k => ColorSpace.ToLab(k.Color).SquaredDistanceTo(lab) < limit);
+            if (near != null)
+                near.Add(c);
+            else
+                kept.Add(c);
+        }
+        return kept.Select(c => c.Color).Distinct().ToList();
     }
 }

@@ -91,7 +91,7 @@ public static class ColorMath
             return cached;
         }
 
-        var colorsOrderedByNearestDistance =
+        var nearestColor =
             paletteMap.Palette.OrderBy(c =>
                 30 * Math.Pow((c.R * paletteMap.Scales.R) - (color.R * imageMap.Scales.R), 2) +
                 59 * Math.Pow((c.G * paletteMap.Scales.G) - (color.G * imageMap.Scales.G), 2) +
@@ -100,10 +100,10 @@ public static class ColorMath
 
         if (cache != null)
         {
-            cache[color] = colorsOrderedByNearestDistance;
+            cache[color] = nearestColor;
         }
 
-        return colorsOrderedByNearestDistance;
+        return nearestColor;
     }
 
     /// <summary>

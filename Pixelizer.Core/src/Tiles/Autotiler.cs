@@ -36,9 +36,9 @@ public static class Autotiler
         if (!layer.InBounds(x, y)) return false;
         TileId id = layer.Get(x, y);
         if (id.IsEmpty) return false;
-        int ts = layer.Tileset.Columns;
+        int columns = layer.Tileset.Columns;
         // Flip bits don't matter here, since only Index is compared against the block's rectangle.
-        int col = id.Index % ts - blockCol, row = id.Index / ts - blockRow;
+        int col = id.Index % columns - blockCol, row = id.Index / columns - blockRow;
         return col >= 0 && col < BlockSize && row >= 0 && row < BlockSize;
     }
 

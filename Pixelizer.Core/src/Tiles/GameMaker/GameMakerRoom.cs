@@ -224,11 +224,11 @@ public sealed class GameMakerRoom
             return null;
         }
 
-        Binding assist = _bindings[0];
+        Binding existing = _bindings[0];
         // The reference is cloned because a JsonNode can have only one parent. Inserting the
         // existing tilesetId object into a second layer node would throw.
-        JsonObject tilesetRef = (JsonObject)assist.LayerNode["tilesetId"]!.DeepClone();
-        return AddTileLayerCore(name, assist.Layer.Tileset, tilesetRef);
+        JsonObject tilesetRef = (JsonObject)existing.LayerNode["tilesetId"]!.DeepClone();
+        return AddTileLayerCore(name, existing.Layer.Tileset, tilesetRef);
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ public sealed class TileLayer
         {
             return;
         }
-        System.Collections.Generic.Stack<(int X, int Y)> stack = new();
+        Stack<(int X, int Y)> stack = new();
         stack.Push((x, y));
         while (stack.Count > 0)
         {

@@ -62,7 +62,7 @@ public class ImagePixelizer
         image.Mutate(ctx => ctx.Brightness(options.Brightness));
 
         // Palette-assignment strategies:
-        //  - precise Euclidean RGB by default
+        //  - summed per-channel rank in RGB by default
         //  - perceptual nearest match when AlternatePaletting is on
         //  - ordered-dithered perceptual match when UseAlternateGradient is on
         //  - error-diffused perceptual match when UseErrorDiffusion is on

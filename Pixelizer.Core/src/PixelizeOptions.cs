@@ -61,8 +61,8 @@ public class PixelizeOptions
     public float Contrast { get; set; } = 1f;
 
     /// <summary>
-    /// Undo the upscaling after pixelizing: each constant-color pixel block
-    /// of the original art becomes exactly one pixel again.
+    /// Undo the downscaling after pixelizing: each pixel becomes a
+    /// constant-color block at the original size again.
     /// </summary>
     public bool ScaleToOriginalSize { get; set; } = true;
 

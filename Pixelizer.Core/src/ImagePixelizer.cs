@@ -19,9 +19,9 @@ public class ImagePixelizer
     private const int DrawingBlockRadius = 8;
     private const int DrawingColorDeltaThreshold = 150;
 
-    private const int ArtifactMeleeDominanceCount = 6;
-    private const int ArtifactRangedDominanceCount = 44;
-    private const int ArtifactRangedRadius = 3;
+    private const int ArtifactNearDominanceCount = 6;
+    private const int ArtifactFarDominanceCount = 44;
+    private const int ArtifactFarRadius = 3;
 
     // 8x8 Bayer matrix (values 0..63) - the classic ordered-dither pattern.
     public static readonly byte[,] Bayer8 =
@@ -357,18 +357,18 @@ public class ImagePixelizer
 
                 // Colours are grouped by the absolute difference of their R+G+B sum from the main
                 // colour. The group with the largest difference is taken.
-                var hyperColor = chunkColors.Select(c => c.Key)
+                var farthestColors = chunkColors.Select(c => c.Key)
                     .GroupBy(c => Math.Abs(c.R + c.G + c.B - chunkMainColor.Key.R - chunkMainColor.Key.G - chunkMainColor.Key.B))
                     .OrderByDescending(c => c.Key)
                     .First();
 
                 // Recolouring happens only when that channel-sum difference reaches 150.
-                if (hyperColor.Key < DrawingColorDeltaThreshold)
+                if (farthestColors.Key < DrawingColorDeltaThreshold)
                 {
                     continue;
                 }
 
-                Rgba32 targetColor = hyperColor.First();
+                Rgba32 targetColor = farthestColors.First();
                 foreach (NeighborPixel n in chunk.Where(n => n.Color == targetColor))
                 {
                     image[n.Position.X, n.Position.Y] = chunkMainColor.Key;
@@ -395,28 +395,28 @@ public class ImagePixelizer
 
                 // Radius 1 yields up to 8 neighbours and radius 3 up to 48. Fewer are yielded at
                 // the borders. The pixel's own colour is excluded from both counts.
-                var deps0 = NeighborColors(image, x, y, 1).Where(n => n != px).GroupBy(n => n).OrderByDescending(n => n.Count()).ToList();
-                var deps1 = NeighborColors(image, x, y, 3).Where(n => n != px).GroupBy(n => n).OrderByDescending(n => n.Count()).ToList();
+                var nearColors = NeighborColors(image, x, y, 1).Where(n => n != px).GroupBy(n => n).OrderByDescending(n => n.Count()).ToList();
+                var farColors = NeighborColors(image, x, y, ArtifactFarRadius).Where(n => n != px).GroupBy(n => n).OrderByDescending(n => n.Count()).ToList();
 
                 // With damage set, a pixel takes the most common differing neighbour colour
                 // whenever the differing neighbours come in no more than damage distinct colours.
-                if (damage > 0 && deps0.Count > 0 && deps0.Count <= damage)
+                if (damage > 0 && nearColors.Count > 0 && nearColors.Count <= damage)
                 {
-                    image[x, y] = deps0.First().First();
+                    image[x, y] = nearColors.First().First();
                 }
-                else if (deps0.Count > 0 && deps0.First().Count() > ArtifactMeleeDominanceCount)
+                else if (nearColors.Count > 0 && nearColors.First().Count() > ArtifactNearDominanceCount)
                 {
                     // A count above 6 means at least 7 of the 8 adjacent pixels share one other
                     // colour.
-                    image[x, y] = deps0.First().First();
+                    image[x, y] = nearColors.First().First();
                 }
                 else if (depth == 1)
                 {
                     // Nothing more to try.
                 }
-                else if (deps1.Count > 0 && deps1.First().Count() >= ArtifactRangedDominanceCount)
+                else if (farColors.Count > 0 && farColors.First().Count() >= ArtifactFarDominanceCount)
                 {
-                    image[x, y] = deps0.First().First();
+                    image[x, y] = nearColors.First().First();
                 }
                 else if (depth == 2)
                 {
@@ -424,14 +424,14 @@ public class ImagePixelizer
                 }
                 else
                 {
-                    if (deps1.Count >= 2)
+                    if (farColors.Count >= 2)
                     {
-                        var firstDep = deps1[0];
-                        var secondDep = deps1[1];
-                        if (firstDep.First() != px && secondDep.First() != px &&
-                            firstDep.Count() + secondDep.Count() >= ArtifactRangedDominanceCount)
+                        var firstFar = farColors[0];
+                        var secondFar = farColors[1];
+                        if (firstFar.First() != px && secondFar.First() != px &&
+                            firstFar.Count() + secondFar.Count() >= ArtifactFarDominanceCount)
                         {
-                            image[x, y] = deps0.First().First();
+                            image[x, y] = nearColors.First().First();
                             continue;
                         }
                     }
@@ -442,9 +442,9 @@ public class ImagePixelizer
                     }
 
                     var neighbors = NeighborPixels(image, x, y, depth);
-                    if (deps0.Count > 0 && !neighbors.Any(p => p.Color == px))
+                    if (nearColors.Count > 0 && !neighbors.Any(p => p.Color == px))
                     {
-                        image[x, y] = deps0.First().First();
+                        image[x, y] = nearColors.First().First();
                     }
                 }
             }
@@ -471,28 +471,28 @@ public class ImagePixelizer
                     continue;
                 }
 
-                var deps0 = NeighborColors(image, x, y, radius)
+                var colorGroups = NeighborColors(image, x, y, radius)
                     .Where(n => n != px)
                     .GroupBy(c => c)
                     .OrderByDescending(c => c.Count())
                     .ToList();
 
-                var dep0 = deps0.FirstOrDefault();
-                if (dep0 == null)
+                var topGroup = colorGroups.FirstOrDefault();
+                if (topGroup == null)
                 {
                     continue;
                 }
 
-                if (dep0.Count() >= needed)
+                if (topGroup.Count() >= needed)
                 {
-                    image[x, y] = dep0.First();
+                    image[x, y] = topGroup.First();
                     continue;
                 }
 
-                var dep1 = deps0.Skip(1).FirstOrDefault();
-                if (dep1 != null && dep1.Count() + dep0.Count() > needed)
+                var secondGroup = colorGroups.Skip(1).FirstOrDefault();
+                if (secondGroup != null && secondGroup.Count() + topGroup.Count() > needed)
                 {
-                    image[x, y] = dep0.First();
+                    image[x, y] = topGroup.First();
                 }
             }
         }

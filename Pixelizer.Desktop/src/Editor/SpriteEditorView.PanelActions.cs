@@ -312,8 +312,8 @@ public partial class SpriteEditorView
         InlineSvHueLayer.Background = new SolidColorBrush(Color.FromRgb(hr, hg, hb));
         // 188 is the picker's drawn size in these calculations, and the offsets centre the markers
         // on the point. S = 0.5 and V = 1 put the SV marker's left edge at 88 and its top at -6.
-        InlineSvMarker.Margin = new Thickness(_inlineS * 188 - 6, (1 - _inlineV) * 188 - 6, 0, 0);
-        InlineHueMarker.Margin = new Thickness(0, _inlineH / 360 * 188 - 1.5, 0, 0);
+        InlineSvMarker.Margin = new Thickness(_inlineS * InlineSvSize - 6, (1 - _inlineV) * InlineSvSize - 6, 0, 0);
+        InlineHueMarker.Margin = new Thickness(0, _inlineH / 360 * InlineHueHeight - 1.5, 0, 0);
         InlinePreviewSwatch.Background = new SolidColorBrush(Color.FromRgb(r, g, b));
 
         // Writing the text boxes raises their edit handlers. This flag makes those handlers

@@ -92,7 +92,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         var number = new TextBlock
         {
             Text = count.ToString(),
-            FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+            FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
             FontSize = 9, FontWeight = FontWeight.SemiBold,
             // Zero ghosts reads muted.
             Foreground = count > 0 ? FleckTheme.InkBrush : FleckTheme.MutedBrush,
@@ -114,7 +114,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         return btn;
     }
 
-    private Button OnionToggleButton(string icon, string tipKey, bool on, System.Action onClick)
+    private Button OnionToggleButton(string icon, string tipKey, bool on, Action onClick)
     {
         var btn = FrameButton(
             FrameIcon(icon, false, on ? FleckTheme.AccentTextBrush : null),
@@ -127,7 +127,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
     {
         var readout = new TextBlock
         {
-            FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+            FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
             FontSize = 10, VerticalAlignment = VerticalAlignment.Center,
             Foreground = FleckTheme.InkMutedBrush, MinWidth = 32, TextAlignment = TextAlignment.Right
         };
@@ -192,7 +192,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
     {
         var readout = new TextBlock
         {
-            FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+            FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
             FontSize = 10, VerticalAlignment = VerticalAlignment.Center,
             Foreground = FleckTheme.InkMutedBrush,
             MinWidth = CellPitch, TextAlignment = TextAlignment.Right
@@ -365,7 +365,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         var number = new TextBlock   // the number doubles as the cell's duration readout
         {
             Text = held is { } d ? $"{index + 1} · {d}" : (index + 1).ToString(),
-            FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+            FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
             FontSize = 8, FontWeight = held is null ? FontWeight.Normal : FontWeight.SemiBold,
             Foreground = held is null ? FleckTheme.MutedBrush : FleckTheme.AccentDeepBrush,
             HorizontalAlignment = HorizontalAlignment.Center
@@ -463,11 +463,11 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
         var fill = Color.FromUInt32(SwapRb(tag.Color));
         var name = new TextBlock
         {
-            Text = tag.Name, FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+            Text = tag.Name, FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
             FontSize = 8, FontWeight = FontWeight.SemiBold,
             Foreground = new SolidColorBrush(Readable(fill)),
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0),
-            TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, ClipToBounds = true
+            TextTrimming = TextTrimming.CharacterEllipsis, ClipToBounds = true
         };
         bool isDefault = ReferenceEquals(tag, _playTag);
         var bar = new Border

@@ -383,7 +383,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
             else
                 await ExportFile(top, plan, startFolder);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
         {
             FlashHint(Localizer.T("AxFailed", ex.Message));
         }

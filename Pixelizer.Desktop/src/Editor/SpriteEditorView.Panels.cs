@@ -42,8 +42,7 @@ public partial class SpriteEditorView
             };
             button.Classes.Add("fleck");
             ToolTip.SetTip(button, $"{label} ({Hotkeys.Display($"Tool{tool}")})");
-            var captured = tool;
-            button.Click += (_, _) => SetTool(captured);
+            button.Click += (_, _) => SetTool(tool);
             _toolButtons.Add((button, tool));
             ToolRailPanel.Children.Add(button);
         }

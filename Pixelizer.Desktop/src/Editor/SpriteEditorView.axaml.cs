@@ -235,7 +235,7 @@ public partial class SpriteEditorView : UserControl, IFleckTabView, IUnsavedChan
     /// no save folder, save path or project.
     /// </summary>
     public SpriteEditorView()
-        : this(PixelDocument.CreateStarter(), ("RISO-16", DefaultPalette), "forest_hero", (string?)null, (string?)null, (string?)null, "", null)
+        : this(PixelDocument.CreateStarter(), ("RISO-16", DefaultPalette), "forest_hero", null, null, null, "", null)
     {
     }
 }

@@ -136,10 +136,10 @@ public static class AnimImport
     {
         var doc = new PixelDocument(width, height);
         doc.AddLayer("Pixels");
-        // Despite its name, sourceFps holds the most common duration in milliseconds. For example,
+        // commonDurationMs holds the most common duration in milliseconds. For example,
         // 100 ms gives 10 fps.
-        int sourceFps = durations != null && durations.Count > 0 ? MostCommon(durations) : 0;
-        if (sourceFps > 0) doc.Fps = Math.Clamp(1000.0 / sourceFps, 0.1, 240);
+        int commonDurationMs = durations != null && durations.Count > 0 ? MostCommon(durations) : 0;
+        if (commonDurationMs > 0) doc.Fps = Math.Clamp(1000.0 / commonDurationMs, 0.1, 240);
         for (int i = 0; i < frames.Count; i++)
         {
             // Frame 0 already exists with the new layer; do not rebuild it.
@@ -147,7 +147,7 @@ public static class AnimImport
             Array.Copy(frames[i], frame.Layers[0].Pixels, frames[i].Length);
             // Only durations that differ from the chosen rate are stored per frame, limited to 1
             // ms through 60 s.
-            if (durations != null && i < durations.Count && durations[i] != sourceFps)
+            if (durations != null && i < durations.Count && durations[i] != commonDurationMs)
                 frame.DurationMs = Math.Clamp(durations[i], 1, 60_000);
         }
         doc.ActiveFrameIndex = 0;
@@ -224,10 +224,9 @@ public static class AnimImport
         // Only frame 0 is sampled, so colours that appear only in later frames can be missing from
         // the palette.
         var sampled = Palette.Extract(image, 32);
-        uint[] result = sampled.Count > 0
+        return sampled.Count > 0
             ? sampled.Select(c => PixelDocument.Pack(c.R, c.G, c.B)).ToArray()
             : FleckPalettes.All[0].Packed();
-        return result;
     }
 
     private static string SafeName(string name)

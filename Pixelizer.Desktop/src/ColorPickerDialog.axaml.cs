@@ -163,7 +163,7 @@ public partial class ColorPickerDialog : UserControl
     private void Commit()
     {
         var (r, g, b) = HsvToRgb(_h, _s, _v);
-        Complete(PixelDocument_Pack(r, g, b));
+        Complete(Pack(r, g, b));
     }
 
     private void Cancel() => Complete(null);
@@ -193,7 +193,7 @@ public partial class ColorPickerDialog : UserControl
 
     // ---- maths ----
 
-    private static uint PixelDocument_Pack(byte r, byte g, byte b)
+    private static uint Pack(byte r, byte g, byte b)
         => (uint)r | ((uint)g << 8) | ((uint)b << 16) | 0xFF000000u;
 
     private static (double h, double s, double v) RgbToHsv(byte r, byte g, byte b)

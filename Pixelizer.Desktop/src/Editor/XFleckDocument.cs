@@ -178,7 +178,7 @@ public static class XFleckDocument
             doc.Tags.Add(new AnimTag
             {
                 Name = t.Name, From = t.From, To = t.To, Color = SafeHex(t.Color),
-                Direction = Enum.TryParse<AnimDirection>(t.Direction, true, out var dir2) ? dir2 : AnimDirection.Forward,
+                Direction = Enum.TryParse<AnimDirection>(t.Direction, true, out var direction) ? direction : AnimDirection.Forward,
                 Repeat = Math.Max(0, t.Repeat),
             });
         doc.ClampTags();

@@ -8,12 +8,12 @@ namespace Pixelizer.Desktop.Editor;
 public static class FleckIO
 {
 	const StringComparison Ic = StringComparison.OrdinalIgnoreCase;
-	static bool IsExploded(string path) => path.EndsWith(".xfleck", Ic);
+	static bool IsExploded(string path) => path.EndsWith(XFleckDocument.Extension, Ic);
 
 	static bool IsGameMaker(string path) => GmSpriteDocument.IsSprite(path);
 
 	public static bool IsDocument(string path) =>
-		path.EndsWith(FleckDocument.Extension, Ic) || path.EndsWith(".xfleck", Ic) ||
+		path.EndsWith(FleckDocument.Extension, Ic) || path.EndsWith(XFleckDocument.Extension, Ic) ||
 		GmSpriteDocument.IsSprite(path);
 
 	/// <summary>External sprite containers do not carry tags or frame durations.</summary>

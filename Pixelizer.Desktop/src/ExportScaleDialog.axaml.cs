@@ -114,7 +114,7 @@ public partial class ExportScaleDialog : UserControl
             var b = new Button
             {
                 Height = 26,
-                Padding = new Avalonia.Thickness(9, 0),
+                Padding = new Thickness(9, 0),
                 Content = $"{n}×",
                 FontFamily = _mono,
                 FontSize = 10.5,

@@ -374,7 +374,7 @@ public partial class NewCanvasDialog : UserControl
         // Guards `Clamp`, which throws when the upper bound is below zero; out-of-range indices
         // otherwise land on the nearest row.
         if (_palettes.Count == 0) return;
-        _paletteIndex = System.Math.Clamp(index, 0, _palettes.Count - 1);
+        _paletteIndex = Math.Clamp(index, 0, _palettes.Count - 1);
         for (int i = 0; i < _paletteRows.Count; i++)
         {
             bool active = i == _paletteIndex;

@@ -98,7 +98,7 @@ namespace Pixelizer.Desktop
                     Height = 28,
                     Padding = new Thickness(10, 0),
                     Content = $"{preset}",
-                    FontFamily = (FontFamily)Avalonia.Application.Current!.Resources["MonoFont"]!,
+                    FontFamily = (FontFamily)Application.Current!.Resources["MonoFont"]!,
                     FontSize = 10,
                     Focusable = false,
                 };
@@ -160,7 +160,7 @@ namespace Pixelizer.Desktop
             var image = new Image
             {
                 Source = _art,
-                Stretch = Avalonia.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             };

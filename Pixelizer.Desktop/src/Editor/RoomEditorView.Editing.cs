@@ -448,7 +448,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         try
         {
             _room.Save();
-            StatusOk(Localizer.T("RoomSaved", System.IO.Path.GetFileName(_room.RoomPath)));
+            StatusOk(Localizer.T("RoomSaved", Path.GetFileName(_room.RoomPath)));
             if (MapCanvas.CompositePixels is { } px)
                 using (var thumb = TileMapEditorView.ToImage(px, _map.PixelWidth, _map.PixelHeight))
                     RecentProjects.Record(_room.RoomPath, "tilemap", thumb, _map.Name);
@@ -474,12 +474,12 @@ public partial class RoomEditorView : UserControl, IFleckTabView
             FileTypeChoices = new[] { FilePickerFileTypes.ImagePng },
         });
         if (file is null) return;
-        await using (System.IO.Stream stream = await file.OpenWriteAsync())
+        await using (Stream stream = await file.OpenWriteAsync())
             WriteScaledPng(stream, s);
         StatusOk(Localizer.T("RoomExported"));
     }
 
-    private void WriteScaledPng(System.IO.Stream stream, int scale)
+    private void WriteScaledPng(Stream stream, int scale)
     {
         using var image = TileMapEditorView.ToImage(MapCanvas.CompositePixels!, _map!.PixelWidth, _map.PixelHeight);
         if (scale > 1) image.Mutate(c => c.Resize(image.Width * scale, image.Height * scale, KnownResamplers.NearestNeighbor));

@@ -52,7 +52,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
 
     // project context (set when a room is opened via a .yyp)
     private string? _projectYypPath;
-    private IReadOnlyList<GameMakerRoomRef> _projectRooms = System.Array.Empty<GameMakerRoomRef>();
+    private IReadOnlyList<GameMakerRoomRef> _projectRooms = Array.Empty<GameMakerRoomRef>();
     private bool _suppressRoomSelect;
     private readonly ExportScaleDialog _exportScale = new();
 
@@ -165,11 +165,11 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         if (path is null) return;
         try
         {
-            if (path.EndsWith(".yyp", System.StringComparison.OrdinalIgnoreCase))
+            if (path.EndsWith(".yyp", StringComparison.OrdinalIgnoreCase))
                 LoadProject(path);            // opened the project → first room, room picker
             else OpenRoomFile(path);
         }
-        catch (System.Exception e) { ShowError(Localizer.T("RoomOpenFailed", e.Message)); }
+        catch (Exception e) { ShowError(Localizer.T("RoomOpenFailed", e.Message)); }
     }
 
     /// <summary>Opens a project (.yyp) or a room (.yy) by extension, mirroring OpenAsync.</summary>
@@ -177,11 +177,11 @@ public partial class RoomEditorView : UserControl, IFleckTabView
     {
         try
         {
-            if (path.EndsWith(".yyp", System.StringComparison.OrdinalIgnoreCase))
+            if (path.EndsWith(".yyp", StringComparison.OrdinalIgnoreCase))
                 LoadProject(path);
             else OpenRoomFile(path);
         }
-        catch (System.Exception e) { ShowError(Localizer.T("RoomOpenFailed", e.Message)); }
+        catch (Exception e) { ShowError(Localizer.T("RoomOpenFailed", e.Message)); }
     }
 
     private void OpenRoomFile(string roomYyPath)   // a room .yy — project-less
@@ -189,8 +189,8 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         var room = GameMakerRoom.Load(roomYyPath);
         LoadRoom(room);
         // project context from the room path: <project>/rooms/<name>/<name>.yy
-        var projectDir = System.IO.Directory.GetParent(
-            System.IO.Path.GetDirectoryName(roomYyPath)!)?.Parent?.FullName;
+        var projectDir = Directory.GetParent(
+            Path.GetDirectoryName(roomYyPath)!)?.Parent?.FullName;
         var yyp = projectDir is not null ? GameMakerProject.FindProjectFile(projectDir) : null;
         _projectYypPath = yyp;
         // Creating a room needs a project file to register it in; without one the button stays
@@ -225,7 +225,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         // Paths are matched case-insensitively; if the active room is not found, the first entry
         // is selected instead.
         var i = rooms.ToList().FindIndex(r =>
-            string.Equals(r.YyPath, activePath, System.StringComparison.OrdinalIgnoreCase));
+            string.Equals(r.YyPath, activePath, StringComparison.OrdinalIgnoreCase));
         RoomSelector.SelectedIndex = i >= 0 ? i : 0;
         // The selector is only shown when there is more than one room to switch between.
         RoomSelector.IsVisible = rooms.Count > 1;
@@ -239,7 +239,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
         // was queued.
         if (RoomSelector.SelectedIndex < 0 || RoomSelector.SelectedIndex >= _projectRooms.Count) return;
         try { LoadRoom(GameMakerRoom.Load(_projectRooms[RoomSelector.SelectedIndex].YyPath)); }
-        catch (System.Exception ex) { ShowError(Localizer.T("RoomOpenRoomFailed", ex.Message)); }
+        catch (Exception ex) { ShowError(Localizer.T("RoomOpenRoomFailed", ex.Message)); }
     }
 
     private async Task AddLayerAsync()
@@ -277,7 +277,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
             StatusText.Foreground = FleckTheme.AccentDeepBrush;
             StatusText.Text = Localizer.T("RoomLayerAdded");
         }
-        catch (System.Exception ex) { ShowError(Localizer.T("RoomAddLayerFailed", ex.Message)); }
+        catch (Exception ex) { ShowError(Localizer.T("RoomAddLayerFailed", ex.Message)); }
     }
 
     private void CreateNewRoom()
@@ -293,7 +293,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
             var ts = tilesets.FirstOrDefault(t => t.Name == preferred) ?? tilesets[0];
             var existing = GameMakerProject.ListRooms(_projectYypPath)
                                            .Select(r => r.Name)
-                                           .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
+                                           .ToHashSet(StringComparer.OrdinalIgnoreCase);
             int n = 1;
             string name;
             // Picks the lowest free name room_1, room_2, …, compared case-insensitively against
@@ -306,6 +306,6 @@ public partial class RoomEditorView : UserControl, IFleckTabView
             StatusText.Foreground = FleckTheme.AccentDeepBrush;
             StatusText.Text = Localizer.T("RoomCreated", name);
         }
-        catch (System.Exception e) { ShowError(Localizer.T("RoomCreateFailed", e.Message)); }
+        catch (Exception e) { ShowError(Localizer.T("RoomCreateFailed", e.Message)); }
     }
 }

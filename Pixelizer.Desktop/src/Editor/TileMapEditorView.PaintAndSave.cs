@@ -205,7 +205,7 @@ namespace Pixelizer.Desktop.Editor
                 path = picked;
                 // The map takes its name from the chosen file, so the title and the recent-list
                 // entry follow a Save As.
-                _map.Name = System.IO.Path.GetFileNameWithoutExtension(picked);
+                _map.Name = Path.GetFileNameWithoutExtension(picked);
             }
             try
             {
@@ -216,7 +216,7 @@ namespace Pixelizer.Desktop.Editor
                 _dirty = false;
                 SetMetaTexts();
                 ShellWindow.SetTitle(this, _map.Name);
-                StatusOk(Localizer.T("TmSaved", System.IO.Path.GetFileName(path)));
+                StatusOk(Localizer.T("TmSaved", Path.GetFileName(path)));
                 var comp = MapCanvas.CompositePixels;
                 // A thumbnail and a recent-list entry are recorded only when a composite image
                 // exists. The save itself has already succeeded.
@@ -268,13 +268,13 @@ namespace Pixelizer.Desktop.Editor
 
         private void StatusOk(string message)
         {
-            StatusText.Foreground = (IBrush)FleckTheme.AccentDeepBrush;
+            StatusText.Foreground = FleckTheme.AccentDeepBrush;
             StatusText.Text = message;
         }
 
         private void ShowError(string message)
         {
-            StatusText.Foreground = (IBrush)FleckTheme.DangerBrush;
+            StatusText.Foreground = FleckTheme.DangerBrush;
             StatusText.Text = message;
         }
 

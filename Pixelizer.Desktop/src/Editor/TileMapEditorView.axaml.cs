@@ -375,7 +375,7 @@ namespace Pixelizer.Desktop.Editor
                 else
                 {
                     atlas = SixLabors.ImageSharp.Image.Load<Rgba32>(path);
-                    name = System.IO.Path.GetFileNameWithoutExtension(path);
+                    name = Path.GetFileNameWithoutExtension(path);
                 }
             }
             catch (Exception ex)

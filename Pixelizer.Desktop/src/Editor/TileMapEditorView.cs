@@ -29,7 +29,7 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
         // With no map or no tilesets there is nothing to recolour, and the tab is not marked
         // dirty.
         if (_map == null || _tilesets.Count == 0) return;
-        var mapper = new Pixelizer.Desktop.Projects.PaletteRecolor.Mapper(palette, from);
+        var mapper = new PaletteRecolor.Mapper(palette, from);
         foreach (var ts in _tilesets)
         {
             // Recolours the atlas of every loaded tileset, not only the one on the active layer,

@@ -32,7 +32,7 @@ public partial class RoomEditorView : UserControl, IFleckTabView
     /// Autotile only applies when the brush is exactly a 4×4 tile block; with any other brush size
     /// the toggle stays set but has no effect.
     /// </summary>
-    private bool AutotileActive => _autotile && _brushW == 4 && _brushH == 4;
+    private bool AutotileActive => _autotile && _brushW == Autotiler.BlockSize && _brushH == Autotiler.BlockSize;
     private bool _showGrid = true;
 
     // gesture

@@ -109,7 +109,7 @@ public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedCha
 
     /// <summary>"Auto" only does anything on cells with surroundings — i.e. a configured tileset (Minecraft or
     /// Syrup 47) or a 4×4 4-bit brush. On a bare tile there's nothing to match, so the brush is used as-is.</summary>
-    private bool AutotileActive => _autotile && (ActiveTerrain != null || (_brushW == 4 && _brushH == 4));
+    private bool AutotileActive => _autotile && (ActiveTerrain != null || (_brushW == Autotiler.BlockSize && _brushH == Autotiler.BlockSize));
 
     private bool _dirty;
     bool IUnsavedChangesTab.HasUnsavedChanges => _dirty;

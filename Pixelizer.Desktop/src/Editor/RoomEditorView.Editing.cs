@@ -20,17 +20,17 @@ using SixLabors.ImageSharp.Processing;
 namespace Pixelizer.Desktop.Editor;
 
 /// <summary>
-/// The "Tile editor" view: header with the loaded document + doc
+/// The room editor view: header with the loaded document + doc
 /// actions, a thin palette tool rail on the left, the center canvas (empty state
 /// or the <see cref="TilemapCanvas"/>), and a right column with Tileset →
 /// Layers.
 ///
-/// Wires <see cref="EditorState"/> to the control via change events instead of
+/// Wires the loaded room to the control via change events instead of
 /// data bindings — the MVP doesn't need a full INotifyPropertyChanged/MVVM layer.
 /// </summary>
 public partial class RoomEditorView : UserControl, IFleckTabView
 {
-    // ─── Fleck design tokens (mirror of theme.css) ───────────────────────────────
+    // ─── Fleck design tokens (mirror of FleckTheme) ──────────────────────────────
     private static readonly IBrush InkBrush = FleckTheme.InkBrush;
     /// <summary>
     /// The local name says cream while the source is FleckTheme.PaperBrush, so a search for "Cream"

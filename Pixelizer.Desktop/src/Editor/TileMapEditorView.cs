@@ -14,8 +14,8 @@ using Pixelizer.Desktop.Projects;
 namespace Pixelizer.Desktop.Editor;
 
 /// <summary>
-/// Tileset-aware map editor: add/remove/slice tilesets (+clips/animations), paint grid sprites with per-cell
-/// flip/mirror/rotate and an AI clip picker, edit several collispace layers per map.
+/// Tileset-aware map editor: add/remove/slice tilesets, paint grid tiles with per-cell
+/// flip/mirror/rotate, edit several tile layers per map.
 /// </summary>
 public partial class TileMapEditorView : UserControl, IFleckTabView, IUnsavedChangesTab, IProjectDocument
 {

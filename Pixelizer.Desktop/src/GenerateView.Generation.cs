@@ -25,14 +25,14 @@ public partial class GenerateView
         if (_suppressPaletteEvent) return;
         // Index 2 is the file entry. The fallback applies only when the picker fails and no
         // earlier file palette exists; an earlier one stays selected.
-        if (PaletteBox.SelectedIndex == 2 &&
+        if (PaletteBox.SelectedIndex == PaletteFileIndex &&
             !await PickPaletteFile() &&
             _filePalette == null)
         {
             // Cancelled with nothing loaded — fall back to the auto entry
             // without re-triggering the picker.
             _suppressPaletteEvent = true;
-            PaletteBox.SelectedIndex = 1;
+            PaletteBox.SelectedIndex = PaletteExtractIndex;
             _suppressPaletteEvent = false;
         }
         RefreshPaletteDisplay();
@@ -44,12 +44,12 @@ public partial class GenerateView
         var builtin = SelectedBuiltinPalette();
         PalStat.Text = PaletteBox.SelectedIndex switch
         {
-            0 => Localizer.T("GenPaletteNone").TrimStart('—', ' '),
-            1 => Localizer.T("GenPaletteFromImage").TrimStart('⧉', ' '),
-            2 => _filePaletteName ?? "—",
+            PaletteFreeIndex => Localizer.T("GenPaletteNone").TrimStart('—', ' '),
+            PaletteExtractIndex => Localizer.T("GenPaletteFromImage").TrimStart('⧉', ' '),
+            PaletteFileIndex => _filePaletteName ?? "—",
             _ => builtin?.Name ?? "—"
         };
-        IReadOnlyList<Rgba32>? shown = PaletteBox.SelectedIndex == 2
+        IReadOnlyList<Rgba32>? shown = PaletteBox.SelectedIndex == PaletteFileIndex
             ? _filePalette
             : builtin?.Colors;
         ChipsPanel.Children.Clear();
@@ -97,8 +97,8 @@ public partial class GenerateView
             // Selecting index 2 here would re-enter OnPaletteChanged and open a second picker
             // without the suppress flag.
             _suppressPaletteEvent = true;
-            PaletteBox.Items[2] = "⤓ " + _filePaletteName;
-            PaletteBox.SelectedIndex = 2;
+            PaletteBox.Items[PaletteFileIndex] = "⤓ " + _filePaletteName;
+            PaletteBox.SelectedIndex = PaletteFileIndex;
             _suppressPaletteEvent = false;
             return true;
         }
@@ -182,11 +182,11 @@ public partial class GenerateView
         // Each axis clamps to 16..MaxSize, and text that does not parse falls back to 64, so "8"
         // gives 16 and "abc" gives 64.
         var w = int.TryParse(WidthBox.Text?.Trim(), out var pw)
-            ? Math.Clamp(pw, 16, MaxSize)
+            ? Math.Clamp(pw, MinSize, MaxSize)
             : 64;
         // Non-square supported: the axes stay independent.
         var h = int.TryParse(HeightBox.Text?.Trim(), out var ph)
-            ? Math.Clamp(ph, 16, MaxSize)
+            ? Math.Clamp(ph, MinSize, MaxSize)
             : 64;
         return (w, h);
     }
@@ -215,7 +215,7 @@ public partial class GenerateView
     {
         // Indexes 0 to 2 are none, auto and file; built-in palettes start at 3, so index 5 maps to
         // All[2].
-        var i = PaletteBox.SelectedIndex - 3; // three fixed entries first
+        var i = PaletteBox.SelectedIndex - PaletteBuiltinOffset; // three fixed entries first
         var all = FleckPalettes.All;
         return i >= 0 && i < all.Count ? all[i] : null;
     }
@@ -227,9 +227,9 @@ public partial class GenerateView
     private (bool Auto, IReadOnlyList<Rgba32>? Colors) SnapshotPalette() =>
         PaletteBox.SelectedIndex switch
         {
-            0 => (false, null),
-            1 => (true, null),
-            2 => _filePalette == null ? (true, null) : (false, _filePalette),
+            PaletteFreeIndex => (false, null),
+            PaletteExtractIndex => (true, null),
+            PaletteFileIndex => _filePalette == null ? (true, null) : (false, _filePalette),
             _ => (false, SelectedBuiltinPalette()?.Colors)
         };
 
@@ -238,7 +238,7 @@ public partial class GenerateView
     private static IReadOnlyList<Rgba32>? ResolvePalette(
         (bool Auto, IReadOnlyList<Rgba32>? Colors) snap, Image<Rgba32> raw) =>
         snap.Auto
-            ? Palette.Extract(raw, 16, PaletteExtractionAlgorithm.Octree, 1)
+            ? Palette.Extract(raw, ExtractColors, PaletteExtractionAlgorithm.Octree, 1)
             : snap.Colors;
 
     // ---------------------------------------------------------------- ACTIONS
@@ -549,7 +549,7 @@ public partial class GenerateView
             // The editor palette takes at most 32 colours from any source.
             colors = builtin.Colors.Take(32).Select(c => PixelDocument.Pack(c.R, c.G, c.B)).ToArray();
         }
-        else if (PaletteBox.SelectedIndex == 2 && _filePalette is { Count: > 0 })
+        else if (PaletteBox.SelectedIndex == PaletteFileIndex && _filePalette is { Count: > 0 })
         {
             name = Path.GetFileNameWithoutExtension(_filePaletteName ?? "palette");
             colors = _filePalette.Take(32).Select(c => PixelDocument.Pack(c.R, c.G, c.B)).ToArray();

@@ -357,7 +357,7 @@ public partial class PixelizeView
         var factor = e.Delta.Y > 0 ? 1.15 : 1d / 1.15;
         // Zoom is clamped between MinZoom and 8x; each wheel notch scales by 1.15 or its inverse.
         // If clamping leaves the zoom unchanged, the event stays unhandled and nothing moves.
-        var next = Math.Clamp(_zoom * factor, MinZoom, 8d);
+        var next = Math.Clamp(_zoom * factor, MinZoom, MaxZoom);
         if (Math.Abs(next - _zoom) < 0.0001)
         {
             return;

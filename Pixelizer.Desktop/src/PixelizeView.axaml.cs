@@ -111,10 +111,9 @@ public partial class PixelizeView : UserControl
         }
 
         // Frames cap at 1024px; downscale the result to fit, keeping aspect.
-        const int frameCap = 1024;
         var scale = Math.Max(1,
             (int)Math.Ceiling(Math.Max(_resultImage.Width, _resultImage.Height)
-                              / (double)frameCap));
+                              / (double)EditorMaxSide));
         // Ceiling division so the scaled width never exceeds the frame cap; e.g. a 2500px-wide
         // result gives scale 3 and a width of (2500+2)/3 = 834.
         var width = Math.Max(1, (_resultImage.Width + scale - 1) / scale);

@@ -7,6 +7,7 @@ using Avalonia.Media.Imaging;
 using Pixelizer.Desktop.I18n;
 using Pixelizer.Desktop.Projects;
 using Pixelizer.Desktop.Theming;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace Pixelizer.Desktop;
 
@@ -64,12 +65,12 @@ public partial class PaletteEditDialog : UserControl
         DiffHost.Children.Clear();
         // Walks the longer palette. With 4 old and 6 new colours, slots 4 and 5 show "—" and an
         // empty swatch on the old side.
-        var count = System.Math.Max(plan.From.Colors.Length, plan.To.Colors.Length);
+        var count = Math.Max(plan.From.Colors.Length, plan.To.Colors.Length);
         for (var s = 0; s < count; s++)
         {
-            System.Nullable<SixLabors.ImageSharp.PixelFormats.Rgba32> before = s < plan.From.Colors.Length
+            Rgba32? before = s < plan.From.Colors.Length
                 ? plan.From.Colors[s] : null;
-            System.Nullable<SixLabors.ImageSharp.PixelFormats.Rgba32> after = s < plan.To.Colors.Length
+            Rgba32? after = s < plan.To.Colors.Length
                 ? plan.To.Colors[s] : null;
             // The packed value includes alpha, so an alpha-only change is listed even though both
             // hex labels read the same. A slot present in only one palette always gets a row.
@@ -145,7 +146,7 @@ public partial class PaletteEditDialog : UserControl
         }
     }
 
-    private static Border Swatch(System.Nullable<SixLabors.ImageSharp.PixelFormats.Rgba32> color) =>
+    private static Border Swatch(Rgba32? color) =>
         new()
         {
             Width = 22,
@@ -168,7 +169,7 @@ public partial class PaletteEditDialog : UserControl
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
 
-    private static string Hex(System.Nullable<SixLabors.ImageSharp.PixelFormats.Rgba32> c) =>
+    private static string Hex(Rgba32? c) =>
         c is { } v ? $"#{v.R:X2}{v.G:X2}{v.B:X2}" : "—";
 
     /// <summary>

@@ -84,7 +84,7 @@ public partial class ModelInstallDialog : UserControl
             if (!installed)
                 missingBytes += asset.ApproximateBytes;
 
-            var namePx = new TextBlock
+            var nameText = new TextBlock
             {
                 Text = RowLabel(asset),
                 FontFamily = _mono,
@@ -100,7 +100,7 @@ public partial class ModelInstallDialog : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
             };
             var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            head.Children.Add(namePx);
+            head.Children.Add(nameText);
             Grid.SetColumn(status, 1);
             head.Children.Add(status);
 

@@ -130,11 +130,11 @@ public partial class GitConflictDialog : UserControl
 
         // If a side is missing, its card shows the deleted text. Otherwise a blank placeholder
         // stays until the preview loads.
-        var conflicted = theirs ? conflict.HasTheirs : conflict.HasOurs;
+        var present = theirs ? conflict.HasTheirs : conflict.HasOurs;
         var slot = new Border
         {
             Height = PreviewHeight, Background = FleckTheme.SurfaceSunkenBrush, ClipToBounds = true,
-            Child = Placeholder(conflicted ? "" : "GcDeleted")
+            Child = Placeholder(present ? "" : "GcDeleted")
         };
         var stack = new DockPanel();
         stack.Children.Add(chip);

@@ -552,8 +552,7 @@ public static class ProjectGit
         {
             // The upstream is read again here, because a pull's merge has just changed how far
             // HEAD is ahead.
-            var (hasUpstream, countedAhead, _) = await ReadAheadBehindAsync(dir);
-            var ahead = countedAhead;
+            var (hasUpstream, ahead, _) = await ReadAheadBehindAsync(dir);
             // Without an upstream every commit on HEAD counts as ahead: a fresh repo with 3
             // commits pushes with -u and reports 3. An unreadable count leaves 0, so nothing is
             // pushed.
@@ -562,17 +561,17 @@ public static class ProjectGit
 
             if (ahead > 0)
             {
-                var push2 = hasUpstream
+                var pushResult = hasUpstream
                     ? await GitCli.RunAsync(dir, Network, trust: false, "push")
                     : await GitCli.RunAsync(dir, Network, trust: false, "push", "-u", "origin", "HEAD");
-                if (!push2.Ok)
-                    return new GitSyncReport(IsRejected(push2) ? GitSyncOutcome.Rejected : GitSyncOutcome.Failed, committed, pulled, 0, push2.FirstError);
+                if (!pushResult.Ok)
+                    return new GitSyncReport(IsRejected(pushResult) ? GitSyncOutcome.Rejected : GitSyncOutcome.Failed, committed, pulled, 0, pushResult.FirstError);
                 pushed = ahead;
             }
         }
 
-        var outcome2 = committed > 0 || pulled > 0 || pushed > 0 ? GitSyncOutcome.Done : GitSyncOutcome.NothingToDo;
-        return new GitSyncReport(outcome2, committed, pulled, pushed);
+        var outcome = committed > 0 || pulled > 0 || pushed > 0 ? GitSyncOutcome.Done : GitSyncOutcome.NothingToDo;
+        return new GitSyncReport(outcome, committed, pulled, pushed);
     }
 
     /// <summary>A remote set after the branch was made leaves it without an upstream, so nothing would ever be

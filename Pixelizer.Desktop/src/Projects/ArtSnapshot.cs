@@ -12,10 +12,10 @@ internal static class ArtSnapshot
     const int Keep = 5;
 
     // Create: without it a missing app-data folder gives "", and the snapshots would land in the working folder.
-    static string Root => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create), "Fleck", "undo");
+    static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Fleck", "undo");
 
     /// <summary>Snapshot the given project files under id <paramref name="stamp"/>. Null when nothing copied</summary>
-    public static string? Take(FleckProject project, string stamp, System.Collections.Generic.IEnumerable<string> fullPaths)
+    public static string? Take(FleckProject project, string stamp, IEnumerable<string> fullPaths)
     {
         try
         {
@@ -31,7 +31,7 @@ internal static class ArtSnapshot
                 string rel = Path.GetRelativePath(project.Dir, full);
                 // A relative path starting with ".." lies outside the project folder, so it is
                 // skipped rather than copied above the snapshot folder.
-                if (rel.StartsWith("..", System.StringComparison.Ordinal)) continue;
+                if (rel.StartsWith("..", StringComparison.Ordinal)) continue;
 
                 string target = Path.Combine(dir, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -49,7 +49,7 @@ internal static class ArtSnapshot
     }
 
     /// <summary>Re-copy snapshot <paramref name="id"/> over the project files (undo), adding them to <paramref name="restoredPaths"/>. Returns files restored</summary>
-    public static int Restore(FleckProject project, string id, System.Collections.Generic.List<string>? restoredPaths = null)
+    public static int Restore(FleckProject project, string id, List<string>? restoredPaths = null)
     {
         string? dir = Folder(project.Id, id);
         if (dir is null || !Directory.Exists(dir)) return 0;
@@ -67,7 +67,7 @@ internal static class ArtSnapshot
                 File.Copy(file, target, overwrite: true);
                 // The copy keeps the snapshot's older mtime; stamping it now makes thumbnails
                 // newer than it look stale and be rebuilt.
-                File.SetLastWriteTimeUtc(target, System.DateTime.UtcNow);
+                File.SetLastWriteTimeUtc(target, DateTime.UtcNow);
                 restoredPaths?.Add(target);
                 restored++;
             }
@@ -86,7 +86,7 @@ internal static class ArtSnapshot
             // Newest is decided by ordinal name, not by folder time.
             return Directory.GetDirectories(dir)
                 .Select(Path.GetFileName)
-                .OrderByDescending(s => s, System.StringComparer.Ordinal)
+                .OrderByDescending(s => s, StringComparer.Ordinal)
                 .FirstOrDefault();
         }
         catch { return null; }
@@ -108,7 +108,7 @@ internal static class ArtSnapshot
             // Snapshot names are ordered as ordinal strings, so ids must sort in time order for
             // the newest five to be kept.
             foreach (string dir in Directory.GetDirectories(root)
-                                            .OrderByDescending(Path.GetFileName, System.StringComparer.Ordinal)
+                                            .OrderByDescending(Path.GetFileName, StringComparer.Ordinal)
                                             .Skip(Keep))
                 TryDeleteDir(dir);
         }

@@ -16,7 +16,7 @@ namespace Pixelizer.Desktop.Projects;
 public sealed class ProjectFile
 {
     /// <summary>Keys the cached thumbnail</summary>
-    public string Id { get; init; } = System.Guid.NewGuid().ToString("N");
+    public string Id { get; init; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = "untitled";
     public string Kind { get; set; } = "sprite";     // sprite | tilemap | image
     public int Frames { get; set; } = 1;
@@ -25,7 +25,7 @@ public sealed class ProjectFile
     public string RelPath { get; set; } = "";
     public int Width { get; set; }
     public int Height { get; set; }
-    public System.DateTime UpdatedUtc { get; set; } = System.DateTime.UtcNow;
+    public DateTime UpdatedUtc { get; set; } = DateTime.UtcNow;
 }
 
 /// <summary>
@@ -37,7 +37,7 @@ public sealed class FleckProject
     public const string Extension = ".fleckproj";
     const string ThumbsDir = ".thumbs";
 
-    public string Id { get; private set; } = System.Guid.NewGuid().ToString("N");
+    public string Id { get; private set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = "untitled";
 
     /// <summary>Project folder; roots the tree scan</summary>
@@ -147,7 +147,7 @@ public sealed class FleckProject
             {
                 "tilemap" => PaletteRecolor.ThumbnailMap(FleckTileMap.Load(path)),
                 "image" => Image.Load<Rgba32>(path),   // plain image: itself
-                _ => PaletteRecolor.Thumbnail(Editor.FleckIO.Load(path).Document),
+                _ => PaletteRecolor.Thumbnail(FleckIO.Load(path).Document),
             };
             WriteThumb(file.Id, img);
             // WriteThumb swallows errors, so whether the PNG exists decides success.
@@ -164,7 +164,7 @@ public sealed class FleckProject
 
         var p = new FleckProject
         {
-            Id = System.Guid.NewGuid().ToString("N"),
+            Id = Guid.NewGuid().ToString("N"),
             Name = string.IsNullOrWhiteSpace(name) ? "untitled" : name.Trim(),
             Dir = dir,
             Palette = palette,
@@ -187,7 +187,7 @@ public sealed class FleckProject
         if (File.Exists(manifest)) return Load(manifest);
         var p = new FleckProject
         {
-            Id = System.Guid.NewGuid().ToString("N"),
+            Id = Guid.NewGuid().ToString("N"),
             Name = Path.GetFileName(full.TrimEnd(Path.DirectorySeparatorChar)) is { Length: > 0 } n ? n : "untitled",
             Dir = full,
             Palette = palette ?? FleckPalettes.Builtins[0],
@@ -222,10 +222,10 @@ public sealed class FleckProject
         if (src.Width <= 256 && src.Height <= 256) return src.Clone();
         // The longer side becomes 256 and aspect is kept: 1024x512 gives 256x128. Each side is at
         // least 1 pixel.
-        double scale = 256.0 / System.Math.Max(src.Width, src.Height);
+        double scale = 256.0 / Math.Max(src.Width, src.Height);
         return src.Clone(c => c.Resize(
-            System.Math.Max(1, (int)(src.Width * scale)),
-            System.Math.Max(1, (int)(src.Height * scale)),
+            Math.Max(1, (int)(src.Width * scale)),
+            Math.Max(1, (int)(src.Height * scale)),
             KnownResamplers.NearestNeighbor));
     }
 
@@ -266,7 +266,7 @@ public sealed class FleckProject
 
         var p = new FleckProject
         {
-            Id = string.IsNullOrWhiteSpace(dto.Id) ? System.Guid.NewGuid().ToString("N") : dto.Id,
+            Id = string.IsNullOrWhiteSpace(dto.Id) ? Guid.NewGuid().ToString("N") : dto.Id,
             Name = string.IsNullOrWhiteSpace(dto.Name) ? "untitled" : dto.Name,
             Dir = Path.GetDirectoryName(Path.GetFullPath(manifest)) ?? "",
             Palette = ReadPalette(dto.Palette ?? new PaletteDto()),
@@ -342,7 +342,7 @@ public sealed class FleckProject
     static string SafeFileName(string name)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
-        string s = new(name.Trim().Select(ch => System.Array.IndexOf(invalid, ch) >= 0 ? '_' : ch).ToArray());
+        string s = new(name.Trim().Select(ch => Array.IndexOf(invalid, ch) >= 0 ? '_' : ch).ToArray());
         // Trailing dots are dropped; a name left blank becomes "untitled".
         s = s.Trim().TrimEnd('.');
         return string.IsNullOrWhiteSpace(s) ? "untitled" : s;

@@ -29,7 +29,7 @@ public static class PaletteRecolor
 
     static Image<Rgba32> ToImage(uint[] pixels, int width, int height)
     {
-        var image = new Image<Rgba32>(System.Math.Max(1, width), System.Math.Max(1, height));
+        var image = new Image<Rgba32>(Math.Max(1, width), Math.Max(1, height));
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
                 image[x, y] = new Rgba32 { PackedValue = pixels[y * width + x] };
@@ -52,7 +52,7 @@ public static class PaletteRecolor
             _index = new PerceptualPaletteIndex(palette.Colors);
             _empty = palette.Colors.Length == 0;
             if (from is null) return;
-            for (int s = 0; s < System.Math.Min(from.Colors.Length, palette.Colors.Length); s++)
+            for (int s = 0; s < Math.Min(from.Colors.Length, palette.Colors.Length); s++)
                 _map.TryAdd(Rgb(from.Colors[s].PackedValue), Rgb(palette.Colors[s].PackedValue));
         }
 

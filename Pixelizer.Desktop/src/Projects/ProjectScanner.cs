@@ -89,7 +89,7 @@ public static class ProjectScanner
             Name = Path.GetFileNameWithoutExtension(full),
             Kind = KindOf(full),
             RelPath = rel,
-            UpdatedUtc = System.IO.File.GetLastWriteTimeUtc(full),
+            UpdatedUtc = File.GetLastWriteTimeUtc(full),
         };
         try
         {
@@ -101,7 +101,7 @@ public static class ProjectScanner
             else if (!Directory.Exists(full))
             {
                 // The JSON header is enough: size and frame count, no layer decoding.
-                using var json = JsonDocument.Parse(System.IO.File.ReadAllText(full));
+                using var json = JsonDocument.Parse(File.ReadAllText(full));
                 var r = json.RootElement;
                 if (r.TryGetProperty("Width", out var w) && w.TryGetInt32(out var wi)) file.Width = wi;
                 if (r.TryGetProperty("Height", out var h) && h.TryGetInt32(out var hi)) file.Height = hi;

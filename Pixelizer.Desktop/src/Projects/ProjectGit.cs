@@ -699,7 +699,7 @@ public static class ProjectGit
             : checkout;
     }
 
-    /// <summary>A side's file copied out of its unmerged stage to one shared TEMP folder, for an external tool launch; null when that side does not hold the file or the copy failed.</summary>
+    /// <summary>A side's file copied out of its unmerged stage to one shared TEMP folder, for the conflict sheet's previews; null when that side does not hold the file or the copy failed.</summary>
     public static async Task<string?> ExtractSideAsync(GitConflict conflict, bool theirs)
     {
         if (theirs ? !conflict.HasTheirs : !conflict.HasOurs)
@@ -742,8 +742,8 @@ public static class ProjectGit
         // Path separators are invalid filename characters, so "art/a.png" becomes "art_a.png" and
         // files with the same name in different folders do not collide.
         var safe = new string(repoPath.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch).ToArray());
-        // Keeping the tail rather than the head preserves the extension an external tool needs to
-        // pick a handler.
+        // Keeping the tail rather than the head preserves the extension the preview needs to
+        // pick a loader.
         return safe.Length <= 80 ? safe : safe[^80..];
     }
 

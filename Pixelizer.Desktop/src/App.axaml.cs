@@ -52,14 +52,14 @@ public class App : Application
                 var arg = desktop.Args?.FirstOrDefault(a => !a.StartsWith("--")
                     && (a.EndsWith(".yyp", StringComparison.OrdinalIgnoreCase)
                         || a.EndsWith(".yy", StringComparison.OrdinalIgnoreCase))
-                    && System.IO.File.Exists(a));
+                    && File.Exists(a));
                 shell.OpenRoomEditor(arg);
             }
             else if (desktop.Args?.Contains("--map") == true)
             {
                 var mapArg = desktop.Args?.FirstOrDefault(a => !a.StartsWith("--")
                     && a.EndsWith(".fleckmap", StringComparison.OrdinalIgnoreCase)
-                    && System.IO.File.Exists(a));
+                    && File.Exists(a));
                 shell.OpenTileMapEditor(mapArg);
             }
             else if (desktop.Args?.Contains("--palettes") == true)
@@ -71,7 +71,7 @@ public class App : Application
                 // A path that does not exist is skipped, and a file argument is handled before
                 // --pixelize is checked, so a file given with --pixelize still picks its editor by
                 // extension.
-                var inputArg = desktop.Args?.FirstOrDefault(a => !a.StartsWith("--") && System.IO.File.Exists(a));
+                var inputArg = desktop.Args?.FirstOrDefault(a => !a.StartsWith("--") && File.Exists(a));
                 if (inputArg is not null)
                 {
                     // .fleckmap goes to the tilemap editor; native Fleck

@@ -36,7 +36,7 @@ internal static class FleckAssets
     {
         // The fixed seed gives the same grain on every call and every run, so rebuilding the brush
         // on a settings change does not make the texture jump.
-        System.Random rng = new(7);
+        Random rng = new(7);
         const int tileSize = 140;
         using Image<Rgba32> image = new(tileSize, tileSize);
         for (int y = 0; y < tileSize; y++)

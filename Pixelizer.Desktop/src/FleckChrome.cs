@@ -16,11 +16,11 @@ internal static class FleckChrome
     /// never removed, so call this once per window.
     /// </summary>
     public static void Attach(
-        Avalonia.Controls.Window window,
-        Avalonia.Controls.Control titleBar,
-        Avalonia.Controls.Button minimize,
-        Avalonia.Controls.Button maximize,
-        Avalonia.Controls.Button close)
+        Window window,
+        Control titleBar,
+        Button minimize,
+        Button maximize,
+        Button close)
     {
         titleBar.PointerPressed += (_, e) =>
         {
@@ -51,7 +51,7 @@ internal static class FleckChrome
         // button and the system, not just this button.
         window.PropertyChanged += (_, e) =>
         {
-            if (e.Property == Avalonia.Controls.Window.WindowStateProperty)
+            if (e.Property == Window.WindowStateProperty)
             {
                 maximize.Content = window.WindowState == WindowState.Maximized
                     ? "\uE923" // restore
@@ -60,7 +60,7 @@ internal static class FleckChrome
         };
     }
 
-    private static void ToggleMaximize(Avalonia.Controls.Window window)
+    private static void ToggleMaximize(Window window)
     {
         window.WindowState = window.WindowState == WindowState.Maximized
             ? WindowState.Normal

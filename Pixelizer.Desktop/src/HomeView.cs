@@ -585,7 +585,7 @@ public partial class HomeView : UserControl, IFleckTabView
         Shell?.OpenSpriteEditor(view);
     }
 
-    private async System.Threading.Tasks.Task OpenExistingFile()
+    private async Task OpenExistingFile()
     {
         var top = TopLevel.GetTopLevel(this);
         if (top is null) return;
@@ -634,7 +634,7 @@ public partial class HomeView : UserControl, IFleckTabView
                 sidecar.Meta.FrameTags));
             return true;
         }
-        catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or NotSupportedException or SixLabors.ImageSharp.ImageFormatException)
+        catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or NotSupportedException or ImageFormatException)
         {
             return false;
         }

@@ -64,7 +64,7 @@ namespace Pixelizer.Desktop
         };
 
         private static readonly string Dir = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Fleck");
         private static readonly string PathJson = Path.Combine(Dir, "hotkeys.json");
         private static readonly Dictionary<string, KeyGesture> Bindings = new();
@@ -91,7 +91,7 @@ namespace Pixelizer.Desktop
         }
 
         /// <summary>Émis après Set/ResetDefaults (les subscribers doivent tolérer l'appel hors fenêtre ouverte).</summary>
-        public static event System.Action? Changed;
+        public static event Action? Changed;
 
         /// <summary>
         /// Throws KeyNotFoundException for an id that is not in Actions.

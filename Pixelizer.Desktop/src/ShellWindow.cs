@@ -279,7 +279,7 @@ public partial class ShellWindow : Window
         DetachButton.IsEnabled = tab.Closable;   // HOME has nothing to pop out
         // Focus is deferred to a later dispatcher pass, after the visibility change above has
         // taken effect.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             if (tab.View is IFleckTabView ftv) ftv.OnTabActivated();
             else tab.View.Focus();

@@ -50,13 +50,12 @@ internal static class FleckAssets
 
         // An absolute 140×140 DestinationRect with Stretch None keeps one noise pixel per
         // device-independent pixel instead of stretching one tile across the overlay.
-        ImageBrush brush = new(ToBitmap(image))
+        return new ImageBrush(ToBitmap(image))
         {
             TileMode = TileMode.Tile,
             Stretch = Stretch.None,
             DestinationRect = new RelativeRect(0, 0, tileSize, tileSize, RelativeUnit.Absolute),
         };
-        return brush;
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace Pixelizer.Desktop.Theming {
     private static readonly string PathJson = Path.Combine(Dir, "themes.json");
 
     private static readonly List<ThemeChoice> Customs = new();
-    private static string _activeId = "default";
+    private static string _activeId = FleckThemes.DefaultId;
 
     public static event Action? Changed;
 
@@ -93,7 +93,7 @@ namespace Pixelizer.Desktop.Theming {
       Customs.Remove(c);
       if (_activeId == id) {
         // The active theme is gone, so fall back to the default one.
-        _activeId = "default";
+        _activeId = FleckThemes.DefaultId;
         FleckTheme.Apply(Active.Palette);
       }
       Save();

@@ -30,7 +30,7 @@ public partial class ShellWindow : Window
     private readonly GitConflictDialog _gitConflict = new();
     private readonly DispatcherTimer _syncToastTimer = new() { Interval = TimeSpan.FromSeconds(4) };
     private ShellTab? _active;
-    private (string MissionId, int Count)? _syncPrompt;
+    private (string ProjectName, int Count)? _syncPrompt;
 
     public ShellWindow()
     {
@@ -112,7 +112,7 @@ public partial class ShellWindow : Window
         if (_syncPrompt is { } p)
         {
             SyncToastTitle.Text = Localizer.T("GitUpdTitle");
-            SyncToastBody.Text = Localizer.T("GitUpdBody", p.MissionId, p.Count);
+            SyncToastBody.Text = Localizer.T("GitUpdBody", p.ProjectName, p.Count);
         }
     }
 

@@ -7,7 +7,7 @@ using Avalonia.Input;
 namespace Pixelizer.Desktop
 {
     /// <summary>Raccourcis clavier rebindables (méthode centralisée :
-    /// MainWindow.OnKey s'appuie sur Resolve ; la fenêtre Options édite
+    /// SpriteEditorView.OnEditorKeyDown s'appuie sur Resolve ; la fenêtre Options édite
     /// les gestes). Persistés dans %AppData%\Fleck\hotkeys.json (seuls
     /// les ids modifiés y sont écrits). Conflit = résolution figée
     /// vers la première action d'une table (FindConflict signale).
